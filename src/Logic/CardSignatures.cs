@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Overtime.Generation;
 
 namespace Overtime.Logic;
 

@@ -19,7 +19,8 @@ public sealed class ConfigEntrySpec
         bool hostOnly = false,
         double? min = null,
         double? max = null,
-        IReadOnlyList<string>? choices = null)
+        IReadOnlyList<string>? choices = null,
+        bool restartOnly = false)
     {
         Section = section;
         Key = key;
@@ -32,6 +33,7 @@ public sealed class ConfigEntrySpec
         Max = max;
         // Null choices become empty so Validate can count them.
         Choices = choices ?? Array.Empty<string>();
+        RestartOnly = restartOnly;
     }
 
     /// <summary>
@@ -65,6 +67,11 @@ public sealed class ConfigEntrySpec
     /// The options of a <see cref="ConfigValueKind.Choice"/>, in the order they are offered.
     /// </summary>
     public IReadOnlyList<string> Choices { get; }
+
+    /// <summary>
+    /// That a change is only read when the game next starts.
+    /// </summary>
+    public bool RestartOnly { get; }
 
     /// <summary>
     /// The line the menu shows, carrying the host marker when the host owns it.

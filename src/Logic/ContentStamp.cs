@@ -1,6 +1,4 @@
 using System;
-using Fusion;
-using HLG.Runtime;
 
 namespace Overtime.Logic
 {

@@ -14,6 +14,7 @@ public enum Register
     Young,
     Friendly,
     Broken,
+    Official,
 }
 
 public enum Quirk

@@ -85,7 +85,7 @@ public sealed class DiagnosticsLedger
     {
         // None is not a level with a slot. Without this check, Slot would return -1 and the
         // increment would throw.
-        if (level == OvertimeLogLevel.None) return;
+        if (level == OvertimeLogLevel.Off) return;
         var entry = new DiagnosticEntry(seconds, level, module, message);
         // The count is taken before the capacity check, so the totals stay exact after lines start
         // being dropped.
@@ -98,7 +98,7 @@ public sealed class DiagnosticsLedger
         _counts.TryGetValue(module ?? string.Empty, out var bucket) ? Total(bucket) : 0;
 
     public int Count(string module, OvertimeLogLevel level) =>
-        _counts.TryGetValue(module ?? string.Empty, out var bucket) && level != OvertimeLogLevel.None
+        _counts.TryGetValue(module ?? string.Empty, out var bucket) && level != OvertimeLogLevel.Off
             ? bucket[Slot(level)] : 0;
 
     /// <summary>The registered modules that have said nothing.</summary>

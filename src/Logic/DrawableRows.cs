@@ -1,6 +1,3 @@
-using HLG.GameData;
-using UnityEngine;
-
 namespace Overtime.Logic;
 
 /// <summary>The row ranges in force this run, kept apart from <see cref="ReviewRanges"/> which is the vanilla truth.</summary>

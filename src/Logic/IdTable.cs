@@ -7,12 +7,12 @@ namespace Overtime.Logic
     /// </summary>
     public sealed class IdTable
     {
-        public IdTable(string name, IdKind kind, int length, bool canGrow)
+        public IdTable(string name, IdKind kind, int length, bool grows = false)
         {
             Name = name;
             Kind = kind;
             Length = length;
-            CanGrow = canGrow;
+            CanGrow = grows;
         }
 
         public string Name { get; }

@@ -20,6 +20,14 @@ public enum Consequence
     RelativeTurnedAway,
     FamilyCalled,
     RegularCopied,
+    HumanKilled,
+    CopyThrough,
+    HumanTurnedAway,
+    ServedClean,
+    ThiefTalkedDown,
+    ThiefKilled,
+    DoppelgangerKilled,
+    Fail,
 }
 
 /// <summary>One thing that happened to one customer.</summary>
@@ -99,7 +107,8 @@ public sealed class NightTally
     }
 
     private static bool IsShot(Consequence kind) =>
-        kind == Consequence.CannonKilled || kind == Consequence.CopyKilled || kind == Consequence.ThiefShot;
+        kind is Consequence.CannonKilled or Consequence.CopyKilled or Consequence.ThiefShot
+            or Consequence.HumanKilled or Consequence.ThiefKilled or Consequence.DoppelgangerKilled;
 }
 
 /// <summary>

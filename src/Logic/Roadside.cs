@@ -572,7 +572,7 @@ namespace Overtime.Logic
         public static RoadsideNightDecision Decide(ulong saveStream, RoadsideCalls calls, RoadsideNightFacts? facts, IEnumerable<int>? carNights)
         {
             // Night 1 Only turns off every later call before any fact is checked.
-            if (calls is RoadsideCalls.Night1) return new RoadsideNightDecision(false, false, $"Roadside Calls is {ChoiceFor(calls)}");
+            if (calls is RoadsideCalls.NightOneOnly) return new RoadsideNightDecision(false, false, $"Roadside Calls is {ChoiceFor(calls)}");
             string? vetoed = WhyNot(facts);
             if (vetoed is not null) return new RoadsideNightDecision(false, false, vetoed);
 

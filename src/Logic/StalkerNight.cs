@@ -34,4 +34,5 @@ public enum StalkerSpotKind : byte
     Outside = 0,
     Aisle = 1,
     BehindCounter = 2,
+    Hall = 3,
 }

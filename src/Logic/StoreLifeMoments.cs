@@ -140,7 +140,7 @@ public static class StoreLifeMoments
         var held = new HashSet<int>(
             (tonight ?? System.Array.Empty<DressingPiece>())
             .Where(p => p.Family == AnchorFamily.Board)
-            .Select(p => p.Anchor));
+            .Select(p => (int)p.Anchor));
         // The piece count is compared against InspectionBonus (10): ten or more pieces tonight
         // means no card.
         if ((tonight?.Count ?? 0) >= InspectionBonus)

@@ -7,23 +7,6 @@ namespace Overtime.Logic
        The threats an Overtime night hands out, with a cap per night, one
        out at a time, quiet around the hunt and spacing between them.
     */
-    /// <summary>Why a threat was let out, for the record's history line.</summary>
-    public enum ThreatSource
-    {
-        /// <summary>Not asked for (0 keeps a forgotten source from logging as something real).</summary>
-        None = 0,
-        /// <summary>A trunk bang.</summary>
-        TrunkBang = 1,
-        /// <summary>The mood roll.</summary>
-        MoodRoll,
-        /// <summary>A turned customer's sighting.</summary>
-        TurnedSighting,
-        /// <summary>An intruder at the door.</summary>
-        DoorIntruder,
-        /// <summary>The stalker.</summary>
-        Stalker,
-    }
-
     public readonly struct ThreatMoment
     {
         public ThreatMoment(double now, int crew, bool huntRunning, double secondsToHunt, double huntEndedAt, bool metMonster)

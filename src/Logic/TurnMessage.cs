@@ -5,27 +5,6 @@ namespace Overtime.Logic
        sighting it is, which tell, the host's ordinal for it, and the
        position the host has for it.
     */
-    /// <summary>
-    /// Which beat of the turned customer's account this message carries.
-    /// </summary>
-    public enum TurnPhase
-    {
-        /// <summary>0 would be an unasked-for value.</summary>
-        None = 0,
-
-        /// <summary>The moment the sighting was chosen.</summary>
-        Chose = 1,
-
-        /// <summary>The sighting marked where it waits.</summary>
-        Marked = 2,
-
-        /// <summary>The one resolution beat.</summary>
-        Resolved = 3,
-
-        /// <summary>The sighting being reasoned out of.</summary>
-        Declined = 4,
-    }
-
     public sealed class TurnMessage
     {
         /// <summary>
@@ -71,7 +50,7 @@ namespace Overtime.Logic
 
             var r = new WireReader(payload);
             if (!r.TryReadByte(out byte format) || format != Format
-                || !r.TryReadByte(out byte phase) || phase == 0 || phase > (byte)TurnPhase.Declined
+                || !r.TryReadByte(out byte phase) || phase == 0 || phase > (byte)TurnPhase.Cut
                 || !r.TryReadString(out string id) || id == null || id.Length == 0
                 || !r.TryReadByte(out byte tell) || tell > 2
                 || !r.TryReadInt32(out int witness)

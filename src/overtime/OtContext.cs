@@ -27,18 +27,18 @@ namespace overtime
             //DBパスを決める
             string parentFolderPath = Directory.GetCurrentDirectory();  //カレントディレクトリ
 
-            string commonpath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);//共用
+            string commonpath = Environment.GetEnvironmentVariable("OT_COMMON_DIR") ?? Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);//共用
             //C:\ProgramData
 
-            string altefenPath = commonpath + "\\altefen";
-            DbPath = altefenPath + "\\ot.sqlite3";
+            string altefenPath = Path.Combine(commonpath, "altefen");
+            DbPath = OtSchema.Ensure(Path.Combine(altefenPath, "ot.sqlite3"));
 
             // When the shared file is missing, the working folder path is used instead; SQLite
             // then opens or creates a file there.
             if (!File.Exists(DbPath))
             {
                 MessageBox.Show("DBに接続できません", "セットアップして下さい", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                DbPath = parentFolderPath + "\\ot.sqlite3";
+                DbPath = OtSchema.Ensure(Path.Combine(parentFolderPath, "ot.sqlite3"));
             }
 
         }

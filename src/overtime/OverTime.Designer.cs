@@ -43,7 +43,7 @@ namespace overtime {
       this.textBoxYM = new System.Windows.Forms.TextBox();
       this.label3 = new System.Windows.Forms.Label();
       this.label1 = new System.Windows.Forms.Label();
-      this.dataGridViewKimu = new System.Windows.Forms.DataGridView();
+      this.dataGridViewKimu = new overtime.ValueChangeFilteringGrid();
       ((System.ComponentModel.ISupportInitialize)(this.splitContainer1)).BeginInit();
       this.splitContainer1.SuspendLayout();
       this.panelHead.SuspendLayout();

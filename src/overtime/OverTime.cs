@@ -75,7 +75,7 @@ namespace overtime {
       comboBoxUid.ValueMember = "運転者ID";
       // Clearing the text leaves no driver preselected.
       comboBoxUid.Text = "";
-      dataGridViewKimu.DataSource = "";
+      dataGridViewKimu.DataSource = null;
       labelhtrd_hhmm.Text = "";
       labelstrd_hhmm.Text = "";
       labelKisanbi.Text = "";
@@ -698,7 +698,7 @@ namespace overtime {
           // underscores.
           string fileName = "月報_" + DateTime.Now.ToString("yyyyMMdd") + "_" + strUid.ToString() + "_" + strUnm.ToString() + ".xlsx";
           // The Downloads folder is taken as a subfolder of the user profile.
-          string path = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile) + "\\Downloads" + @"\";
+          string path = Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads")).FullName + Path.DirectorySeparatorChar;
           wb.SaveAs(path + fileName);
           MessageBox.Show("ダウンロードフォルダーに保存しました。 " + fileName);
         } finally {
@@ -928,7 +928,7 @@ namespace overtime {
         try {
           wb.SaveAs(ms);
           string fileName = "月報一覧_" + DateTime.Now.ToString("yyyyMMdd") + ".xlsx";
-          string path = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile) + "\\Downloads" + @"\";
+          string path = Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads")).FullName + Path.DirectorySeparatorChar;
           wb.SaveAs(path + fileName);
           MessageBox.Show("ダウンロードフォルダーに保存しました。 " + fileName);
         } finally {
@@ -1217,7 +1217,7 @@ namespace overtime {
       try {
         wb.SaveAs(ms);
         string fileName = "年報一覧_" + DateTime.Now.ToString("yyyyMMdd") + ".xlsx";
-        string path = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile) + "\\Downloads" + @"\";
+        string path = Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads")).FullName + Path.DirectorySeparatorChar;
         wb.SaveAs(path + fileName);
         MessageBox.Show("ダウンロードフォルダーに保存しました。 " + fileName);
       } finally {

@@ -2,7 +2,6 @@ using Fusion;
 using HarmonyLib;
 using Overtime.Config;
 using Overtime.Core;
-using Overtime.Features.Bodies;
 using Overtime.Features.Polish;
 using Overtime.Logic;
 using BepInEx;

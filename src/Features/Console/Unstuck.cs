@@ -335,7 +335,7 @@ internal sealed class Unstuck
             GameRefs.ActiveSceneName == "Game", dead, downed,
             hunt != null && hunt.huntInProgress,
             targets.Count > 0 && teleport != null);
-        if (verdict != MoveVerdict.Allowed)
+        if (verdict != MoveVerdict.Move)
         {
             _log.Info("unstuck move refused: " + verdict);
             return verdict == MoveVerdict.HuntRunning ? "Not moving you during a hunt"

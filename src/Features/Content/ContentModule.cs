@@ -434,7 +434,7 @@ namespace Overtime.Features.Content
             }
 
             string originName;
-            if (origin == ContentPackOrigin.Preload)
+            if (origin == ContentPackOrigin.Preloaded)
             {
                 originName = "pack from the preload";
             }

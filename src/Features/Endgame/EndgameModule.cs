@@ -264,7 +264,7 @@ namespace Overtime.Features.Endgame
             else if (!IsStory)
             {
                 var milestone = EndlessFor(day)?.Milestone;
-                var spec = milestone != null && milestone.Kind == MilestoneKind.SpeakingRole
+                var spec = milestone != null && milestone.Kind == MilestoneKind.Returning
                     ? EndgameContent.FindSpeaker(milestone.Id) : null;
                 if (spec != null)
                     items.Add(new Echo

@@ -102,7 +102,7 @@ internal sealed class MissionItems
             Log.Warning("the shrine's bucket came back 5 times tonight, so it is left alone now");
         }
 
-        if (decision.Call == MissionItemCall.Keep)
+        if (decision.Call == MissionItemCall.Nothing)
         {
             return;
         }

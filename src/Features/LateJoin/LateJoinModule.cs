@@ -103,7 +103,7 @@ internal sealed class LateJoinModule : ModuleBase
         // The module's log level follows the announce flag.
         Log.Floor = _config.GetBool("10 Late Join", "Announce Joins To Host Log")
             ? OvertimeLogLevel.Info
-            : OvertimeLogLevel.Debug;
+            : OvertimeLogLevel.Verbose;
         // Watchers are registered in Apply and removed in Revert with the same handlers, so
         // repeated apply and revert cycles do not stack callbacks.
         _config.Watch("00 Overtime", "Late Join Mode", OnModeChanged);
@@ -135,7 +135,7 @@ internal sealed class LateJoinModule : ModuleBase
     {
         Log.Floor = _config.GetBool("10 Late Join", "Announce Joins To Host Log")
             ? OvertimeLogLevel.Info
-            : OvertimeLogLevel.Debug;
+            : OvertimeLogLevel.Verbose;
     }
 
     private void OnShiftStarted()
@@ -272,7 +272,7 @@ internal sealed class LateJoinModule : ModuleBase
     /// </summary>
     private bool OnPlayerJoined(NetworkRunner runner, PlayerRef player)
     {
-        if (_config.LateJoinMode == LateJoinMode.Vanilla)
+        if (_config.LateJoinMode == LateJoinMode.Off)
         {
             return true;
         }

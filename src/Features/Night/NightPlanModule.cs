@@ -119,7 +119,7 @@ internal sealed class NightPlanModule : ModuleBase
         // Extra customers and calls stay off tonight while anyone is held out of the pack.
         var customersOn = held == null && ContentHealth.Current.WhyNot(CustomerCandidates.Needs) == null;
         var callsOn = held == null && ContentHealth.Current.WhyNot(new[] { "Dialogue" }) == null;
-        var scares = _config.Scares >= ScaresLevel.Some;
+        var scares = _config.Scares >= ScareLevel.Vanilla;
         var reprises = _config.GetBool("60 Content", "Random Event Roller");
 
         var inputs = new NightInputs
@@ -181,7 +181,7 @@ internal sealed class NightPlanModule : ModuleBase
         {
             Variant = _plan.SetPiece != null
                 ? $"set piece {_plan.SetPiece.Name}"
-                : _plan.Variant == NightVariant.Ordinary ? null : NightVariants.Name(_plan.Variant),
+                : _plan.Variant == NightVariant.None ? null : NightVariants.Name(_plan.Variant),
         };
         // A new plan resets the one-off line-up, the surprise and the fake bus, and re-arms the
         // summary for this night.
@@ -423,6 +423,10 @@ internal sealed class NightPlanModule : ModuleBase
 
     /// <summary>What <see cref="RepriseKey"/> held before its last write.</summary>
     private static string RepriseEarlierKey(int atlasSlot) => RepriseKey(atlasSlot) + ".before";
+
+    /// <summary>Notes in the diagnostics file which plan the night's event list was built from.</summary>
+    internal static void RecordBuiltNight(int night, NightPlan plan) =>
+        Diagnostics.Marker("night " + night + " built from its plan: " + plan.Describe());
 
     /// <summary>Writes the slot's night and keeps what it replaced.</summary>
     internal static void RecordReprise(int atlasSlot, int night)

@@ -79,7 +79,7 @@ namespace Overtime.Features.Polish
         /// never pass through it; clearing it when the session closes keeps one session's counts
         /// out of the next.
         /// </summary>
-        private readonly SendRate _rate = new SendRate(maxSends: 1.5, window: 2);
+        private readonly SendRate _rate = new SendRate(minimumGapSeconds: 1.5, burst: 2);
 
         // ---- our side: ask --------------------------------------------------
 

@@ -44,7 +44,7 @@ internal sealed partial class SprayerModule : ModuleBase
     private readonly SprayTalk _talk = new();
 
     // Host
-    private readonly SendRate _rate = new(interval: 0.2, burst: 8);
+    private readonly SendRate _rate = new(minimumGapSeconds: 0.2, burst: 8);
 
     // Client
     private readonly List<Soft> _soft = new();

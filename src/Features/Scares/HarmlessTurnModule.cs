@@ -161,7 +161,7 @@ internal sealed partial class HarmlessTurnModule : ModuleBase
         typeof(DayEndPatch),
     };
 
-    private bool On => _config.Scares != ScaresMode.Off && _config.GetBool("40 Scares", "Harmless Can Turn");
+    private bool On => _config.Scares != ScareLevel.Off && _config.GetBool("40 Scares", "Harmless Can Turn");
 
     private int Odds => _config.GetInt("40 Scares", "Harmless Turn Odds");
 
@@ -631,7 +631,7 @@ internal sealed partial class HarmlessTurnModule : ModuleBase
             Tell = tell,
             Lights = lights,
             At = at,
-            ComeAt = now + HarmlessTurns.TellSeconds,
+            ComeAt = now + (float)HarmlessTurns.TellSeconds,
             GoneAt = now + (float)(HarmlessTurns.TellSeconds + HarmlessTurns.OutSeconds(_nightSeed, sighting.Id, 0)),
         };
 

@@ -27,7 +27,7 @@ internal sealed class ScareModule : ModuleBase
         _config = config;
     }
 
-    public override bool Enabled => _config.Scares != NightOffer.Off;
+    public override bool Enabled => _config.Scares != ScareLevel.Off;
 
     protected override System.Collections.Generic.IEnumerable<System.Type> PatchTypes => new[]
     {

@@ -148,7 +148,7 @@ namespace Overtime.Features.Scares
 
         private bool On
         {
-            get { return _config.Scares != ScareSetting.Off && _config.GetBool("40 Scares", "Stalkers"); }
+            get { return _config.Scares != ScareLevel.Off && _config.GetBool("40 Scares", "Stalkers"); }
         }
 
         private int Odds
@@ -651,7 +651,7 @@ namespace Overtime.Features.Scares
                     false,
                     false,
                     stalker.PutDown));
-                if (end != StalkerEnd.Running)
+                if (end != StalkerEnd.None)
                 {
                     if (Stalkers.WalksAway(end))
                     {

@@ -97,7 +97,7 @@ internal sealed class BoardGlow
             // The outline's own state goes in, so a light switched by the game is judged as it
             // stands.
             var change = _reads.Observe(paper.Id, Words(paper), Lit(paper));
-            if (change == PaperGlow.None)
+            if (change == PaperGlow.Leave)
             {
                 continue;
             }

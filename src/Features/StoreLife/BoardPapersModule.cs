@@ -64,7 +64,7 @@ internal sealed partial class BoardPapersModule : ModuleBase
     /// <summary>
     /// Any chosen level but Default counts as on.
     /// </summary>
-    private static bool VarietyOn => StoryVarietyModule.LevelChosen != LevelVariant.Default;
+    private static bool VarietyOn => StoryVarietyModule.LevelChosen != StoryVarietyLevel.Off;
 
     // Before the game sets the day up: on a dry night the manager's note is taken out of the game's hands, so
     // the game does not put it up itself.

@@ -419,7 +419,7 @@ namespace Overtime.Features.StoreLife
             // Only a customer waiting at the counter whose patience truly ran out counts; thieves
             // and copies never fail a walk-out order.
             if (!browse.waitingAtCounter || !PatienceRule.RanOut(browse.curPatience)) return;
-            Signal(OrderSignal.WalkedOut);
+            Signal(OrderSignal.CustomerGaveUp);
         }
 
         // Copies let through are a number the store keeps, so it is watched.
@@ -433,7 +433,7 @@ namespace Overtime.Features.StoreLife
             if (n > _copiesThroughSeen)
             {
                 _copiesThroughSeen = n;
-                Signal(OrderSignal.CopyThrough);
+                Signal(OrderSignal.ReceiptPrinted);
             }
         }
 
@@ -445,16 +445,16 @@ namespace Overtime.Features.StoreLife
                 case "Stocked Item":
                     // A zero or negative amount, such as a refund, is not counted as stocking,
                     // serving or fuelling.
-                    if (money > 0f) Signal(OrderSignal.Stocked);
+                    if (money > 0f) Signal(OrderSignal.ItemStocked);
                     break;
                 case "Transaction":
-                    if (money > 0f) Signal(OrderSignal.Served);
+                    if (money > 0f) Signal(OrderSignal.CustomerServed);
                     break;
                 case "Fuelled Car":
-                    if (money > 0f) Signal(OrderSignal.CarFuelled);
+                    if (money > 0f) Signal(OrderSignal.CarFilled);
                     break;
                 case "Human Killed":
-                    Signal(OrderSignal.HumanShot);
+                    Signal(OrderSignal.RegisterShot);
                     break;
             }
         }
@@ -529,7 +529,7 @@ namespace Overtime.Features.StoreLife
         void Show(StoreLifeState state, bool own = false)
         {
             var change = StoreLifeSync.Compare(_shown, state, own);
-            if (change == StoreLifeUpdate.Same || change == StoreLifeUpdate.Nothing) return;
+            if (change == StoreLifeUpdate.Ignore || change == StoreLifeUpdate.Nothing) return;
             var before = _shown;
             _shown = state;
             _note.Show(state);

@@ -162,7 +162,7 @@ namespace Overtime.Features.StoreLife
             // active in the hierarchy.
             if (fans != null && fans.activeInHierarchy)
             {
-                _present.Add(DecorKind.CeilingFan);
+                _present.Add(DecorKind.CeilingFans);
             }
 
             UpgradeEffects before = _effects;

@@ -97,7 +97,7 @@ internal sealed class SurpriseModule : ModuleBase
         var decision = owed
             ? _scheduler!.ConsiderOwed(NightWatch.Moment(), _catalogue.Eligible(), UnityEngine.Random.value)
             : _scheduler!.Consider(NightWatch.Moment(), _catalogue.Eligible(), UnityEngine.Random.value);
-        if (decision.Outcome != MomentOutcome.Fire)
+        if (decision.Outcome != MomentOutcome.Fired)
         {
             return false;
         }

@@ -44,6 +44,17 @@ namespace Overtime.Features.Waiting
         /// <summary>What is being drawn, or null.</summary>
         public string Shown => _copy != null && _copy.activeSelf ? _shown : null;
 
+        /// <summary>Draws the words beside the prompt, building the copy first when the prompt is new.</summary>
+        public void Show(TMP_Text anchor, string words)
+        {
+            if (anchor == null || string.IsNullOrEmpty(words)) { Hide(); return; }
+            if ((_copy == null || _under != anchor.Pointer) && !Build(anchor)) return;
+            // Placed before it is shown, so it never flashes over the prompt.
+            if (!Place(anchor, words)) { Hide(); return; }
+            if (_shown != words) { _text.text = words; _shown = words; }
+            if (!_copy.activeSelf) _copy.SetActive(true);
+        }
+
         public void Hide()
         {
             if (_copy != null && _copy.activeSelf) _copy.SetActive(false);

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using Fusion;
 using Overtime.Core;
+using Overtime.Logic;
 using TMPro;
 
 namespace Overtime.Features.Waiting

@@ -154,7 +154,7 @@ namespace Overtime.Features.LateJoin.Resync
             // World text is sent only once the joiner's save roster entry exists, and only to
             // players who are still real peers; anyone gone is forgotten here.
             var runner = GameRefs.Runner;
-            if (_owedWorldText.Count == 0 || !HostGate.IsHost(runner) || _config.LateJoinMode == LateJoinMode.Closed) return;
+            if (_owedWorldText.Count == 0 || !HostGate.IsHost(runner) || _config.LateJoinMode == LateJoinMode.Off) return;
 
             var owed = new List<int>();
             foreach (var playerId in new List<int>(_owedWorldText))
@@ -205,7 +205,7 @@ namespace Overtime.Features.LateJoin.Resync
         private void SendTo(int playerId)
         {
             var runner = GameRefs.Runner;
-            if (!HostGate.IsHost(runner) || _config.LateJoinMode == LateJoinMode.Closed) return;
+            if (!HostGate.IsHost(runner) || _config.LateJoinMode == LateJoinMode.Off) return;
 
             var peer = ChannelModule.Peer(runner, playerId);
             if (!HostGate.IsRealPlayer(peer))

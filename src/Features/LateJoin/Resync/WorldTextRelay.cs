@@ -51,7 +51,7 @@ internal sealed class WorldTextRelay
             string name = player == null ? null : player.playerName;
             // Null players are still added so the sends list stays aligned; the last argument says
             // whether this client may send the text.
-            sources.Add(new WorldTextSource(WorldTextKind.ProfileName, name, Owns(player) && player.nameText != null));
+            sources.Add(new WorldTextSource(WorldTextKind.PlayerName, name, Owns(player) && player.nameText != null));
             sends.Add(() => player.Rpc_SetPlayerName(name));
         }
     }

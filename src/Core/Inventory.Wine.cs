@@ -1,0 +1,39 @@
+using System;
+using System.Runtime.InteropServices;
+
+namespace Overtime.Core;
+
+internal static partial class Inventory
+{
+    /// <summary>
+    /// Wine's version and the host it runs on, from the exports only Wine's ntdll has; all three
+    /// stay null on Windows, and the call throws where there is no ntdll to ask.
+    /// </summary>
+    private static void ReadWine(out string wine, out string sde, out string product)
+    {
+        wine = sde = product = null;
+        IntPtr ntdll = GetModuleHandleW("ntdll.dll");
+        if (ntdll == IntPtr.Zero) return;
+        IntPtr version = GetProcAddress(ntdll, "wine_get_version");
+        if (version == IntPtr.Zero) return;
+        wine = Marshal.PtrToStringAnsi(Marshal.GetDelegateForFunctionPointer<WineVersion>(version)());
+
+        IntPtr host = GetProcAddress(ntdll, "wine_get_host_version");
+        if (host == IntPtr.Zero) return;
+        Marshal.GetDelegateForFunctionPointer<WineHostVersion>(host)(out IntPtr system, out IntPtr release);
+        sde = Marshal.PtrToStringAnsi(system);
+        product = Marshal.PtrToStringAnsi(release);
+    }
+
+    [DllImport("kernel32", CharSet = CharSet.Unicode)]
+    private static extern IntPtr GetModuleHandleW(string moduleName);
+
+    [DllImport("kernel32", CharSet = CharSet.Ansi, BestFitMapping = false)]
+    private static extern IntPtr GetProcAddress(IntPtr module, string procName);
+
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    private delegate IntPtr WineVersion();
+
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    private delegate void WineHostVersion(out IntPtr system, out IntPtr release);
+}

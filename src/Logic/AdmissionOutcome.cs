@@ -1,0 +1,9 @@
+namespace Overtime.Logic;
+
+public enum AdmissionOutcome
+{
+    Vanilla,
+    Admit,
+    AdmitAsSpectator,
+    Refuse,
+}

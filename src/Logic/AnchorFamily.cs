@@ -1,0 +1,11 @@
+namespace Overtime.Logic;
+
+public enum AnchorFamily
+{
+    Wall,
+    Board,
+    Doorstep,
+    Aisle,
+    Corner,
+    Parking,
+}

@@ -1,0 +1,11 @@
+namespace Overtime.Logic;
+
+public enum ArcOutcome
+{
+    Unseen,
+    Served,
+    WalkedOut,
+    LetThrough,
+    Shot,
+    CopyShot,
+}

@@ -1,0 +1,12 @@
+namespace Overtime.Logic;
+
+public enum ArcSurface
+{
+    Customer,
+    Call,
+    Email,
+    Note,
+    Paper,
+    Review,
+    Human,
+}

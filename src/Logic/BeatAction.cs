@@ -1,0 +1,16 @@
+namespace Overtime.Logic;
+
+public enum BeatAction
+{
+    Nuisance,
+    Pubert,
+    Thief,
+    Dumpster,
+    ScaryTruck,
+    Ambulance,
+    BathroomGuy,
+    DentistStep,
+    DentistInStorage,
+    CrawlingDentist,
+    PumpsDoppel,
+}

@@ -1,0 +1,10 @@
+namespace Overtime.Logic;
+
+public enum BoardDealReason
+{
+    NeverSeen,
+    Dry,
+    GamesOwn,
+    InsteadOfEmotiScope,
+    ManagerHasSomethingToSay,
+}

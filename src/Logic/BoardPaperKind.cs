@@ -1,0 +1,9 @@
+namespace Overtime.Logic;
+
+public enum BoardPaperKind
+{
+    None,
+    FrontPage,
+    ManagerNote,
+    EmotiScope,
+}

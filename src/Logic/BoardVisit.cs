@@ -1,0 +1,9 @@
+namespace Overtime.Logic;
+
+public enum BoardVisit
+{
+    None,
+    Nobody,
+    FirstTime,
+    Again,
+}

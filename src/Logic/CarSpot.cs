@@ -1,0 +1,8 @@
+namespace Overtime.Logic;
+
+public enum CarSpot
+{
+    Neither,
+    Hood,
+    Trunk,
+}

@@ -1,0 +1,8 @@
+namespace Overtime.Logic;
+
+public enum ChannelKind
+{
+    None,
+    Reliable,
+    RpcPiggyback,
+}

@@ -1,0 +1,13 @@
+namespace Overtime.Logic;
+
+public enum ChaosActKind
+{
+    Thief,
+    Nuisance,
+    Troublemakers,
+    Rats,
+    Roach,
+    Browser,
+    PubertBike,
+    PubertAll,
+}

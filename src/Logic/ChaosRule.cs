@@ -1,0 +1,9 @@
+namespace Overtime.Logic;
+
+public enum ChaosRule
+{
+    Switch,
+    Ladder,
+    Scale,
+    ScaleDown,
+}

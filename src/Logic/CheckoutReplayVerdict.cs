@@ -1,0 +1,9 @@
+namespace Overtime.Logic;
+
+public enum CheckoutReplayVerdict
+{
+    Replay,
+    NoCustomer,
+    AlreadyThere,
+    WouldThrow,
+}

@@ -1,0 +1,10 @@
+namespace Overtime.Logic;
+
+public enum ConfigValueKind
+{
+    Bool,
+    Int,
+    Float,
+    Choice,
+    Text,
+}

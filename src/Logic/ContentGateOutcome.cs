@@ -1,0 +1,10 @@
+namespace Overtime.Logic;
+
+public enum ContentGateOutcome
+{
+    Merge,
+    Undeclared,
+    Malformed,
+    CountsDoNotMatch,
+    PackTooNew,
+}

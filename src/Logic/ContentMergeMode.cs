@@ -1,0 +1,8 @@
+namespace Overtime.Logic;
+
+public enum ContentMergeMode
+{
+    ByKey,
+    ByEntry,
+    PerEntry,
+}

@@ -1,0 +1,7 @@
+namespace Overtime.Logic;
+
+public enum ContentPackOrigin
+{
+    LoadedNow,
+    Preloaded,
+}

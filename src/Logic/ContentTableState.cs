@@ -1,0 +1,9 @@
+namespace Overtime.Logic;
+
+public enum ContentTableState
+{
+    Waiting,
+    Merged,
+    Held,
+    Failed,
+}

@@ -1,0 +1,10 @@
+namespace Overtime.Logic;
+
+public enum CowStep
+{
+    Wait,
+    Walk,
+    Stop,
+    Fade,
+    Gone,
+}

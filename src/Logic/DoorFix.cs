@@ -1,0 +1,9 @@
+namespace Overtime.Logic;
+
+public enum DoorFix
+{
+    None,
+    LeaveAlone,
+    SnapOpen,
+    SnapShut,
+}

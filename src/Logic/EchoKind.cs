@@ -1,0 +1,19 @@
+namespace Overtime.Logic;
+
+public enum EchoKind
+{
+    WarmRegular,
+    CleanReview,
+    GunReview,
+    NervousNight,
+    FamilyCall,
+    LookalikeCall,
+    RelativeVisit,
+    TurnedAwayCall,
+    TurnedAwayReturn,
+    TurnedAwayReview,
+    CopyBack,
+    CopyReturn,
+    Deputy,
+    Finale,
+}

@@ -1,0 +1,9 @@
+namespace Overtime.Logic;
+
+public enum Fact
+{
+    None,
+    Seen,
+    Habit,
+    Kin,
+}

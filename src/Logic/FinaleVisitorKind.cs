@@ -1,0 +1,10 @@
+namespace Overtime.Logic;
+
+public enum FinaleVisitorKind
+{
+    Farewell,
+    Arc,
+    CopyBack,
+    Relative,
+    LeftWaiting,
+}

@@ -1,0 +1,9 @@
+namespace Overtime.Logic;
+
+public enum HelloVerdict
+{
+    Match,
+    VersionMismatch,
+    SettingsDiffer,
+    ContentMismatch,
+}

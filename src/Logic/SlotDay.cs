@@ -1,0 +1,18 @@
+namespace Overtime.Logic;
+
+/// <summary>One save slot as the game's save files show it: the day it is on (0 when unreadable) and its game mode (0 story).</summary>
+public readonly struct SlotDay
+{
+    public SlotDay(int slot, int day, int gameMode)
+    {
+        Slot = slot;
+        Day = day;
+        GameMode = gameMode;
+    }
+
+    public int Slot { get; }
+
+    public int Day { get; }
+
+    public int GameMode { get; }
+}
