@@ -314,31 +314,31 @@ namespace Overtime.Logic
             // ---------- 00 Overtime ----------
             new ConfigEntrySpec(SectionTop, KeyLateJoinMode,
                 "Who can join a shift that has already started. Invites lets friends and Steam overlay joins in without showing the lobby in the browser. Open also lists it in the browser.",
-                ConfigValueKind.Choice, "Invites", LJ, restartOnly: true, choices: LateJoinModeChoices),
+                ConfigValueKind.Choice, "Invites", LJ, hostOnly: true, restartOnly: true, choices: LateJoinModeChoices),
 
             new ConfigEntrySpec(SectionTop, KeyScares,
                 "How much extra horror gets added on top of the shipped scares. Off leaves the night exactly as the game wrote it.",
-                ConfigValueKind.Choice, "More", Pol, choices: ScareChoices),
+                ConfigValueKind.Choice, "More", Pol, hostOnly: true, choices: ScareChoices),
 
             new ConfigEntrySpec(SectionTop, KeyHumour,
                 "How much extra writing gets added to customers, reviews and reports. Off leaves the shipped text alone.",
-                ConfigValueKind.Choice, "More", Pol, choices: HumourChoices),
+                ConfigValueKind.Choice, "More", Pol, hostOnly: true, choices: HumourChoices),
 
             new ConfigEntrySpec(SectionTop, KeyStoryVariety,
                 "How much a story run changes from one save to the next. Light mixes up the everyday customers, lets in versions of people the game wrote and never sends, and mixes night 1 around the tutorial: Clyde still comes first, the customer after him is a human, and Nathan is still the first doppelganger. Full also deals out which everyday customers are doppelgangers and moves the story's own beats where nothing needs them: a few story visitors come on a different night, story customers drift a slot or two, the Delgado twins can swap, and three events move within their night. Every beat the story needs to go on stays, and nothing from a later night comes early. Auto plays each night the game's own way until the host has played it once, hosting or in somebody else's lobby, and at Full after that: a first run sees every night as the game made it, and a new save for somebody who has been further changes the nights they already know. Off plays the nights exactly as the game builds them. Endless is left alone either way. This is the one the create lobby screen sets; a solo shift uses Solo Story Variety instead.",
-                ConfigValueKind.Choice, StoryVariety.ChoiceFor(StoryVarietyLevel.Auto), Con, restartOnly: true, choices: StoryVarietyChoices),
+                ConfigValueKind.Choice, StoryVariety.ChoiceFor(StoryVarietyLevel.Auto), Con, hostOnly: true, restartOnly: true, choices: StoryVarietyChoices),
 
             new ConfigEntrySpec(SectionTop, KeySoloStoryVariety,
                 "Story Variety for a solo shift. Solo goes straight from the save slot into the night without the create lobby screen, so it has its own pick here and never takes the one from your last lobby. Same choices as Story Variety. The notes at the start of each solo night say which one is in effect.",
-                ConfigValueKind.Choice, StoryVariety.ChoiceFor(StoryVarietyLevel.Auto), Con, restartOnly: false, choices: StoryVarietyChoices),
+                ConfigValueKind.Choice, StoryVariety.ChoiceFor(StoryVarietyLevel.Auto), Con, hostOnly: true, restartOnly: false, choices: StoryVarietyChoices),
 
             new ConfigEntrySpec(SectionTop, KeyVeteranMoments,
                 "Rare moments for somebody who has run the thirteen nights too many times. Everything it adds leans on what this save has already done: a person who came in on an earlier night, a name in the killed list, a prop the story has already shown. Rare means a run holds one, sometimes two. Off plays the nights exactly as the game builds them. Endless and nights 1 to 3 are left alone either way.",
-                ConfigValueKind.Choice, VeteranRarities.ChoiceFor(VeteranRarity.Rare), Con, restartOnly: true, choices: VeteranChoices),
+                ConfigValueKind.Choice, VeteranRarities.ChoiceFor(VeteranRarity.Rare), Con, hostOnly: true, restartOnly: true, choices: VeteranChoices),
 
             new ConfigEntrySpec(SectionTop, KeyNewContent,
                 "Adds new customers, records, reviews and end of day lines written in the game's own voice. The host's setting decides who walks in for everybody.",
-                ConfigValueKind.Bool, true, Con, restartOnly: true),
+                ConfigValueKind.Bool, true, Con, hostOnly: true, restartOnly: true),
 
             new ConfigEntrySpec(SectionTop, KeyPerformanceFixes,
                 "Turns on the frame time work. Nothing here changes how the game plays.",
@@ -351,39 +351,39 @@ namespace Overtime.Logic
             // ---------- 10 Late Join ----------
             new ConfigEntrySpec(SectionLateJoin, KeyAllowMidHunt,
                 "Let somebody join while a hunt is running. They watch until the hunt ends, then they spawn in.",
-                ConfigValueKind.Bool, true, LJ, restartOnly: true),
+                ConfigValueKind.Bool, true, LJ, hostOnly: true, restartOnly: true),
 
             new ConfigEntrySpec(SectionLateJoin, KeyAllowDuringCutscene,
                 "Let somebody join while a cutscene is playing. The cutscene does not replay for them.",
-                ConfigValueKind.Bool, false, LJ, restartOnly: true),
+                ConfigValueKind.Bool, false, LJ, hostOnly: true, restartOnly: true),
 
             new ConfigEntrySpec(SectionLateJoin, KeyAllowAfterDayComplete,
                 "Let somebody join between the end of the shift and the end of day report. Off sends them back with the game's own message.",
-                ConfigValueKind.Bool, false, LJ, restartOnly: true),
+                ConfigValueKind.Bool, false, LJ, hostOnly: true, restartOnly: true),
 
             new ConfigEntrySpec(SectionLateJoin, KeyUpdateNightInBrowser,
                 "Keep the night number in the Steam lobby up to date so the browser row tells the truth about where the shift is.",
-                ConfigValueKind.Bool, true, LJ, restartOnly: true),
+                ConfigValueKind.Bool, true, LJ, hostOnly: true, restartOnly: true),
 
             new ConfigEntrySpec(SectionLateJoin, KeyAnnounceJoins,
                 "Write one line to the log for every join decision the host makes. Useful when something looks wrong.",
-                ConfigValueKind.Bool, true, LJ, restartOnly: true),
+                ConfigValueKind.Bool, true, LJ, hostOnly: true, restartOnly: true),
 
             new ConfigEntrySpec(SectionLateJoin, KeyResyncRevenue,
                 "Send the running revenue to somebody who joins late, because the game only ever sends the change and never the total.",
-                ConfigValueKind.Bool, true, LJG, restartOnly: true),
+                ConfigValueKind.Bool, true, LJG, hostOnly: true, restartOnly: true),
 
             new ConfigEntrySpec(SectionLateJoin, KeyResyncSceneToggles,
                 "Show a late joiner the one off events that already fired tonight, so the store looks the same to everyone.",
-                ConfigValueKind.Bool, true, LJG, restartOnly: true),
+                ConfigValueKind.Bool, true, LJG, hostOnly: true, restartOnly: true),
 
             new ConfigEntrySpec(SectionLateJoin, KeyResyncHuntState,
                 "Put somebody who joins during a hunt behind another player's camera until it ends, then give them their body. The hunt itself is never replayed for them.",
-                ConfigValueKind.Bool, true, LJG, restartOnly: true),
+                ConfigValueKind.Bool, true, LJG, hostOnly: true, restartOnly: true),
 
             new ConfigEntrySpec(SectionLateJoin, KeyMaxPlayers,
                 "How many people can be in the shift at once. The game's dropdown stops at three and then jumps to six, and its identity table runs out at seven.",
-                ConfigValueKind.Int, 3, Cap, restartOnly: true, min: 3, max: 7),
+                ConfigValueKind.Int, 3, Cap, hostOnly: true, restartOnly: true, min: 3, max: 7),
 
             // ---------- 20 Bug Fixes ----------
             new ConfigEntrySpec(SectionBugFixes, KeyKeybindLookupCache,
@@ -436,19 +436,19 @@ namespace Overtime.Logic
 
             new ConfigEntrySpec(SectionBugFixes, KeyNightStallWatch,
                 "Writes one line to the log when a night has not moved on for five minutes while everybody is up and nothing scripted is playing, naming where it stopped. The one stall it fixes is a night everybody clocked into that never sent its first customer: a minute past the game's own wait, the host starts the night through the game's own call, once a night, and says so in the log. Host only. Needs Bug Fixes on.",
-                ConfigValueKind.Bool, true, Fix, restartOnly: true),
+                ConfigValueKind.Bool, true, Fix, hostOnly: true, restartOnly: true),
 
             new ConfigEntrySpec(SectionBugFixes, KeyReportPlayerCount,
                 "Keeps the end of day report's idea of how many of you there are up to date. The game only recounts when somebody presses continue, so anybody who quits on the report screen leaves the rest of you waiting on a press that can never come. Host only. Needs Bug Fixes on.",
-                ConfigValueKind.Bool, true, Fix, restartOnly: true),
+                ConfigValueKind.Bool, true, Fix, hostOnly: true, restartOnly: true),
 
             new ConfigEntrySpec(SectionBugFixes, KeyPlayerListOnJoin,
                 "Rebuilds the store's player list when somebody joins mid shift, the way the game rebuilds it when somebody leaves. Without it a late joiner is missing from the list the finale reads to revive people. Host only. Needs Bug Fixes on.",
-                ConfigValueKind.Bool, true, Fix, restartOnly: true),
+                ConfigValueKind.Bool, true, Fix, hostOnly: true, restartOnly: true),
 
             new ConfigEntrySpec(SectionBugFixes, KeyTutorialGate,
                 "Keeps night one's register from staying shut on \"ALL players must complete the tutorial first\" after somebody joins or leaves partway through the ID check. The count is topped up through the game's own three calls and never finishes a tutorial nobody has done. Host only. Needs Bug Fixes on.",
-                ConfigValueKind.Bool, true, Fix, restartOnly: true),
+                ConfigValueKind.Bool, true, Fix, hostOnly: true, restartOnly: true),
 
             new ConfigEntrySpec(SectionBugFixes, KeyCarComputerRelease,
                 "Lets go of the licence plate scanner when you go down at it. The game's own clean up stops the store computer, the shelves, the ID cards and the conversations, but not the scanner, so you come back up looking at its screen. Needs Bug Fixes on.",
@@ -504,7 +504,7 @@ namespace Overtime.Logic
 
             new ConfigEntrySpec(SectionBugFixes, KeyMissionItemsBack,
                 "The host puts the shrine's bucket back when it goes missing while the shrine still wants it. Picking it up could take it out of the world without it ever reaching your hands, and the game never makes another, so the night could not be finished. A pickup that never landed puts it back where it was, a bucket gone from somebody's hands without being poured comes back where the game first put it. Host only. Needs Bug Fixes on.",
-                ConfigValueKind.Bool, true, Fix),
+                ConfigValueKind.Bool, true, Fix, hostOnly: true),
 
             new ConfigEntrySpec(SectionBugFixes, KeyFlashlightPickupGuard,
                 "Stops a thing tagged for the flashlight but missing its flashlight script from breaking every pickup and every inventory slot change for everybody. The game's flashlight update threw on it each time. Needs Bug Fixes on.",
@@ -512,49 +512,49 @@ namespace Overtime.Logic
 
             new ConfigEntrySpec(SectionBugFixes, KeyCowForGuests,
                 "The game puts the cow in the host's game only, so nobody else ever sees it. With this the host's Overtime tells everybody else's where it came out and who it is walking to, and they see it walk up and go. It only stops the person it came for. Guests without Overtime still see nothing. Needs Bug Fixes on.",
-                ConfigValueKind.Bool, true, Fix),
+                ConfigValueKind.Bool, true, Fix, hostOnly: true),
 
             // ---------- 21 Network Integrity ----------
             new ConfigEntrySpec(SectionNetworkIntegrity, KeyValidateRpcSenders,
                 "Refuses the network commands a guest has no business sending, like setting the money or ending the night. Turn it off if you are running CheatsForever on purpose.",
-                ConfigValueKind.Bool, true, Cap, restartOnly: true),
+                ConfigValueKind.Bool, true, Cap, hostOnly: true, restartOnly: true),
 
             new ConfigEntrySpec(SectionNetworkIntegrity, KeyBlockCheatMenuRpcs,
                 "Ignores the developer cheat commands when they arrive from anyone but the host.",
-                ConfigValueKind.Bool, true, Cap, restartOnly: true),
+                ConfigValueKind.Bool, true, Cap, hostOnly: true, restartOnly: true),
 
             new ConfigEntrySpec(SectionNetworkIntegrity, KeyRateLimitResyncRequests,
                 "Stops one client asking the host to resend the whole save over and over.",
-                ConfigValueKind.Bool, true, Cap, restartOnly: true),
+                ConfigValueKind.Bool, true, Cap, hostOnly: true, restartOnly: true),
 
             new ConfigEntrySpec(SectionNetworkIntegrity, KeyLogRejectedRpcs,
                 "Writes a line whenever a command is turned away, so you can see what was blocked.",
-                ConfigValueKind.Bool, true, Cap, restartOnly: true),
+                ConfigValueKind.Bool, true, Cap, hostOnly: true, restartOnly: true),
 
             // ---------- 25 Waiting ----------
             new ConfigEntrySpec(SectionWaiting, KeyDontWaitForever,
                 "The bus, the end of night report, the note or card everybody has to read before the night starts, night 1's ID check, the generator switch and the lobby's ready up all wait for every player. With this on, once the first player is done a countdown starts next to what the game already shows there, anybody can still finish early and it goes the moment everybody has, and when it runs out the host moves the rest on the way the game would if they had done it themselves. Somebody who has not moved or looked round for three minutes of a shift is not waited on at all until they do. Nobody is kicked, hurt or loses anything, and nothing is skipped: the save, the story and night 1's tutorial all happen as written. Never on a solo shift. Guests without Overtime are moved on the same way but do not see the countdown.",
-                ConfigValueKind.Bool, true, Pol, restartOnly: true),
+                ConfigValueKind.Bool, true, Pol, hostOnly: true, restartOnly: true),
 
             new ConfigEntrySpec(SectionWaiting, KeyWaitBusAndReport,
                 "How long the bus and the end of night report wait for the rest once the first player is on or has pressed, in seconds. Needs Dont Wait Forever on.",
-                ConfigValueKind.Int, WaitSeconds.Default(WaitKind.Bus), Pol, restartOnly: true, min: 10, max: 300),
+                ConfigValueKind.Int, WaitSeconds.Default(WaitKind.Bus), Pol, hostOnly: true, restartOnly: true, min: 10, max: 300),
 
             new ConfigEntrySpec(SectionWaiting, KeyWaitTalk,
                 "How long night 1's ID check waits for the rest once the first player has scanned the card and asked both questions, in seconds. Needs Dont Wait Forever on.",
-                ConfigValueKind.Int, WaitSeconds.Default(WaitKind.Dialogue), Pol, restartOnly: true, min: 10, max: 300),
+                ConfigValueKind.Int, WaitSeconds.Default(WaitKind.Dialogue), Pol, hostOnly: true, restartOnly: true, min: 10, max: 300),
 
             new ConfigEntrySpec(SectionWaiting, KeyWaitNotes,
                 "How long a note or the clock in card everybody has to read waits for the rest once the first player has read it, in seconds. Needs Dont Wait Forever on.",
-                ConfigValueKind.Int, WaitSeconds.Default(WaitKind.Paper), Pol, restartOnly: true, min: 10, max: 300),
+                ConfigValueKind.Int, WaitSeconds.Default(WaitKind.Paper), Pol, hostOnly: true, restartOnly: true, min: 10, max: 300),
 
             new ConfigEntrySpec(SectionWaiting, KeyWaitOther,
                 "How long the generator switch waits once the first player is at it, and the lobby once the first player is ready, in seconds. Needs Dont Wait Forever on.",
-                ConfigValueKind.Int, WaitSeconds.Default(WaitKind.Other), Pol, restartOnly: true, min: 10, max: 300),
+                ConfigValueKind.Int, WaitSeconds.Default(WaitKind.Other), Pol, hostOnly: true, restartOnly: true, min: 10, max: 300),
 
             new ConfigEntrySpec(SectionWaiting, KeyWaitTruck,
                 "How long a wait on the delivery truck would count down, in seconds. The game never holds anybody for the truck, so there is nothing to count yet.",
-                ConfigValueKind.Int, WaitSeconds.Default(WaitKind.Truck), OvertimePhase.NotYetBuilt, restartOnly: true, min: 10, max: 300),
+                ConfigValueKind.Int, WaitSeconds.Default(WaitKind.Truck), OvertimePhase.NotYetBuilt, hostOnly: true, restartOnly: true, min: 10, max: 300),
 
             // ---------- 30 Performance ----------
             new ConfigEntrySpec(SectionPerformance, KeyObiRopeCulling,
@@ -576,229 +576,229 @@ namespace Overtime.Logic
             // ---------- 40 Scares ----------
             new ConfigEntrySpec(SectionScares, KeyNightScareBudget,
                 "How many extra scares a night can hold.",
-                ConfigValueKind.Int, 2, Pol, restartOnly: true, min: 0, max: 10),
+                ConfigValueKind.Int, 2, Pol, hostOnly: true, restartOnly: true, min: 0, max: 10),
 
             new ConfigEntrySpec(SectionScares, KeyMinimumGapSeconds,
                 "The shortest gap between two extra scares.",
-                ConfigValueKind.Int, 120, Pol, restartOnly: true, min: 30, max: 600),
+                ConfigValueKind.Int, 120, Pol, hostOnly: true, restartOnly: true, min: 30, max: 600),
 
             new ConfigEntrySpec(SectionScares, KeyReuseVanillaToggles,
                 "Lets a shipped scare turn up again on a later night, once the story has already shown it.",
-                ConfigValueKind.Bool, true, Pol, restartOnly: true),
+                ConfigValueKind.Bool, true, Pol, hostOnly: true, restartOnly: true),
 
             new ConfigEntrySpec(SectionScares, KeyScaleDifficulty,
                 "Gives the hunt more to spend once there are more than three of you. At three or fewer the night is exactly as the game shipped it.",
-                ConfigValueKind.Bool, true, Cap, restartOnly: true),
+                ConfigValueKind.Bool, true, Cap, hostOnly: true, restartOnly: true),
 
             new ConfigEntrySpec(SectionScares, KeyHarmlessCanTurn,
                 "Now and then one of the things that only ever stand there (a dentist where no dentist should be, the copy at the pumps) is not just standing there this time, and comes for whoever saw it as a monster your save has already met. Never before the night after your first hunt, never on the last night or a night that introduces a monster, never near a hunt, at most one a night for three or fewer and two for bigger crews, shared with anything that comes in through an open door. Guests without Overtime get the monster too.",
-                ConfigValueKind.Bool, true, Pol, restartOnly: true),
+                ConfigValueKind.Bool, true, Pol, hostOnly: true, restartOnly: true),
 
             new ConfigEntrySpec(SectionScares, KeyHarmlessTurnOdds,
                 "How likely each of those is to turn, in percent of the usual odds (about 1 in 10 early on, 1 in 5 by night 11, and slowly higher in endless). 0 never, 300 three times as often.",
-                ConfigValueKind.Int, 100, Pol, restartOnly: true, min: 0, max: 300),
+                ConfigValueKind.Int, 100, Pol, hostOnly: true, restartOnly: true, min: 0, max: 300),
 
             new ConfigEntrySpec(SectionScares, KeyStalkers,
                 "Now and then, mid shift, the dentist is seen somewhere he should not be, and then he comes for you: runs you down, swings at you and hurts like any copy that goes for you. It is not a hunt, the night carries on around it. He loses interest after a minute or so, runs if you put enough rounds into him, and gives up if everybody hides in the vents or gets far enough away. A dentist figure that turns comes this way too. Never before the night after your first hunt, never on the last night or a night that introduces a monster, never near a hunt, and it spends the same one or two a night as everything else that is real. Guests without Overtime get the chase and the damage too, and their gun jams while he is out the way the game's own chaser jams it.",
-                ConfigValueKind.Bool, true, Pol, restartOnly: true),
+                ConfigValueKind.Bool, true, Pol, hostOnly: true, restartOnly: true),
 
             new ConfigEntrySpec(SectionScares, KeyStalkerOdds,
                 "How likely a night is to have one of those, in percent of the usual odds (about 1 in 10 early on, a bit under 1 in 5 from night 7, and slowly higher in endless). 0 never, 300 three times as often.",
-                ConfigValueKind.Int, 100, Pol, restartOnly: true, min: 0, max: 300),
+                ConfigValueKind.Int, 100, Pol, hostOnly: true, restartOnly: true, min: 0, max: 300),
 
             // ---------- 45 Story Variety ----------
             new ConfigEntrySpec(SectionStoryVariety, KeyReplaySameNight,
                 "A night that is loaded again plays out the way it did the first time, so a restart cannot reroll who comes in. A new save still gets nights of its own. Needs Story Variety on.",
-                ConfigValueKind.Bool, true, Con, restartOnly: true),
+                ConfigValueKind.Bool, true, Con, hostOnly: true, restartOnly: true),
 
             new ConfigEntrySpec(SectionStoryVariety, KeyAlternateTells,
                 "Some people were written more than once, each version giving itself away on a different question, and the game only ever sends the first. This lets any of them come in, on the nights their tell can be caught. Needs Story Variety on.",
-                ConfigValueKind.Bool, true, Con, restartOnly: true),
+                ConfigValueKind.Bool, true, Con, hostOnly: true, restartOnly: true),
 
             new ConfigEntrySpec(SectionStoryVariety, KeyShuffleQueue,
                 "Mixes up the order the everyday customers come in. Story customers keep their places. Needs Story Variety on.",
-                ConfigValueKind.Bool, true, Con, restartOnly: true),
+                ConfigValueKind.Bool, true, Con, hostOnly: true, restartOnly: true),
 
             new ConfigEntrySpec(SectionStoryVariety, KeyDoppelOrHuman,
                 "Deals out again which of tonight's everyday customers are doppelgangers, keeping how many there are, so remembering who was one last time does not help. Needs Story Variety on Full.",
-                ConfigValueKind.Bool, true, Con, restartOnly: true),
+                ConfigValueKind.Bool, true, Con, hostOnly: true, restartOnly: true),
 
             new ConfigEntrySpec(SectionStoryVariety, KeyStoryBeats,
                 "Moves the story's own beats where nothing needs them: Bartholomew and Julietta may come on night 2 or 3 instead of night 1, Roger on night 3 or 4, Esteban on night 5 or 6, story customers drift up to two slots, the real Tommy Delgado may come before his double, and the events on nights 5, 6 and 10 move up to two places. Clyde, Ryan, Pubert, Aria, Vanessa and the whole last night stay as written. Needs Story Variety on Full.",
-                ConfigValueKind.Bool, true, Con, restartOnly: true),
+                ConfigValueKind.Bool, true, Con, hostOnly: true, restartOnly: true),
 
             new ConfigEntrySpec(SectionStoryVariety, KeyEitherKind,
                 "Anybody you meet may be the other kind this save. A human can come in as a copy that gets one thing on their own card wrong, or in the copy's body the studio made for them; a copy can come in as the real person. Each night keeps its number of copies within one. Night 1, Clyde, Nathan, Julietta, Tommy Delgado, Pubert, Aria, Vivien, Vanessa, Victor, Kevin's double and the real Ryan's second visit stay as written. Needs Story Variety on Full, and New Content and Extra Customers on for the copies that keep their own body.",
-                ConfigValueKind.Bool, true, Con, restartOnly: true),
+                ConfigValueKind.Bool, true, Con, hostOnly: true, restartOnly: true),
 
             new ConfigEntrySpec(SectionStoryVariety, KeyEitherKindShare,
                 "Roughly what share of the people a save meets come in as the other kind, in percent. A host who has finished the story gets 15 more.",
-                ConfigValueKind.Int, 30, Con, restartOnly: true, min: 0, max: 100),
+                ConfigValueKind.Int, 30, Con, hostOnly: true, restartOnly: true, min: 0, max: 100),
 
             new ConfigEntrySpec(SectionStoryVariety, KeyWholePool,
                 "Fills each everyday slot from everybody the game has let in by tonight, any version of them, keeping the slot a copy or a human as it was, and leaning towards people this save has not met. Story customers stay. Needs Story Variety on Full.",
-                ConfigValueKind.Bool, true, Con, restartOnly: true),
+                ConfigValueKind.Bool, true, Con, hostOnly: true, restartOnly: true),
 
             new ConfigEntrySpec(SectionStoryVariety, KeyCopiesSlip,
                 "A copy gives itself away on a different question from one save to the next: the tell the studio wrote, or one written from what their record says. Needs Story Variety on Full, New Content and Extra Customers.",
-                ConfigValueKind.Bool, true, Con, restartOnly: true),
+                ConfigValueKind.Bool, true, Con, hostOnly: true, restartOnly: true),
 
             new ConfigEntrySpec(SectionStoryVariety, KeySetPieces,
                 "Three or four nights of a story save are each built around one thing you cannot miss: a blackout, the task force stopping in, a crew of thieves, regional watching the cameras, a night of mostly copies, the regulars all coming back, a rush, the road shut. The phone and the email on the computer tell you which, the way the game tells you things, and the reviews that night are about it. Which nights, which ones and how each plays out are dealt per save. Only on nights 5, 6, 8, 10, 11 and 12. Needs Story Variety on Full and New Content; the phone calls also need Extra Phone Lines. Endless is left alone.",
-                ConfigValueKind.Bool, true, Con, restartOnly: true),
+                ConfigValueKind.Bool, true, Con, hostOnly: true, restartOnly: true),
 
             new ConfigEntrySpec(SectionStoryVariety, KeyPatienceFromNight,
                 "The night customers start getting the patience bar the game only hands out on night 13. Anybody left waiting at the counter too long gives up and walks out, which makes the store busier, and a copy walking out counts as a copy let through, like it does on night 13. The bar is longer on the early nights and shorter for some people than others. Clyde, the story's own people and anybody the story needs to get served never get one. Somebody who walks out may be heard from on a later night if Consequences is on. Off keeps the bar to night 13. Needs Story Variety on Full.",
-                ConfigValueKind.Choice, 6.ToString(CultureInfo.InvariantCulture), Con, restartOnly: true, choices: PatienceFromNightChoices),
+                ConfigValueKind.Choice, 6.ToString(CultureInfo.InvariantCulture), Con, hostOnly: true, restartOnly: true, choices: PatienceFromNightChoices),
 
             new ConfigEntrySpec(SectionStoryVariety, KeyRoadside,
                 "The broken-down car is not always the trap. Each time it is the trap, a real breakdown or a copy at the wheel, and the only way to find out is to walk up and hold interact on the hood, or push it from the back. Fix a real one and the driver thanks you and leaves a tip. Nobody at the car for a while and it decides on its own, so a guest without Overtime never holds the night up. Needs Story Variety on Full.",
-                ConfigValueKind.Bool, true, Con, restartOnly: true),
+                ConfigValueKind.Bool, true, Con, hostOnly: true, restartOnly: true),
 
             new ConfigEntrySpec(SectionStoryVariety, KeyRoadsideCalls,
                 "How often the broken-down car rings after night 1. Sometimes is about one night in three and one endless night in four, never two nights running, and every save gets one by night 5. Often is most nights that can have one. Night 1 Only keeps it to the game's own. Not on night 4, the last night, a night whose set piece has the road or a blood moon that brings a new monster, and on the nights the phone already rings for the story only when everybody has Overtime. Later cars lean towards needing a push. Needs Roadside Choices and Story Variety on Full.",
-                ConfigValueKind.Choice, RoadsideNights.ChoiceFor(RoadsideCalls.Sometimes), Con, restartOnly: true, choices: RoadsideCallsChoices),
+                ConfigValueKind.Choice, RoadsideNights.ChoiceFor(RoadsideCalls.Sometimes), Con, hostOnly: true, restartOnly: true, choices: RoadsideCallsChoices),
 
             new ConfigEntrySpec(SectionStoryVariety, KeyShiftedBeats,
                 "The moments the game fires on a numbered customer (the thing in the dumpster, the ambulance, Pubert, the first thief, the doppelganger at the pumps, the nuisances, the dentists, the truck on night 12) land a beat or two either side of where they always do. Night 1 keeps its first two beats for the tutorial and the last night is left as written. Needs Story Variety on Full.",
-                ConfigValueKind.Bool, true, Con, restartOnly: true),
+                ConfigValueKind.Bool, true, Con, hostOnly: true, restartOnly: true),
 
             new ConfigEntrySpec(SectionStoryVariety, KeyHuntMix,
                 "A story hunt sends the same monsters on the same night every run. This deals a different mix of the monsters the save has already met, worth about what the night would have sent. The first hunt of a save and the hunts that introduce a monster stay as written. Needs Story Variety on Full.",
-                ConfigValueKind.Bool, true, Con, restartOnly: true),
+                ConfigValueKind.Bool, true, Con, hostOnly: true, restartOnly: true),
 
             new ConfigEntrySpec(SectionStoryVariety, KeyHuntLull,
                 "The wait between the last customer and the hunt is not always five seconds. It can run up to twenty five, and only when a hunt is really coming. Needs Story Variety on Full.",
-                ConfigValueKind.Bool, true, Con, restartOnly: true),
+                ConfigValueKind.Bool, true, Con, hostOnly: true, restartOnly: true),
 
             new ConfigEntrySpec(SectionStoryVariety, KeyCarTiming,
                 "The night's car can pull in any time before the last customer instead of always in the first few, and which car it is is settled by the save, so a reload brings the same one. Night 4 and the last night stay as written. Needs Story Variety on Full.",
-                ConfigValueKind.Bool, true, Con, restartOnly: true),
+                ConfigValueKind.Bool, true, Con, hostOnly: true, restartOnly: true),
 
             new ConfigEntrySpec(SectionStoryVariety, KeyOpenDoors,
                 "The back door, the side door by the restrooms and the loading bay notice being left open, and every one left open runs the same clock. At a minute it is named on screen. At 1:45 something stands outside where the light ends, facing in, and the light furthest from the door goes out; at 2:30 it is halfway and another light goes; at 3:15 it is at the threshold, the doorway is dark and the store shouts to shut it. At 4:00 something comes in: tonight's hunt through that door once the save has met a monster, before that a copy who joins the queue, and after the night's hunt the nearest shelf or the door slamming. Shut it any time before 4:00 and it is gone. A door the pet, a customer or a monster opened costs nothing and swings shut on its own 8 seconds after they are clear of it, unless a player walks through it or stands by it first; then it is theirs and the clock starts. Never on night 1 or the last night, never on a night whose hunt introduces a monster, and never on top of a hunt. The manager brings it up the next morning. Guests without Overtime get what comes in, the hunt, the customer, the stock and the slam, but not the warnings, the lights or what stands outside. Needs Story Variety on Full.",
-                ConfigValueKind.Bool, true, Con, restartOnly: true),
+                ConfigValueKind.Bool, true, Con, hostOnly: true, restartOnly: true),
 
             new ConfigEntrySpec(SectionStoryVariety, KeyOpenDoorStrength,
                 "How fast the clock of an open door runs, in percent. At 100 a door is named at 1:00 and something comes in at 4:00; 200 halves everything after the first half minute (2:15), 50 doubles it (7:30). The first half minute never counts, and the warnings always come first.",
-                ConfigValueKind.Int, 100, Con, restartOnly: true, min: 25, max: 300),
+                ConfigValueKind.Int, 100, Con, hostOnly: true, restartOnly: true, min: 25, max: 300),
 
             // ---------- 46 Consequences ----------
             new ConfigEntrySpec(SectionConsequences, KeyConsequences,
                 "The game remembers what you did in a story save and answers it on later nights, never the same night: somebody comes in asking after a person you shot, family rings, a copy you let through comes back in another face, whoever you left standing at the counter comes back, the deputy calls, the reviews notice, and after enough shooting fewer people come in. A good run of nights warms the regulars up. Kept in a small file next to the game's save. Off is the game as it ships. Needs New Content on.",
-                ConfigValueKind.Bool, true, Con, restartOnly: true),
+                ConfigValueKind.Bool, true, Con, hostOnly: true, restartOnly: true),
 
             new ConfigEntrySpec(SectionConsequences, KeyEchoesPerNight,
                 "The most of those one night holds. Whatever this says, a night gets one new face, one call, one review and one quieter night at most. 0 keeps the memory and lets nothing come of it.",
-                ConfigValueKind.Int, 2, Con, restartOnly: true, min: 0, max: 3),
+                ConfigValueKind.Int, 2, Con, hostOnly: true, restartOnly: true, min: 0, max: 3),
 
             new ConfigEntrySpec(SectionConsequences, KeyCleanStreakNights,
                 "Nights in a row with nobody shot and no copy let through before the regulars warm up and the reviews notice the night clerk.",
-                ConfigValueKind.Int, 3, Con, restartOnly: true, min: 2, max: 6),
+                ConfigValueKind.Int, 3, Con, hostOnly: true, restartOnly: true, min: 2, max: 6),
 
             new ConfigEntrySpec(SectionConsequences, KeyKillsBeforeNervousNight,
                 "People shot in a save before the town keeps its head down for a night: one fewer new face, and a regular comes in on edge. Twice this many and it happens again, two fewer.",
-                ConfigValueKind.Int, 3, Con, restartOnly: true, min: 2, max: 8),
+                ConfigValueKind.Int, 3, Con, hostOnly: true, restartOnly: true, min: 2, max: 8),
 
             new ConfigEntrySpec(SectionConsequences, KeyStoryArcs,
                 "A few of the people you meet have a story that runs across the save: a trucker who stops for coffee, a mother looking for her son, the clerk who had your shift before you. Each one opens early, follows on with a call, an email or a second visit, and ends on a later night in a way that depends on what you did at the counter. Which stories a save gets, their nights, and who in them turns out to be a copy change from save to save. Reads the same file as Consequences, so needs that on.",
-                ConfigValueKind.Bool, true, Con, restartOnly: true),
+                ConfigValueKind.Bool, true, Con, hostOnly: true, restartOnly: true),
 
             new ConfigEntrySpec(SectionConsequences, KeyArcsPerSave,
                 "How many of those stories one save runs. The rest of their people still come in now and then as ordinary customers.",
-                ConfigValueKind.Int, 6, Con, restartOnly: true, min: 3, max: 9),
+                ConfigValueKind.Int, 6, Con, hostOnly: true, restartOnly: true, min: 3, max: 9),
 
             // ---------- 49 Endgame ----------
             new ConfigEntrySpec(SectionEndgame, KeyEndgame,
                 "Night 13 answers the whole run: who comes in, who rings and what the reviews say depend on what the save did, and two saves that played alike can still end differently. The game's own ending is left exactly as it is. Off is the last night as it ships, and turns the endless post-game off too. Needs New Content on.",
-                ConfigValueKind.Bool, true, Con, restartOnly: true),
+                ConfigValueKind.Bool, true, Con, hostOnly: true, restartOnly: true),
 
             new ConfigEntrySpec(SectionEndgame, KeyLastNightVisitors,
                 "The most people from the run who come in on night 13: a regular for the last time, somebody asking after a person you shot, a copy you let through, somebody you left waiting. They take places the night already has.",
-                ConfigValueKind.Int, 2, Con, restartOnly: true, min: 0, max: 2),
+                ConfigValueKind.Int, 2, Con, hostOnly: true, restartOnly: true, min: 0, max: 2),
 
             new ConfigEntrySpec(SectionEndgame, KeyLastNightReviews,
                 "How many of night 13's reviews talk about the whole run rather than the shelves.",
-                ConfigValueKind.Int, 3, Con, restartOnly: true, min: 0, max: 3),
+                ConfigValueKind.Int, 3, Con, hostOnly: true, restartOnly: true, min: 0, max: 3),
 
             new ConfigEntrySpec(SectionEndgame, KeyEndlessPostGame,
                 "Endless gets its own calls, returning people and the town remembering what you did, with a milestone every few nights that only happens once a run. It is all drawn per save, so runs rarely go the same way. Off leaves endless as it ships.",
-                ConfigValueKind.Bool, true, Con, restartOnly: true),
+                ConfigValueKind.Bool, true, Con, hostOnly: true, restartOnly: true),
 
             new ConfigEntrySpec(SectionEndgame, KeyMilestoneEvery,
                 "One milestone somewhere in every stretch of this many endless nights, never on a blood moon. 0 for none.",
-                ConfigValueKind.Int, 5, Con, restartOnly: true, min: 0, max: 10),
+                ConfigValueKind.Int, 5, Con, hostOnly: true, restartOnly: true, min: 0, max: 10),
 
             new ConfigEntrySpec(SectionEndgame, KeyEndlessEscalation,
                 "The longer the store stays open in endless, the busier and stranger the nights: up to three more people than Extra Customers Per Night, more of them never seen before, more scares, and odd nights with a second thief, a nuisance or a crowd.",
-                ConfigValueKind.Bool, true, Con, restartOnly: true),
+                ConfigValueKind.Bool, true, Con, hostOnly: true, restartOnly: true),
 
             new ConfigEntrySpec(SectionEndgame, KeyEndlessConsequences,
                 "The consequences keep their book in endless too. A story save carried on after an ending goes on answering its last nights. Needs Consequences on.",
-                ConfigValueKind.Bool, true, Con, restartOnly: true),
+                ConfigValueKind.Bool, true, Con, hostOnly: true, restartOnly: true),
 
             // ---------- 47 Veteran Moments ----------
             new ConfigEntrySpec(SectionVeteran, KeyReturnVisits,
                 "Lets somebody you let through come back on a later night, with lines written as a second visit. Needs Veteran Moments on.",
-                ConfigValueKind.Bool, true, Con, restartOnly: true),
+                ConfigValueKind.Bool, true, Con, hostOnly: true, restartOnly: true),
 
             new ConfigEntrySpec(SectionVeteran, KeyUncopiedCopies,
                 "On rare runs the one who came back is not them. These are faces the game only ever wrote as human, so this takes away something a returning player worked out for themselves. Off until you want that. Needs Veteran Moments on.",
-                ConfigValueKind.Bool, false, Con, restartOnly: true),
+                ConfigValueKind.Bool, false, Con, hostOnly: true, restartOnly: true),
 
             new ConfigEntrySpec(SectionVeteran, KeySecondTells,
                 "Two of the doppelgangers get a second version that answers the question you always ask, correctly, and gives itself away somewhere else. Only ever on a night the save has already had that person in. Needs Veteran Moments on.",
-                ConfigValueKind.Bool, true, Con, restartOnly: true),
+                ConfigValueKind.Bool, true, Con, hostOnly: true, restartOnly: true),
 
             new ConfigEntrySpec(SectionVeteran, KeyFamilyOfTheDead,
                 "Somebody comes in asking after a person this save killed. Needs Veteran Moments on.",
-                ConfigValueKind.Bool, true, Con, restartOnly: true),
+                ConfigValueKind.Bool, true, Con, hostOnly: true, restartOnly: true),
 
             new ConfigEntrySpec(SectionVeteran, KeyKarenReturns,
                 "Lets Karen Whitfield's second visit in. The studio wrote it, shipped the lines and the report row, and the game can never send her, because coming back needs her to have been in already and that uses her up. Needs Veteran Moments on.",
-                ConfigValueKind.Bool, true, Con, restartOnly: true),
+                ConfigValueKind.Bool, true, Con, hostOnly: true, restartOnly: true),
 
             new ConfigEntrySpec(SectionVeteran, KeyReviewEchoes,
                 "Lets a review be about what was actually in the store that night, like the ambulance out front. Only ever drawn while the thing it mentions is there. Needs Veteran Moments on.",
-                ConfigValueKind.Bool, true, Con, restartOnly: true),
+                ConfigValueKind.Bool, true, Con, hostOnly: true, restartOnly: true),
 
             // ---------- 48 Store Life ----------
             new ConfigEntrySpec(SectionStoreLife, KeyManagerOrders,
                 "The store manager leaves an order most nights from night 2: stock so many products, fuel so many cars, nobody human gets shot, leave the place clean, get the rating up. It shows where the game shows its objectives, and doing it pays a bonus through the till; breaking one of his rules docks pay. On an endless night the endgame can have him ring through a rush order or send an inspector at close. The same save always gets the same orders. Off is the game as it ships.",
-                ConfigValueKind.Bool, true, Con, restartOnly: true),
+                ConfigValueKind.Bool, true, Con, hostOnly: true, restartOnly: true),
 
             new ConfigEntrySpec(SectionStoreLife, KeyOrdersPerNight,
                 "The most orders one night holds. Two only ever happens from night 4, and some nights he leaves nothing. 0 keeps the orders off.",
-                ConfigValueKind.Int, 2, Con, restartOnly: true, min: 0, max: 2),
+                ConfigValueKind.Int, 2, Con, hostOnly: true, restartOnly: true, min: 0, max: 2),
 
             new ConfigEntrySpec(SectionStoreLife, KeyUpgradesDoMore,
                 "The shop's decorations do one more thing each, on top of their decor points: the water cooler and the boombox keep a queue calmer, the mat, the bin and the ceiling fans make a mess count for less, the ATM and the racks lift sales, real plants and paintings make reviews kinder, the clock makes the manager's bonus bigger, the mailbox brings the odd card. The shop says so when you hover the item, and reviews start mentioning what is in the store. One of a kind is enough. Off is the game as it ships.",
-                ConfigValueKind.Bool, true, Con, restartOnly: true),
+                ConfigValueKind.Bool, true, Con, hostOnly: true, restartOnly: true),
 
             new ConfigEntrySpec(SectionStoreLife, KeyStoreRemembers,
                 "What happened shows in the store on later nights: a missing person poster for somebody you shot, flowers on the doorstep, something out of place the night after a copy got through, the manager's note about last night's orders, last night's review pinned up, employee of the month after a clean run. On a story save, and on into endless when the endgame keeps the consequences book going; halfway through an endless night the endgame can also ask for a card from a regular. Kept in a small file next to the game's save. Guests without Overtime do not see these. Off is the game as it ships.",
-                ConfigValueKind.Bool, true, Con, restartOnly: true),
+                ConfigValueKind.Bool, true, Con, hostOnly: true, restartOnly: true),
 
             new ConfigEntrySpec(SectionStoreLife, KeyStoreChangesPerNight,
                 "The most of those one night shows. 0 keeps the memory and puts nothing up.",
-                ConfigValueKind.Int, 6, Con, restartOnly: true, min: 0, max: 10),
+                ConfigValueKind.Int, 6, Con, hostOnly: true, restartOnly: true, min: 0, max: 10),
 
             // ---------- 50 Humour ----------
             new ConfigEntrySpec(SectionHumour, KeyCowBehaviour,
                 "Lets the cow turn up as an odd moment. It walks up to somebody and talks, which stops whatever they were doing. Only in a save where the game has already shown the cow. Needs Humour on.",
-                ConfigValueKind.Bool, true, Pol, restartOnly: true),
+                ConfigValueKind.Bool, true, Pol, hostOnly: true, restartOnly: true),
 
             new ConfigEntrySpec(SectionHumour, KeyWanderingCustomers,
                 "Lets a browsing customer forget why they came in and wander. Needs Humour on.",
-                ConfigValueKind.Bool, true, Pol, restartOnly: true),
+                ConfigValueKind.Bool, true, Pol, hostOnly: true, restartOnly: true),
 
             new ConfigEntrySpec(SectionHumour, KeyOddMoments,
                 "Lets rare oddities turn up during a shift, all of them things the store already does. Needs Humour on.",
-                ConfigValueKind.Bool, true, Pol, restartOnly: true),
+                ConfigValueKind.Bool, true, Pol, hostOnly: true, restartOnly: true),
 
             new ConfigEntrySpec(SectionHumour, KeySpinWheelSurprises,
                 "Very occasionally the prize wheel drops a second coin. Only once somebody has spun it in this save. Needs Humour on.",
-                ConfigValueKind.Bool, true, Pol, restartOnly: true),
+                ConfigValueKind.Bool, true, Pol, hostOnly: true, restartOnly: true),
 
             // ---------- 55 Voice ----------
             new ConfigEntrySpec(SectionVoice, KeyStudioMic,
@@ -840,56 +840,56 @@ namespace Overtime.Logic
             // ---------- 60 Content ----------
             new ConfigEntrySpec(SectionContent, KeyExtraCustomers,
                 "Adds new people to the queue, written and scheduled the way the shipped ones are. Needs New Content on.",
-                ConfigValueKind.Bool, true, Con, restartOnly: true),
+                ConfigValueKind.Bool, true, Con, hostOnly: true, restartOnly: true),
 
             new ConfigEntrySpec(SectionContent, KeyExtraCustomersPerNight,
                 "The most new people a night can hold. The night decides within that: one on the first night, two on the next two, three through the sixth, four after. They are added to the queue the game already built, so a higher number is a longer shift.",
-                ConfigValueKind.Int, 4, Con, restartOnly: true, min: 0, max: 8),
+                ConfigValueKind.Int, 4, Con, hostOnly: true, restartOnly: true, min: 0, max: 8),
 
             new ConfigEntrySpec(SectionContent, KeyExtraReviews,
                 "Adds new customer reviews and reviewer names to the board, and lets every row the board holds be drawn. Needs New Content on.",
-                ConfigValueKind.Bool, true, Con, restartOnly: true),
+                ConfigValueKind.Bool, true, Con, hostOnly: true, restartOnly: true),
 
             new ConfigEntrySpec(SectionContent, KeyExtraEodLines,
                 "Adds new end of day report rows, including the ones the new customers are reported under. Needs New Content on.",
-                ConfigValueKind.Bool, true, Con, restartOnly: true),
+                ConfigValueKind.Bool, true, Con, hostOnly: true, restartOnly: true),
 
             new ConfigEntrySpec(SectionContent, KeyExtraIdRecords,
                 "Adds new records to the identity database on the computer. Needs New Content on.",
-                ConfigValueKind.Bool, true, Con, restartOnly: true),
+                ConfigValueKind.Bool, true, Con, hostOnly: true, restartOnly: true),
 
             new ConfigEntrySpec(SectionContent, KeyRandomEventRoller,
                 "Rolls the random events the game never wired up, so nights vary more. Needs New Content on.",
-                ConfigValueKind.Bool, true, Con, restartOnly: true),
+                ConfigValueKind.Bool, true, Con, hostOnly: true, restartOnly: true),
 
             new ConfigEntrySpec(SectionContent, KeyHaroldBrant,
                 "Restores the two Harold Brant variants the game has report text for but no dialogue. Needs New Content on.",
-                ConfigValueKind.Bool, true, Con, restartOnly: true),
+                ConfigValueKind.Bool, true, Con, hostOnly: true, restartOnly: true),
 
             new ConfigEntrySpec(SectionContent, KeyReservedEodIds,
                 "Uses the blank end of day report rows the game ships with. Needs New Content on.",
-                ConfigValueKind.Bool, true, Con, restartOnly: true),
+                ConfigValueKind.Bool, true, Con, hostOnly: true, restartOnly: true),
 
             // ---------- 65 Cut Content ----------
             new ConfigEntrySpec(SectionCutContent, KeyCutCustomers,
                 "Lets the people the game finished and then never scheduled walk in: the second Marjorie and Diana, the Karen Whitfield copy, the human Dimitri, and Doug Kramer, whose entry in the game's own customer list points at the wrong man. Each one is weighted and gated the way the studio weighted their other visits. Needs New Content on.",
-                ConfigValueKind.Bool, true, Con, restartOnly: true),
+                ConfigValueKind.Bool, true, Con, hostOnly: true, restartOnly: true),
 
             new ConfigEntrySpec(SectionCutContent, KeyNewThieves,
                 "Lets a thief the game sends be one of the pack's two instead of one of the six the game ships. Needs New Content on.",
-                ConfigValueKind.Bool, true, Con, restartOnly: true),
+                ConfigValueKind.Bool, true, Con, hostOnly: true, restartOnly: true),
 
             new ConfigEntrySpec(SectionCutContent, KeyNewDrivers,
                 "Lets a car the game pulls up carry one of the pack's drivers, with its own plate on the registry. Needs New Content on.",
-                ConfigValueKind.Bool, true, Con, restartOnly: true),
+                ConfigValueKind.Bool, true, Con, hostOnly: true, restartOnly: true),
 
             new ConfigEntrySpec(SectionCutContent, KeyNorbertRemembers,
                 "Gives the lemonade seller the line for the branch the game built and left unwritten: if you shot him, the one who turns up in the car on the ninth night says so. Needs New Content on.",
-                ConfigValueKind.Bool, true, Con, restartOnly: true),
+                ConfigValueKind.Bool, true, Con, hostOnly: true, restartOnly: true),
 
             new ConfigEntrySpec(SectionCutContent, KeyExtraPhoneLines,
                 "Lets the phone ring with something new now and then, on nights the story has room for it and never while the night's own call is due. Needs New Content on.",
-                ConfigValueKind.Bool, true, Con, restartOnly: true),
+                ConfigValueKind.Bool, true, Con, hostOnly: true, restartOnly: true),
 
             new ConfigEntrySpec(SectionCutContent, KeyCutHints,
                 "Shows the hints the game wrote and never queued, like the one for when the thing in the vents gets irritated and the one for your first token, plus a few new ones, each once per save at the moment it explains.",
@@ -906,7 +906,7 @@ namespace Overtime.Logic
 
             new ConfigEntrySpec(SectionPolish, KeySprayer,
                 "The hose does more than mop: hold it on a fire to put it out, on someone burning to put them out, and it washes off cobwebs, mud, graffiti and the black marks explosions leave. Customers don't like it much. Spills and blood it already cleaned. Needs Overtime on the host; a guest without it can still hose spills like always.",
-                ConfigValueKind.Bool, true, Pol, restartOnly: true),
+                ConfigValueKind.Bool, true, Pol, hostOnly: true, restartOnly: true),
 
             new ConfigEntrySpec(SectionPolish, KeyPingKey,
                 "The key that drops a marker where you are looking.",
@@ -938,11 +938,11 @@ namespace Overtime.Logic
 
             new ConfigEntrySpec(SectionPolish, KeySkipTutorials,
                 "Skips what the game teaches, for everyone, through the game's own calls: the car tutorial on the first car night and the cutscene the lobby plays after Start. Night 1's tutorial always runs, because it is what turns the computer on, frees the gun and sends the first customer in. Returning Players skips the car tutorial only when every player has been past it before, and a player without Overtime cannot say so and counts as new; the cutscene only needs the host to have finished night 1 and nobody known to be new. Always skips both for everybody. A change mid shift applies from the next tutorial that starts. This is the one the create lobby screen sets; a solo shift uses Solo Skip Tutorials instead.",
-                ConfigValueKind.Choice, "Returning Players", Pol, restartOnly: true, choices: TutorialSkip.Choices),
+                ConfigValueKind.Choice, "Returning Players", Pol, hostOnly: true, restartOnly: true, choices: TutorialSkip.Choices),
 
             new ConfigEntrySpec(SectionPolish, KeySoloSkipTutorials,
                 "Skip Tutorials for a solo shift. Solo goes straight from the save slot into the night without the create lobby screen, so it has its own pick here and never takes the one from your last lobby. Same choices as Skip Tutorials, and night 1's tutorial still always runs.",
-                ConfigValueKind.Choice, "Returning Players", Pol, restartOnly: false, choices: TutorialSkip.Choices),
+                ConfigValueKind.Choice, "Returning Players", Pol, hostOnly: true, restartOnly: false, choices: TutorialSkip.Choices),
 
             // ---------- 90 Advanced ----------
             new ConfigEntrySpec(SectionAdvanced, KeyConfigVersion,

@@ -4,5 +4,6 @@ public enum ContentMergeMode
 {
     ByKey,
     ByEntry,
-    PerEntry,
+    /// <summary>The name the merge reads for <see cref="ByEntry"/>.</summary>
+    PerEntry = ByEntry,
 }

@@ -3,6 +3,8 @@ namespace Overtime.Logic;
 public enum CutBodyKind
 {
     Thief,
-    CarThief,
     CarDriver,
+
+    /// <summary>The name the content check reads for a <see cref="Thief"/>, who comes by car.</summary>
+    CarThief = Thief,
 }

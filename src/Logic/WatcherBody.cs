@@ -10,4 +10,5 @@ public enum WatcherBody : byte
     Crawler,
     Demented,
     Jack,
+    Closet,
 }

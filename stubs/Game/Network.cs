@@ -1,0 +1,70 @@
+// Stand-in for the game's own classes (Assembly-CSharp): the networking and platform (lobby) managers,
+// with only the members the plugin uses. Singletons are set by their constructor.
+using Fusion;
+using Steamworks;
+using UnityEngine;
+using G = Il2CppSystem.Collections.Generic;
+
+public class FusionNetworkManager : MonoBehaviour
+{
+    public static FusionNetworkManager Instance;
+    public FusionNetworkManager() => Instance = this;
+
+    public NetworkRunner _runner;
+    public G.Dictionary<PlayerRef, NetworkObject> _spawnedPlayers = new();
+    public GameObject playerPrefab;
+    public bool shutDown;
+
+    public bool IsSoloMode() => GetPlayerConnectedCount(default) <= 1;
+    public int GetPlayerConnectedCount(PlayerRef ignored)
+    {
+        int count = 0;
+        if (_runner != null) foreach (PlayerRef player in _runner.ActivePlayers) if (player != ignored || ignored == default) count++;
+        return count;
+    }
+    public void OnPlayerJoined(NetworkRunner runner, PlayerRef player) { }
+    public void OnPlayerLeft(NetworkRunner runner, PlayerRef player) => _spawnedPlayers.Remove(player);
+    public void OnSceneLoadDone(NetworkRunner runner) { }
+    public void OnShutdown(NetworkRunner runner) => shutDown = true;
+    public NetworkObject SpawnItem(NetworkObject prefab, Vector3 position, Quaternion rotation, PlayerRef? inputAuthority)
+    {
+        if (prefab == null) return null;
+        GameObject made = UnityEngine.Object.Instantiate(prefab.gameObject, position, rotation);
+        return made == null ? null : made.GetComponent<NetworkObject>();
+    }
+    public void DestroyItem(GameObject item) { if (item != null) UnityEngine.Object.Destroy(item); }
+    public void SpawnPlayerInGameScene(NetworkRunner runner, PlayerRef player, int index)
+    {
+        GameObject body = playerPrefab != null ? UnityEngine.Object.Instantiate(playerPrefab) : new GameObject("Player " + index);
+        NetworkObject net = body.GetComponent<NetworkObject>() ?? body.AddComponent<NetworkObject>();
+        _spawnedPlayers[player] = net;
+    }
+}
+
+public enum NetworkErrors { None, FailedToJoin, Disconnected }
+
+public class PlatformManager : MonoBehaviour
+{
+    public static PlatformManager Instance;
+    public static int s_MAXPLAYERS = 4;
+    public PlatformManager() => Instance = this;
+}
+
+public class PlatformManager_Steam : PlatformManager
+{
+    public CSteamID _currentLobby;
+    public NetworkErrors lastError;
+    public string lastSteamError;
+    public bool inGame, hosting;
+
+
+    public void HostLobby() => hosting = true;
+    public void OnLobbyCreated() { }
+    public void OnLobbyEntered() { }
+    public void OnGameLobbyJoinRequested(GameLobbyJoinRequested_t callback) { }
+    public void OnLobbyDataUpdated(LobbyDataUpdate_t callback) { }
+    public void UpdateLobbyPlayerCountData() { }
+    public void ChangeFromLobbyToGame() => inGame = true;
+    public void HandleEndSessionReturn(NetworkErrors errorType) => lastError = errorType;
+    public void SteamError(string text) => lastSteamError = text;
+}

@@ -1,0 +1,56 @@
+// Stand-in for UnityEngine's Animator: it holds the states its controller has (added by the host), the current state
+// per layer and the triggers set. Nothing animates; Play switches the state at once.
+namespace UnityEngine;
+
+public class RuntimeAnimatorController : Object
+{
+    internal readonly HashSet<int> States = new();
+
+    // Host-side: names the states the controller has.
+    public RuntimeAnimatorController AddState(string stateName)
+    {
+        States.Add(Animator.StringToHash(stateName));
+        return this;
+    }
+}
+
+public struct AnimatorStateInfo
+{
+    internal AnimatorStateInfo(int hash) => shortNameHash = hash;
+
+    public int shortNameHash { get; }
+}
+
+public class Animator : Behaviour
+{
+    private readonly Dictionary<int, int> _current = new();
+    private readonly HashSet<int> _triggers = new();
+
+    public RuntimeAnimatorController runtimeAnimatorController { get; set; }
+    public float speed { get; set; } = 1f;
+    public bool applyRootMotion { get; set; }
+    public bool fireEvents { get; set; } = true;
+
+    // A stable hash of the name (FNV-1a over UTF-16 units), used for state and parameter names alike.
+    public static int StringToHash(string name)
+    {
+        uint hash = 2166136261;
+        foreach (char c in name ?? string.Empty)
+        {
+            hash ^= c;
+            hash *= 16777619;
+        }
+        return unchecked((int)hash);
+    }
+
+    public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) =>
+        _current.TryGetValue(layerIndex, out int s) ? new AnimatorStateInfo(s) : default;
+
+    public bool HasState(int layerIndex, int stateID) => runtimeAnimatorController != null && runtimeAnimatorController.States.Contains(stateID);
+
+    public void Play(int stateNameHash, int layer, float normalizedTime) => _current[Math.Max(0, layer)] = stateNameHash;
+
+    public void SetTrigger(string name) => _triggers.Add(StringToHash(name));
+    public void ResetTrigger(string name) => _triggers.Remove(StringToHash(name));
+    public bool IsTriggerSet(string name) => _triggers.Contains(StringToHash(name));
+}

@@ -1,0 +1,78 @@
+// Stand-in for UnityEngine's audio (AudioClip, AudioSource) and UnityEngine.Audio (AudioMixer, AudioMixerGroup).
+// Nothing sounds; sources keep their settings and whether and what they play, mixers keep their parameters.
+using Il2CppInterop.Runtime.InteropTypes.Arrays;
+using UnityEngine.Audio;
+
+namespace UnityEngine
+{
+    public enum AudioRolloffMode { Logarithmic = 0, Linear = 1, Custom = 2 }
+
+    public class AudioClip : Object
+    {
+        public float length { get; set; }
+    }
+
+    public class AudioSource : Behaviour
+    {
+        private readonly List<AudioClip> _oneShots = new();
+
+        public AudioClip clip { get; set; }
+        public AudioMixerGroup outputAudioMixerGroup { get; set; }
+        public float volume { get; set; } = 1f;
+        public float pitch { get; set; } = 1f;
+        public bool loop { get; set; }
+        public bool playOnAwake { get; set; } = true;
+        public float spatialBlend { get; set; }
+        public float spread { get; set; }
+        public float dopplerLevel { get; set; } = 1f;
+        public float minDistance { get; set; } = 1f;
+        public float maxDistance { get; set; } = 500f;
+        public AudioRolloffMode rolloffMode { get; set; }
+        public float time { get; set; }
+        public bool isPlaying { get; private set; }
+        public IReadOnlyList<AudioClip> OneShotsPlayed => _oneShots;
+
+        public void Play() { isPlaying = clip != null; time = 0f; }
+        public void Stop() => isPlaying = false;
+
+        public void PlayOneShot(AudioClip clip, float volumeScale)
+        {
+            if (clip != null) _oneShots.Add(clip);
+        }
+    }
+}
+
+namespace UnityEngine.Audio
+{
+    public class AudioMixer : Object
+    {
+        private readonly Dictionary<string, float> _parameters = new();
+        private readonly List<AudioMixerGroup> _groups = new();
+
+        // Host-side: adds a group under a path such as "Master/SFX".
+        public AudioMixerGroup AddGroup(string path)
+        {
+            var group = new AudioMixerGroup { name = path.Split('/').Last(), Path = path, audioMixer = this };
+            _groups.Add(group);
+            return group;
+        }
+
+        // Groups whose path has the given text as one of its parts, or that are named it.
+        public Il2CppReferenceArray<AudioMixerGroup> FindMatchingGroups(string subPath) =>
+            new(_groups.Where(g => g.Path.Split('/').Contains(subPath) || g.Path.Contains(subPath ?? string.Empty, StringComparison.OrdinalIgnoreCase)).ToArray());
+
+        public bool SetFloat(string name, float value)
+        {
+            _parameters[name] = value;
+            return true;
+        }
+
+        public bool GetFloat(string name, out float value) => _parameters.TryGetValue(name, out value);
+    }
+
+    public class AudioMixerGroup : Object
+    {
+        internal string Path = string.Empty;
+        public AudioMixer audioMixer { get; internal set; }
+    }
+}
