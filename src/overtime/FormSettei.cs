@@ -67,13 +67,14 @@ namespace overtime {
 
       groupSoshiki.Visible = mode != "ADD_U";
       groupUntensya.Visible = mode != "ADD";
+      if (mode == "ADD_U") groupUntensya.Top = groupSoshiki.Top;
       comboBoxSono.SelectedIndexChanged += (s, e) => LoadSoshiki();
       comboBoxUid.SelectedIndexChanged += (s, e) => LoadUntensya();
       buttonSoshikiSave.Click += (s, e) => SaveSoshiki();
       buttonUntensyaSave.Click += (s, e) => SaveUntensya();
       FillLists();
-      if (mode == "ADD") comboBoxSono.Text = new Otlib().NextSono().ToString();
-      else if (comboBoxSono.Items.Count > 0) comboBoxSono.SelectedIndex = 0;
+      if (mode == "ADD" || comboBoxSono.Items.Count == 0) comboBoxSono.Text = new Otlib().NextSono().ToString();
+      else comboBoxSono.SelectedIndex = 0;
     }
 
     // One labelled field of a group: row r (0 at the top), column c (0 left, 1 right).

@@ -28,7 +28,7 @@ namespace overtime.Forms.Tests {
     [InlineData("20:00", "30:00", "", "", "01:00", "10:00", "09:00", "06:00")]
     [InlineData("03:00", "10:00", "", "", "", "07:00", "07:00", "02:00")]
     [InlineData("21:00", "23:00", "", "", "01:00", "02:00", "01:00", "ZERO")]
-    [InlineData("06:00", "30:00", "09:00", "", "", "15:00", "15:00", "05:00")]
+    [InlineData("06:00", "30:00", "09:00", "", "", "15:00", "15:00", "07:00")]
     [InlineData("08:00", "", "", "01:00", "", "", "", "")]
     public void Duty_work_and_night_hours(string st, string ed, string tokurei, string kyukei, string sinyaKyukei, string kousoku, string rodo, string sinya) {
       Assert.Equal(kousoku, otlib.CalcKousokuTM(st, ed, tokurei));

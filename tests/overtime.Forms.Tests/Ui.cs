@@ -66,8 +66,20 @@ namespace overtime.Forms.Tests {
       OverTime main = Program.CreateMainForm();
       main.Show();
       Type(main, "textBoxYM", yyyymm);
-      Find<ComboBox>(main, "comboBoxUid").SelectedIndex = 0;
+      Pick(Find<ComboBox>(main, "comboBoxUid"), 0);
       return main;
+    }
+
+    /// <summary>
+    /// A pick from the drop-down list as Mono's list makes it: SelectionChangeCommitted, then
+    /// SelectedIndexChanged, both raised even for the item already selected.
+    /// </summary>
+    internal static void Pick(ComboBox combo, int index) {
+      bool same = combo.SelectedIndex == index;
+      combo.SelectedIndex = index;
+      foreach (string raise in same ? new[] { "OnSelectionChangeCommitted", "OnSelectedIndexChanged" } : new[] { "OnSelectionChangeCommitted" }) {
+        typeof(ComboBox).GetMethod(raise, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(combo, new object[] { EventArgs.Empty });
+      }
     }
 
     internal static DataGridViewRow Row(OverTime main, string day) =>
