@@ -28,6 +28,18 @@ public sealed class OvertimeConfig
     /// <summary>The host's values for the host-only rows while a guest is in the host's session.</summary>
     public HostSettingsOverlay HostOverrides { get; } = new();
 
+    public OvertimeConfig()
+    {
+        // The host's block arriving or going changes what the host-only rows read.
+        HostOverrides.Changed += () =>
+        {
+            foreach (ConfigEntrySpec spec in ConfigSchema.Entries.Where(spec => spec.HostOnly))
+            {
+                Notify(spec.ToString());
+            }
+        };
+    }
+
     public ConfigMigration Migration { get; private set; } =
         new(MigrationOutcome.Fresh, string.Empty, Plugin.Version, 0);
 

@@ -48,6 +48,7 @@ namespace Overtime.Logic
                 _fromHost[pair.Key] = pair.Value;
             }
             Applications++;
+            Changed?.Invoke();
             return true;
         }
 
@@ -60,6 +61,7 @@ namespace Overtime.Logic
             }
             _fromHost.Clear();
             Applications++;
+            Changed?.Invoke();
             return true;
         }
 
@@ -78,6 +80,9 @@ namespace Overtime.Logic
             }
             return hostValue;
         }
+
+        /// <summary>Raised each time the overlay's content changed.</summary>
+        public event Action Changed;
 
         /// <summary>How many times the overlay's content changed.</summary>
         public int Applications { get; private set; }

@@ -43,15 +43,15 @@ public class CurrentDayManager : NetworkBehaviour
     public void Rpc_Day7() { }
     public void Rpc_DisableQuotaNote() { }
     public void Rpc_Enable10Antlers() { }
-    public void Rpc_EnableAmbulance() { }
+    public void Rpc_EnableAmbulance() { if (ambulance != null) ambulance.SetActive(true); }
     public void Rpc_EnableAnomalyLens() { }
-    public void Rpc_EnableBathroomGuy() { }
-    public void Rpc_EnableCrawlingDentist() { }
-    public void Rpc_EnableCreepyPainting() { }
-    public void Rpc_EnableDentistInStorage() { }
-    public void Rpc_EnableDentistOnBus() { }
-    public void Rpc_EnableDentistOnRoof() { }
-    public void Rpc_EnableDoppelDrinkingPetrol() { }
+    public void Rpc_EnableBathroomGuy() { if (bathroomGuy != null) bathroomGuy.SetActive(true); }
+    public void Rpc_EnableCrawlingDentist() { if (crawlingDentist != null) crawlingDentist.SetActive(true); }
+    public void Rpc_EnableCreepyPainting() { if (creepyPainting != null) creepyPainting.SetActive(true); }
+    public void Rpc_EnableDentistInStorage() { if (dentistInStorage != null) dentistInStorage.SetActive(true); }
+    public void Rpc_EnableDentistOnBus() { if (dentistOnBus != null) dentistOnBus.SetActive(true); }
+    public void Rpc_EnableDentistOnRoof() { if (dentistOnRoof != null) dentistOnRoof.SetActive(true); }
+    public void Rpc_EnableDoppelDrinkingPetrol() { if (doppelDrinkingPetrol != null) doppelDrinkingPetrol.SetActive(true); }
     public void Rpc_EnablePubert(int day) { }
     public void Rpc_NuisanceEvent() { }
     public void Rpc_PurchaseTrapsHint() { }
@@ -90,8 +90,13 @@ public class StoreManager : NetworkBehaviour
     public void ChangeRevenue(string text, float money) => actualRevenue += money;
     public void Rpc_ChangeRevenue(float money, string text) => actualRevenue += money;
     public void SetAlert(string id, string key) { }
-    public void NewObjective(string id, string key) { }
-    public void FinishObjective() { }
+    // The objective line shows the row's text (the key where the table has no row) and comes up; finishing takes it down.
+    public void NewObjective(string id, string key)
+    {
+        if (objectiveText != null) objectiveText.text = (JSONAccess.Instance == null ? null : JSONAccess.Instance.GetMiscText(id, key)) ?? key;
+        if (objectiveCanvas != null) objectiveCanvas.SetActive(true);
+    }
+    public void FinishObjective() { if (objectiveCanvas != null) objectiveCanvas.SetActive(false); }
     public void CheckForHunt() { }
     public void CheckWhosCompletedDay() => everyoneCompleted = playerMans.Count > 0 && amountOfCompletions >= playerMans.Count;
     public void CompleteDay() => alreadyCompleted = true;

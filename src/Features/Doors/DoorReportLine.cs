@@ -3,6 +3,7 @@ using Overtime.Core;
 using Overtime.Logic;
 using TMPro;
 using UnityEngine;
+using Object = UnityEngine.Object;
 
 namespace Overtime.Features.Doors
 {

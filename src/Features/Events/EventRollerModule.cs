@@ -28,7 +28,7 @@ internal sealed class EventRollerModule : ModuleBase
     }
 
     private readonly OvertimeConfig _config;
-    private nint _editedList = nint.Zero;
+    private nint _editedList = IntPtr.Zero;
     private int _editedNight = -1;
     private IReadOnlyDictionary<int, int> _ours = new Dictionary<int, int>();
     private int _repriseOrdinal;
@@ -46,7 +46,7 @@ internal sealed class EventRollerModule : ModuleBase
     protected override void Revert()
     {
         _live = null;
-        _editedList = nint.Zero;
+        _editedList = IntPtr.Zero;
         _editedNight = -1;
         _ours = new Dictionary<int, int>();
         _fired.Clear();

@@ -6,6 +6,7 @@ using Overtime.Core;
 using Overtime.Logic;
 using TMPro;
 using UnityEngine;
+using Object = UnityEngine.Object;
 using UnityEngine.SceneManagement;
 
 namespace Overtime.Features.Waiting;

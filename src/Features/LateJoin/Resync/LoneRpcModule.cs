@@ -42,6 +42,7 @@ internal sealed class LoneRpcModule : ModuleBase
         return _sent;
     }
 
+    [HarmonyPatch(typeof(NetworkRunner), "SendRpc")]
     internal static class SendRpcPatch
     {
         private static unsafe void Prefix(SimulationMessage* message)

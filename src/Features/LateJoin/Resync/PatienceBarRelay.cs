@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using Overtime.Logic;
 using UnityEngine;
+using Object = UnityEngine.Object;
 using UnityEngine.UI;
 
 namespace Overtime.Features.LateJoin.Resync;

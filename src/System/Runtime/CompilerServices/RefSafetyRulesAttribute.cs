@@ -8,4 +8,6 @@ internal sealed partial class RefSafetyRulesAttribute : System.Attribute
     /// inherited.
     /// </summary>
     public RefSafetyRulesAttribute(int a) => Version = a;
+
+    public readonly int Version;
 }

@@ -1,0 +1,68 @@
+using System.Reflection;
+using Fusion;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.SceneManagement;
+
+namespace Overtime.Host;
+
+/// <summary>
+/// The game's objects the plugin's modules look for, made on the stand-ins the way the game has them
+/// once a hosted shift is running: one GameObject per singleton manager, a runner started as host, and
+/// the local player's body in the store.
+/// </summary>
+public static class StandInWorld
+{
+    public static NetworkRunner Runner { get; private set; } = null!;
+
+    public static PlayerManager LocalPlayer { get; private set; } = null!;
+
+    public static void Create()
+    {
+        // The store's scene is up first; loading a scene clears the objects of the one before.
+        SceneManager.LoadScene("Game");
+        Runner = new GameObject(nameof(NetworkRunner)).AddComponent<NetworkRunner>();
+        Runner.StartAsHost();
+
+        // Every manager the game keeps as a singleton; its constructor sets Instance. The networked
+        // ones sit on a network object the host holds.
+        foreach (Type type in typeof(StoreManager).Assembly.GetTypes())
+        {
+            FieldInfo? instance = type.GetField("Instance", BindingFlags.Public | BindingFlags.Static);
+            if (instance == null || type.IsAbstract || !typeof(Component).IsAssignableFrom(type) || type == typeof(PlatformManager))
+                continue;
+            var holder = new GameObject(type.Name);
+            if (typeof(NetworkBehaviour).IsAssignableFrom(type))
+                holder.AddComponent<NetworkObject>().InputAuthority = Runner.LocalPlayer;
+            holder.AddComponent(type);
+        }
+        // The platform the game runs on is Steam's.
+        new GameObject(nameof(PlatformManager_Steam)).AddComponent<PlatformManager_Steam>();
+
+        FusionNetworkManager.Instance._runner = Runner;
+
+        LocalPlayer = Body(Runner.LocalPlayer);
+        ClientPlayer client = new GameObject(nameof(ClientPlayer)).AddComponent<ClientPlayer>();
+        client.playerMan = LocalPlayer;
+        client.inventoryMan = LocalPlayer.inventoryMan;
+        var camera = new GameObject("Main Camera") { tag = "MainCamera" }.AddComponent<Camera>();
+        LocalPlayer.fpsScript.playerCamera = camera;
+        client.camHolder = camera.gameObject;
+    }
+
+    /// <summary>A player's body as the store lists it: networked, with inventory, controller and input.</summary>
+    public static PlayerManager Body(PlayerRef player)
+    {
+        var body = new GameObject("Player " + player.PlayerId);
+        NetworkObject net = body.AddComponent<NetworkObject>();
+        net.InputAuthority = player;
+        Runner.SetPlayerObject(player, net);
+        PlayerManager man = body.AddComponent<PlayerManager>();
+        man.inventoryMan = body.AddComponent<InventoryManager>();
+        man.fpsScript = body.AddComponent<FPSController>();
+        man.playerInput = body.AddComponent<PlayerInput>();
+        man.playerInput.SwitchCurrentActionMap("InGame");
+        StoreManager.Instance.playerMans.Add(man);
+        return man;
+    }
+}

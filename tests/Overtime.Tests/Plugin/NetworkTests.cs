@@ -1,0 +1,129 @@
+using Fusion;
+using Overtime.Features.LateJoin.Resync;
+using Overtime.Host;
+using Overtime.Logic;
+using Overtime.Net;
+using POpusCodec;
+using POpusCodec.Enums;
+using Xunit;
+
+namespace Overtime.Tests.Plugin;
+
+[Collection("Plugin")]
+public class NetworkTests(PluginFixture plugin)
+{
+    private static NetworkRunner Runner => StandInWorld.Runner;
+
+    [Fact]
+    public void The_channel_wires_to_the_runner_at_scene_load_and_its_hello_comes_back_through_the_native_send()
+    {
+        FusionNetworkManager.Instance.OnSceneLoadDone(Runner);
+
+        Stage.Frames(60);
+
+        ChannelModule channel = plugin.Module<ChannelModule>();
+        Assert.Equal(ChannelKind.Reliable, channel.Kind);
+        Assert.Equal(ProbeResult.Passed, channel.Probe);
+    }
+
+    [Fact]
+    public void A_guest_that_says_hello_is_sent_the_hosts_settings()
+    {
+        using var guest = new Guest(plugin);
+
+        WireMessage settings = Assert.Single(guest.Received, m => m.Id == WireMessageId.Settings);
+        Assert.True(SettingsBlock.TryDecode(settings.Payload, out var pairs));
+        Assert.Contains(pairs, p => p.Key == "00 Overtime / Scares");
+        Assert.DoesNotContain(pairs, p => p.Key == "70 Polish / Chat Key");
+    }
+
+    [Fact]
+    public void A_guest_admitted_mid_shift_is_sent_the_shift_numbers_once_it_says_hello()
+    {
+        using var guest = new Guest(plugin);
+
+        Assert.Contains(guest.Received, m => m.Id == WireMessageId.ShiftState);
+    }
+
+    [Fact]
+    public void The_host_tells_a_guest_who_asks_whether_a_customer_is_a_copy()
+    {
+        plugin.Set("90 Advanced", "Show Who Is A Copy", "true");
+        try
+        {
+            using var guest = new Guest(plugin);
+            var customer = Stage.Make<StoreBrowseBehaviour>(Runner.LocalPlayer);
+            var speaker = customer.gameObject.AddComponent<DialogueInteractable>();
+            speaker.pathfindScript = customer;
+            customer.dialogueInteractable = speaker;
+            customer.idDatabaseName = "Jo Doe";
+            customer.isDoppelganger = true;
+            uint id = customer.GetComponent<NetworkObject>().Id.Raw;
+
+            guest.Say(WireMessageId.RevealAsk, new RevealAsk(id, "Jo Doe").Encode());
+
+            WireMessage reply = Assert.Single(guest.Received, m => m.Id == WireMessageId.Reveal);
+            Assert.True(RevealAnswer.TryDecode(reply.Payload, out RevealAnswer answer));
+            Assert.Equal(RevealStatus.Answered, answer.Status);
+            Assert.True(answer.Reveal.IsCopy);
+        }
+        finally
+        {
+            plugin.Set("90 Advanced", "Show Who Is A Copy", "false");
+        }
+    }
+
+    [Fact]
+    public void The_hosts_cow_is_shown_to_guests()
+    {
+        using var guest = new Guest(plugin);
+
+        Stage.Make<Cow>();
+        Stage.Frames(1);
+
+        Assert.Contains(guest.Received, m => m.Id == WireMessageId.CowSighting);
+    }
+
+    [Fact]
+    public void A_join_during_a_cutscene_is_turned_away_when_the_settings_say_so()
+    {
+        StoreManager.Instance.EnterCutscene();
+        PlayerRef guest = Runner.AddPlayer();
+
+        FusionNetworkManager.Instance.OnPlayerJoined(Runner, guest);
+        StoreManager.Instance.ExitCutscene();
+
+        Assert.DoesNotContain(guest, Runner.ActivePlayers);
+    }
+
+    [Fact]
+    public unsafe void An_rpc_sent_for_one_player_goes_to_that_player_only()
+    {
+        SimulationMessage? left = null;
+        Runner.RpcSent += message => left = message;
+
+        int sent = LoneRpcModule.ToOne(Stage.Guest, () =>
+        {
+            SimulationMessage message = default;
+            Runner.SendRpc(&message);
+        });
+
+        Assert.Equal(1, sent);
+        Assert.Equal(Stage.Guest, left!.Value.Target);
+    }
+
+    [Fact]
+    public void The_studio_mic_builds_the_encoder_for_audio()
+    {
+        plugin.Set("55 Voice", "Studio Mic", "true");
+        try
+        {
+            IntPtr encoder = Wrapper.opus_encoder_create(SamplingRate.Sampling48000, 1, OpusApplicationType.Voip);
+            Assert.Equal(OpusApplicationType.Audio, Wrapper.StateOf(encoder).Application);
+        }
+        finally
+        {
+            plugin.Set("55 Voice", "Studio Mic", "false");
+        }
+    }
+}

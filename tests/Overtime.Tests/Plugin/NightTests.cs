@@ -1,0 +1,169 @@
+using Overtime.Features.Consequences;
+using Overtime.Features.Night;
+using Overtime.Host;
+using Overtime.Logic;
+using UnityEngine;
+using Xunit;
+
+namespace Overtime.Tests.Plugin;
+
+[Collection("Plugin")]
+public class NightTests(PluginFixture plugin)
+{
+    [Fact]
+    public void Skip_tutorials_always_finishes_the_car_tutorial_when_the_car_pulls_in()
+    {
+        plugin.Set("70 Polish", "Skip Tutorials", "Always");
+        plugin.Set("70 Polish", "Solo Skip Tutorials", "Always");
+        CurrentDayManager.Instance.curDay = 4;
+        try
+        {
+            Stage.Make<Car>();
+            Stage.Frames(1);
+
+            CarTutorialManager tutorial = CarTutorialManager.Instance;
+            Assert.True(tutorial.askedToHelp_ && tutorial.searchedCarWithFlashlight_ && tutorial.searchedLicensePlate_);
+        }
+        finally
+        {
+            plugin.Set("70 Polish", "Skip Tutorials", "Returning Players");
+            plugin.Set("70 Polish", "Solo Skip Tutorials", "Returning Players");
+        }
+    }
+
+    [Fact]
+    public void A_chaos_save_reads_every_setting_chaos_names_at_its_chaos_value()
+    {
+        // A chaos run is an endless save carrying the chaos marker.
+        string slot = ChaosSlot.Key(SaveManager.CurrentSaveSlot), mode = "GameMode" + SaveManager.CurrentSaveSlot;
+        PlayerPrefs.SetInt(mode, 1);
+        PlayerPrefs.SetInt(slot, 1);
+        try
+        {
+            CurrentDayManager.Instance.SetUpDay();
+            Assert.Equal(10, plugin.Config.GetInt("40 Scares", "Night Scare Budget"));
+        }
+        finally
+        {
+            PlayerPrefs.DeleteKey(slot);
+            PlayerPrefs.DeleteKey(mode);
+            CurrentDayManager.Instance.SetUpDay();
+        }
+        Assert.Equal(2, plugin.Config.GetInt("40 Scares", "Night Scare Budget"));
+    }
+
+    [Fact]
+    public void A_spin_of_the_prize_wheel_is_remembered_for_the_save()
+    {
+        string key = WheelSpun.KeyFor(SaveManager.CurrentSaveSlot);
+        PlayerPrefs.DeleteKey(key);
+
+        Stage.Make<SpinWheelManager>().Rpc_Spin();
+
+        Assert.Equal(1, PlayerPrefs.GetInt(key, 0));
+    }
+
+    [Fact]
+    public void A_story_night_everybody_finished_raises_the_hosts_played_to_mark()
+    {
+        PlayerPrefs.DeleteKey("OvertimeStory.PlayedTo");
+        SaveManager.Instance.curDay = 5;
+        StoreManager store = StoreManager.Instance;
+        store.RPC_ResetCompletedDay();
+        store.amountOfCompletions = store.playerMans.Count - 1;
+
+        store.Rpc_CMD_AnotherPlayerCompleted();
+        store.RPC_ResetCompletedDay();
+
+        Assert.Equal(5, PlayerPrefs.GetInt("OvertimeStory.PlayedTo", 0));
+    }
+
+    [Fact]
+    public void The_host_plans_the_night_when_it_is_set_up()
+    {
+        CurrentDayManager day = CurrentDayManager.Instance;
+        day.curDay = 6;
+
+        day.SetUpDay();
+
+        Assert.Equal(6, NightPlanModule.PlanFor(day)!.Night);
+    }
+
+    [Fact]
+    public void The_bus_does_not_wait_forever_for_a_guest_who_never_gets_on()
+    {
+        plugin.Set("25 Waiting", "Bus And Report Seconds", "10");
+        Fusion.PlayerRef guest = StandInWorld.Runner.AddPlayer();
+        StoreManager store = StoreManager.Instance;
+        store.RPC_ResetCompletedDay();
+        store.amountOfCompletions = 1;
+        try
+        {
+            Stage.Frames(60 * 15);
+            Assert.True(store.everyoneCompleted);
+        }
+        finally
+        {
+            StandInWorld.Runner.Disconnect(guest);
+            store.RPC_ResetCompletedDay();
+            plugin.Set("25 Waiting", "Bus And Report Seconds", "45");
+        }
+    }
+
+    [Fact]
+    public void A_customer_shot_on_a_story_night_goes_in_the_saves_book_when_the_night_ends()
+    {
+        SaveManager.Instance.curDay = 7;
+        FusionNetworkManager.Instance.OnSceneLoadDone(StandInWorld.Runner);
+        var customer = Stage.Make<StoreBrowseBehaviour>(StandInWorld.Runner.LocalPlayer);
+        var body = customer.gameObject.AddComponent<Hittable>();
+        body.browseScript = customer;
+        StoreManager store = StoreManager.Instance;
+        store.RPC_ResetCompletedDay();
+        store.amountOfCompletions = store.playerMans.Count - 1;
+
+        body.Rpc_Die();
+        store.Rpc_CMD_AnotherPlayerCompleted();
+        store.RPC_ResetCompletedDay();
+
+        Assert.Contains(plugin.Module<ConsequencesModule>().Book()!.On(7), e => e.Kind == Consequence.HumanKilled);
+    }
+
+    [Fact]
+    public void On_full_story_variety_customers_get_the_patience_bar_from_the_chosen_night()
+    {
+        plugin.Set("00 Overtime", "Story Variety", "Full");
+        plugin.Set("00 Overtime", "Solo Story Variety", "Full");
+        CurrentDayManager.Instance.curDay = 8;
+        try
+        {
+            var customer = Stage.Make<StoreBrowseBehaviour>(StandInWorld.Runner.LocalPlayer);
+            customer.patienceCanvas = new GameObject("Patience Canvas");
+            new GameObject("Bar").AddComponent<UnityEngine.UI.Image>().transform.SetParent(customer.patienceCanvas.transform);
+
+            customer.OnEnable();
+
+            Assert.True(customer.hasPatience);
+        }
+        finally
+        {
+            plugin.Set("00 Overtime", "Story Variety", "Auto");
+            plugin.Set("00 Overtime", "Solo Story Variety", "Auto");
+        }
+    }
+
+    [Fact]
+    public void Once_the_night_has_warmed_up_a_shipped_scare_is_sent_again()
+    {
+        CurrentDayManager day = CurrentDayManager.Instance;
+        day.curDay = 5;
+        day.ambulance = new GameObject("Ambulance");
+        day.ambulance.SetActive(false);
+        day.SetUpDay();
+        Stage.Frames(60 * 61);
+
+        day.PlayNextOccurence();
+
+        Assert.True(day.ambulance.activeSelf);
+    }
+}
