@@ -94,9 +94,8 @@ public sealed class DoorState
         {
             return false;
         }
-        // The step kind is checked as an int, while cue and penalty are checked as raw bytes
-        // against their enums.
-        if (!reader.TryReadByte(out byte kind) || !Enum.IsDefined(typeof(DoorStepKind), (int)kind))
+        // The step kind, cue and penalty are checked as raw bytes against their enums.
+        if (!reader.TryReadByte(out byte kind) || !Enum.IsDefined(typeof(DoorStepKind), kind))
         {
             return false;
         }

@@ -12,15 +12,7 @@ public static class IntroSkip
 {
     public static TutorialSkipVerdict Decide(TutorialSkipMode mode, bool isHost, TutorialHistory host, List<PlayerTutorialRecord>? guests)
     {
-        switch (mode)
-        {
-            case TutorialSkipMode.Always:
-                return TutorialSkipVerdict.Skipped("Skip Tutorials is Always");
-            case TutorialSkipMode.ReturningPlayers:
-                break;
-            default:
-                return TutorialSkipVerdict.Kept("Skip Tutorials is Off");
-        }
+        if (TutorialSkip.ByMode(mode) is { } settled) return settled;
 
         if (!isHost) return TutorialSkipVerdict.Kept("only the host knows whether the host has finished night 1");
         if (!host.HasFinished(TutorialKind.NightOne)) return TutorialSkipVerdict.Kept("the host has not finished night 1");

@@ -42,20 +42,19 @@ public static class TutorialSkip
         };
     }
 
+    /// <summary>The verdict the mode alone settles: Always skips, Off keeps, Returning Players asks the history (null).</summary>
+    internal static TutorialSkipVerdict? ByMode(TutorialSkipMode mode) => mode switch
+    {
+        TutorialSkipMode.Always => TutorialSkipVerdict.Skipped("Skip Tutorials is Always"),
+        TutorialSkipMode.ReturningPlayers => null,
+        _ => TutorialSkipVerdict.Kept("Skip Tutorials is Off"),
+    };
+
     public static TutorialSkipVerdict Decide(TutorialSkipMode mode, TutorialKind kind, int night, bool endless,
         List<PlayerTutorialRecord>? players, bool channelCarried)
     {
         if (!RunsOn(kind, night, endless)) return TutorialSkipVerdict.Kept("the game has no such tutorial tonight");
-
-        switch (mode)
-        {
-            case TutorialSkipMode.Always:
-                return TutorialSkipVerdict.Skipped("Skip Tutorials is Always");
-            case TutorialSkipMode.ReturningPlayers:
-                break;
-            default:
-                return TutorialSkipVerdict.Kept("Skip Tutorials is Off");
-        }
+        if (ByMode(mode) is { } settled) return settled;
 
         if (!channelCarried) return TutorialSkipVerdict.Kept("no Overtime message has crossed yet, so nobody's history is known");
         if (players == null || players.Count == 0) return TutorialSkipVerdict.Kept("nobody is connected to ask");

@@ -132,7 +132,12 @@ public class HuntManager : NetworkBehaviour
     public Il2CppStructArray<int> monsterDifficultyPoints, monsterSingleplayerDifficultyPoints;
     public Il2CppReferenceArray<GameObject> monsterObjs;
 
-    public void SpawnEnemies() { }
+    // Spawns what the store's force queue holds; the game's own point spend is not stood in for.
+    public void SpawnEnemies()
+    {
+        G.List<int> queue = StoreManager.Instance == null ? null : StoreManager.Instance.forceSpawnQueue;
+        for (int i = 0; queue != null && i < queue.Count; i++) SpawnEnemy(queue[i]);
+    }
     public void SpawnEnemy(int enemyType) => enemiesSpawned++;
     public void CheckEnemiesLeft() { if (allEnemies.Count == 0) huntInProgress = false; }
 }
@@ -215,11 +220,14 @@ public class ReviewsManager : NetworkBehaviour
     public float decorPoints, hygienePenalty, overallRating, stockPenalty, targDecorPoints;
     public string lowestRating;
     public int reviewHints;
+    // The row of the review last put up.
+    public int shownReviewIndex;
 
     public float GetTargDecorPoints() => targDecorPoints;
     public void CreateReview(int reviewIndex, bool perfectReview, string reviewLevel) =>
         Rpc_SpawnReview(perfectReview, reviewIndex, 0, 0, reviewLevel);
-    public void Rpc_SpawnReview(bool perfectReview, int reviewIndex, int reviewerNameIndex, int stars_, string reviewLevel) { }
+    public void Rpc_SpawnReview(bool perfectReview, int reviewIndex, int reviewerNameIndex, int stars_, string reviewLevel)
+        => shownReviewIndex = reviewIndex;
     public void CheckReviewScoreHint() => reviewHints++;
     public void UpdateStockPenalty() { }
     public void UpdateReviewUI() { }

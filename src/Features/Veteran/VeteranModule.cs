@@ -93,7 +93,7 @@ namespace Overtime.Features.Veteran
         private bool _ledgerKept;         // whether the loaded history is kept in the save
         private int _ledgerSlot = -1;
 
-        private VeteranChoice _tonight;   // the night's resolved answer; Quiet when there is none
+        private VeteranChoice _tonight = Nothing;   // the night's resolved answer; Quiet when there is none
         private int _plannedNight = -1;   // which night _tonight was prepared for, so a re-enter does not re-plan
         private bool _firedTonight;       // the moment actually happened, once only
 

@@ -66,7 +66,7 @@ public class NightTests(PluginFixture plugin)
     [Fact]
     public void A_story_night_everybody_finished_raises_the_hosts_played_to_mark()
     {
-        PlayerPrefs.DeleteKey("OvertimeStory.PlayedTo");
+        Action back = plugin.KeepPlayedTo(forget: true);
         SaveManager.Instance.curDay = 5;
         StoreManager store = StoreManager.Instance;
         store.RPC_ResetCompletedDay();
@@ -76,6 +76,7 @@ public class NightTests(PluginFixture plugin)
         store.RPC_ResetCompletedDay();
 
         Assert.Equal(5, PlayerPrefs.GetInt("OvertimeStory.PlayedTo", 0));
+        back();
     }
 
     [Fact]

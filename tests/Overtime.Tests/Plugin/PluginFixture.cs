@@ -3,6 +3,7 @@ using BepInEx;
 using BepInEx.Logging;
 using Overtime.Config;
 using Overtime.Core;
+using Overtime.Features.Story;
 using Overtime.Host;
 using Overtime.Logic;
 using UnityEngine;
@@ -41,6 +42,31 @@ public sealed class PluginFixture : IDisposable
     /// <summary>Sets a setting through the plugin's own config, for a test that needs it another way.</summary>
     internal void Set(string section, string key, string value) =>
         Assert.True(Config.TrySet(section, key, value, out _), section + " / " + key + " = " + value);
+
+    /// <summary>
+    /// Keeps how far this player has played the story, in the prefs and as the plugin holds it, and
+    /// forgets it when asked; the action returned puts it back.
+    /// </summary>
+    internal Action KeepPlayedTo(bool forget = false)
+    {
+        const string key = "OvertimeStory.PlayedTo";
+        const BindingFlags hidden = BindingFlags.NonPublic | BindingFlags.Instance;
+        object mark = typeof(StoryVarietyModule).GetField("_playedToMark", hidden)!.GetValue(Module<StoryVarietyModule>())!;
+        FieldInfo held = mark.GetType().GetField("_mark", hidden)!;
+        object was = held.GetValue(mark)!;
+        int? stored = PlayerPrefs.HasKey(key) ? PlayerPrefs.GetInt(key) : null;
+        if (forget)
+        {
+            held.SetValue(mark, -1);
+            PlayerPrefs.DeleteKey(key);
+        }
+        return () =>
+        {
+            held.SetValue(mark, was);
+            if (stored == null) PlayerPrefs.DeleteKey(key);
+            else PlayerPrefs.SetInt(key, stored.Value);
+        };
+    }
 
     private object Field(string name) =>
         typeof(Overtime.Plugin).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(Plugin)!;
