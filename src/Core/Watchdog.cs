@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Threading;
+using Overtime.Features.Fixes;
+using Overtime.Features.Polish;
 using Overtime.Logic;
 
 namespace Overtime.Core;
@@ -27,6 +29,7 @@ internal static class Watchdog
     // What the main thread last saw, read by the watching thread when it stalls.
     private static volatile string _scene = string.Empty;
     private static volatile int _night;
+    private static volatile string? _doing;
     private static int _frames;
 
     public static void Start()
@@ -57,6 +60,13 @@ internal static class Watchdog
         _frames++;
         _scene = GameRefs.ActiveSceneName;
         _night = GameRefs.CurrentNight;
+        // What the player is doing takes more reads, so it is taken twice a second at sixty frames.
+        if (_beat % 30 == 1)
+        {
+            var client = ClientPlayer.Instance;
+            _doing = WatchdogReport.Doing(TypingBox.ReadHold(client == null ? null : client.playerMan),
+                TypingBox.Shared.IsOpen, FixesModule.Locks.ScannerUp);
+        }
     }
 
     /// <summary>The closing summary the crash archive writes.</summary>
@@ -83,7 +93,7 @@ internal static class Watchdog
 
             if (now - _lastHeartbeat >= HeartbeatSeconds)
             {
-                double fps = now - _lastHeartbeat > 0 && _lastHeartbeat > 0 ? _frames / (now - _lastHeartbeat) : double.NaN;
+                double fps = Volatile.Read(ref _beat) == 0 ? double.NaN : _frames / (now - _lastHeartbeat);
                 _frames = 0;
                 _lastHeartbeat = now;
                 Diagnostics.Marker(WatchdogReport.Heartbeat(DateTime.Now, now, _scene, _night, fps, GC.GetTotalMemory(false)));
@@ -96,6 +106,7 @@ internal static class Watchdog
     {
         Scene = _scene,
         Night = _night,
+        Doing = _doing,
         Inside = Inside.Now(),
         Breadcrumbs = Diagnostics.Breadcrumbs(),
     };

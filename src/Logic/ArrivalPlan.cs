@@ -29,8 +29,7 @@ public sealed class ArrivalPlan
     {
         if (Arrivals.Count == 0) return "nothing";
         return string.Join(", ", Arrivals.Select(a =>
-            (kindName == null ? "kind " + a.Kind : kindName(a.Kind)) + " "
-            + (pointName == null ? "from point " + a.Point : pointName(a.Point))
+            kindName(a.Kind) + " " + pointName(a.Point)
             + (a.Delay < 0.5 ? " at once" : " after " + a.Delay.ToString("0", CultureInfo.InvariantCulture) + "s")));
     }
 }

@@ -10,9 +10,6 @@ namespace Overtime.Logic;
 /// </summary>
 public static class CarTiming
 {
-    public const int CarTutorialNight = 4;
-    public const int FinaleNight = 13;
-
     /// <summary>How far either way the car may move.</summary>
     public const int MostBeats = 2;
 
@@ -22,7 +19,7 @@ public static class CarTiming
     /// </summary>
     public static int Move(List<string> occurrences, int night, bool endless, ulong nightSeed)
     {
-        if (occurrences == null || endless || night == CarTutorialNight || night >= FinaleNight) return -1;
+        if (occurrences == null || endless || night == RoadsideNights.CarTutorialNight || night >= RoadsideNights.FinaleNight) return -1;
         int vanilla = occurrences.IndexOf(RoadsideNights.Car);
         if (vanilla < 0) return -1;
 

@@ -20,6 +20,4 @@ public sealed class DrawnNpc
     public int OnlyDay { get; init; } = -1;
     public IReadOnlyList<string> MustBeAlive { get; init; } = Array.Empty<string>();
     public IReadOnlyList<string> MustHaveMet { get; init; } = Array.Empty<string>();
-
-    public override string ToString() => Id + (Owner == null ? string.Empty : " (" + Owner + ")");
 }

@@ -17,7 +17,7 @@ public static class LoneFlips
         if (readings == null) return names;
         foreach (var (door, open) in readings)
         {
-            if (!open || door == null || (boarded != null && Contains(boarded, door)) || !seen.Add(door)) continue;
+            if (!open || door == null || (boarded != null && boarded.Contains(door, StringComparer.Ordinal)) || !seen.Add(door)) continue;
             names.Add(door);
         }
         return names;
@@ -34,12 +34,5 @@ public static class LoneFlips
         if (anyPressed) line += " had " + string.Join(", ", pressed!) + " pressed open for them";
         if (anyFailed) line += (anyPressed ? "; " : " ") + "could not have " + string.Join(", ", failed!) + " pressed";
         return line;
-    }
-
-    private static bool Contains(IReadOnlyCollection<string> names, string name)
-    {
-        foreach (string n in names)
-            if (string.Equals(n, name, StringComparison.Ordinal)) return true;
-        return false;
     }
 }

@@ -14,7 +14,6 @@ public sealed class SceneToggle
         Owner = owner;
         Method = method;
         Args = args;
-        Effect = effect;
         NotReplayedBecause = notReplayedBecause;
         Supersedes = checked((byte)supersedes);
     }
@@ -23,7 +22,6 @@ public sealed class SceneToggle
     public SceneToggleOwner Owner { get; }
     public string Method { get; }
     public SceneToggleArgs Args { get; }
-    public string Effect { get; }
     public string? NotReplayedBecause { get; }
     public byte Supersedes { get; }
 

@@ -5,12 +5,9 @@ public readonly struct SlotDay
 {
     public SlotDay(int slot, int day, int gameMode)
     {
-        Slot = slot;
         Day = day;
         GameMode = gameMode;
     }
-
-    public int Slot { get; }
 
     public int Day { get; }
 

@@ -8,8 +8,7 @@ namespace Overtime.Logic;
 
 /// <summary>
 /// The veteran moments a save has had, one per night at most, kept in the save so a moment is
-/// had once. A record for another save reads as empty; a record that cannot be read reads as
-/// empty and says so in WasCorrupt.
+/// had once. A record for another save, or one that cannot be read, reads as empty.
 /// </summary>
 public sealed class VeteranLedger
 {
@@ -18,15 +17,12 @@ public sealed class VeteranLedger
 
     private readonly SortedDictionary<int, string> _nights = new();
 
-    private VeteranLedger(int saveSeed, bool wasCorrupt)
+    private VeteranLedger(int saveSeed)
     {
         SaveSeed = saveSeed;
-        WasCorrupt = wasCorrupt;
     }
 
     public int SaveSeed { get; }
-
-    public bool WasCorrupt { get; }
 
     /// <summary>Moments recorded.</summary>
     public int Count => _nights.Count;
@@ -34,7 +30,7 @@ public sealed class VeteranLedger
     /// <summary>The night of the last moment, 0 for none.</summary>
     public int LastNight => _nights.Count == 0 ? 0 : _nights.Keys.Max();
 
-    public static VeteranLedger Empty(int saveSeed) => new(saveSeed, false);
+    public static VeteranLedger Empty(int saveSeed) => new(saveSeed);
 
     public static VeteranLedger Decode(string? text, int saveSeed)
     {
@@ -46,7 +42,7 @@ public sealed class VeteranLedger
             || !lines[1].StartsWith("save\t", StringComparison.Ordinal)
             || !int.TryParse(lines[1].Substring(5), NumberStyles.Integer, CultureInfo.InvariantCulture, out int save))
         {
-            return new VeteranLedger(saveSeed, true);
+            return Empty(saveSeed);
         }
 
         var ledger = Empty(saveSeed);
@@ -60,7 +56,7 @@ public sealed class VeteranLedger
                 || !int.TryParse(f[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out int night)
                 || night < 1 || f[2].Length == 0 || ledger._nights.ContainsKey(night))
             {
-                return new VeteranLedger(saveSeed, true);
+                return Empty(saveSeed);
             }
             ledger._nights[night] = f[2];
         }

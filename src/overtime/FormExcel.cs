@@ -9,26 +9,17 @@ namespace overtime {
   /// writes its workbook to the Downloads folder.
   /// </summary>
   public class FormExcel : Form {
-    private Button buttonTsuki;
-    private Button buttonTsukiGou;
-    private Button buttonNen;
-    private Button buttonClose;
-    private Label labelMsg;
-
     public FormExcel() {
       Text = "結果出力";
       FormBorderStyle = FormBorderStyle.FixedDialog;
       StartPosition = FormStartPosition.CenterParent;
       MaximizeBox = false;
       MinimizeBox = false;
-      ClientSize = new Size(300, 210);
-      buttonTsuki = NewButton("buttonTsuki", "月報（運転者）", 15, (s, e) => Run(m => m.ExportTsuki(), true));
-      buttonTsukiGou = NewButton("buttonTsukiGou", "月報一覧", 55, (s, e) => Run(m => m.ExportTsukiGou(), false));
-      buttonNen = NewButton("buttonNen", "年報一覧", 95, (s, e) => Run(m => m.ExportNen(), false));
-      buttonClose = NewButton("buttonClose", "閉じる", 135, (s, e) => Close());
-      labelMsg = new Label { Name = "labelMsg", Location = new Point(20, 178), Size = new Size(260, 20), ForeColor = Color.Red };
-      Controls.Add(labelMsg);
-      CancelButton = buttonClose;
+      ClientSize = new Size(300, 180);
+      NewButton("buttonTsuki", "月報（運転者）", 15, (s, e) => Run(m => m.ExportTsuki()));
+      NewButton("buttonTsukiGou", "月報一覧", 55, (s, e) => Run(m => m.ExportTsukiGou()));
+      NewButton("buttonNen", "年報一覧", 95, (s, e) => Run(m => m.ExportNen()));
+      CancelButton = NewButton("buttonClose", "閉じる", 135, (s, e) => Close());
     }
 
     private Button NewButton(string name, string text, int top, EventHandler click) {
@@ -38,15 +29,8 @@ namespace overtime {
       return b;
     }
 
-    private void Run(Action<OverTime> export, bool needsDriver) {
-      labelMsg.Text = "";
-      OverTime main = Application.OpenForms.OfType<OverTime>().FirstOrDefault();
-      if (main == null) return;
-      if (needsDriver && !main.DriverChosen) {
-        labelMsg.Text = "運転者を選択して下さい。";
-        return;
-      }
-      export(main);
+    private void Run(Action<OverTime> export) {
+      export(Application.OpenForms.OfType<OverTime>().First());
     }
   }
 }

@@ -2,7 +2,7 @@ using System.Drawing;
 using System.Windows.Forms;
 
 namespace overtime {
-  /// <summary>使い方: how the sheet is used. The string names a heading to open at; "" opens at the top.</summary>
+  /// <summary>使い方: how the sheet is used. The one caller passes "" (the top), so the string is not read.</summary>
   public class Help : Form {
     private const string Usage =
       "【使い方】\r\n" +
@@ -22,21 +22,13 @@ namespace overtime {
       "【結果出力】\r\n" +
       "月報・月報一覧・年報一覧の Excel ファイルをダウンロードフォルダーに作成します。\r\n";
 
-    private TextBox textBoxHelp;
-
     public Help(string topic) {
       Text = "使い方";
       ClientSize = new Size(640, 420);
-      textBoxHelp = new TextBox {
+      Controls.Add(new TextBox {
         Name = "textBoxHelp", Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical,
         Dock = DockStyle.Fill, Text = Usage
-      };
-      Controls.Add(textBoxHelp);
-      int at = string.IsNullOrEmpty(topic) ? -1 : Usage.IndexOf(topic);
-      if (at >= 0) {
-        textBoxHelp.Select(at, topic.Length);
-        textBoxHelp.ScrollToCaret();
-      }
+      });
     }
   }
 }

@@ -175,11 +175,9 @@ namespace overtime {
       return t > 0 ? Total(t) : "";
     }
 
-    /// <summary>The total divided by n (given as text), to the nearest minute, as "H:MM"; "" when there is nothing to share.</summary>
+    /// <summary>The total divided by n (given as text), to the nearest minute, as "H:MM"; "" when it comes to 0.</summary>
     public string CalcTimeAve(string total, string n) {
-      int? t = Minutes(total);
-      if (t == null || !int.TryParse(n, out int c) || c <= 0) return "";
-      int ave = (int)Math.Round((double)t.Value / c, MidpointRounding.AwayFromZero);
+      int ave = (int)Math.Round((Minutes(total) ?? 0) / double.Parse(n), MidpointRounding.AwayFromZero);
       return ave > 0 ? Total(ave) : "";
     }
 

@@ -3,9 +3,6 @@ using System;
 namespace overtime {
   /// <summary>The three report handlers, as 結果出力 (FormExcel) runs them.</summary>
   public partial class OverTime {
-    /// <summary>月報 needs a driver chosen in the combo.</summary>
-    internal bool DriverChosen => comboBoxUid.SelectedIndex >= 0 && comboBoxUid.SelectedValue != null;
-
     internal void ExportTsuki() => buttonTsukiExcel_Click(this, EventArgs.Empty);
 
     internal void ExportTsukiGou() => buttonTsukiGouExcel_Click(this, EventArgs.Empty);

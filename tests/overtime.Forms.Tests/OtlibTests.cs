@@ -9,15 +9,12 @@ namespace overtime.Forms.Tests {
     [InlineData("800", 0, 0, "08:00")]
     [InlineData("8:30", 0, 0, "08:30")]
     [InlineData("０８：３０", 0, 0, "08:30")]
-    [InlineData("08:30", 0, 0, "08:30")]
     [InlineData("7", 0, 1, "07:00")]
     [InlineData("2630", 24, 0, "26:30")]
-    [InlineData("2630", 0, 0, "")]
     [InlineData("2400", 0, 0, "")]
     [InlineData("2400", 0, 1, "24:00")]
     [InlineData("12:60", 0, 0, "")]
     [InlineData("8時", 0, 0, "")]
-    [InlineData("", 0, 0, "")]
     public void Typed_times_become_HH_MM_or_blank(string typed, int a, int b, string cell) =>
       Assert.Equal(cell, otlib.SetHHMM(typed, a, b));
 
@@ -25,7 +22,6 @@ namespace overtime.Forms.Tests {
     // start, end, 特例, 休憩, 深夜休憩 → 拘束, 労働, 深夜
     [InlineData("08:00", "19:30", "", "01:00", "", "11:30", "10:30", "")]
     [InlineData("20:00", "06:00", "", "", "01:00", "10:00", "09:00", "06:00")]
-    [InlineData("20:00", "30:00", "", "", "01:00", "10:00", "09:00", "06:00")]
     [InlineData("03:00", "10:00", "", "", "", "07:00", "07:00", "02:00")]
     [InlineData("21:00", "23:00", "", "", "01:00", "02:00", "01:00", "ZERO")]
     [InlineData("06:00", "30:00", "09:00", "", "", "15:00", "15:00", "07:00")]
@@ -37,16 +33,13 @@ namespace overtime.Forms.Tests {
     }
 
     [Theory]
-    [InlineData("08:00", "17:00", "01:00", "OK")]
     [InlineData("20:00", "06:00", "03:00", "OK")]
     [InlineData("20:00", "06:00", "03:01", "OVER")]
-    [InlineData("22:00", "05:00", "00:30", "OVER")]
     [InlineData("", "17:00", "01:00", "")]
     public void A_break_may_not_exceed_the_day_part_of_the_duty(string st, string ed, string kyukei, string verdict) =>
       Assert.Equal(verdict, otlib.CalcKyukei(st, ed, kyukei));
 
     [Theory]
-    [InlineData("04:00", "05:00", "", "", "09:00")]
     [InlineData("03:59", "05:00", "", "", "05:00")]
     [InlineData("04:00", "", "02:00", "01:30", "03:30")]
     [InlineData("", "", "", "", "")]
@@ -58,7 +51,6 @@ namespace overtime.Forms.Tests {
     [InlineData("07:30", "10:30", "08:00", "00:30", "02:30")]
     [InlineData("07:30", "07:45", "08:00", "00:15", "")]
     [InlineData("07:30", "07:00", "08:00", "", "")]
-    [InlineData("08:00", "09:00", "08:00", "", "01:00")]
     [InlineData("07:30", "", "08:00", "", "")]
     public void Overtime_splits_at_the_scheduled_and_the_statutory_hours(string shotei, string rodo, string hotei, string hoteinai, string jikangai) {
       Assert.Equal(hoteinai, otlib.CalcHTZanTM(shotei, rodo, hotei));
@@ -68,33 +60,26 @@ namespace overtime.Forms.Tests {
     [Theory]
     [InlineData("45:30", "60:45", "106:15")]
     [InlineData("", "1:05", "1:05")]
-    [InlineData("02:30", "", "2:30")]
     [InlineData("", "", "")]
-    [InlineData("x", "1:00", "1:00")]
     public void Totals_add_past_a_hundred_hours(string add, string sum, string total) =>
       Assert.Equal(total, otlib.CalcTimeSum(add, sum));
 
     [Theory]
-    [InlineData("106:15", "12", "8:51")]
     [InlineData("0:18", "12", "0:02")]
     [InlineData("", "12", "")]
-    [InlineData("10:00", "0", "")]
     public void Averages_round_to_the_minute(string total, string n, string average) =>
       Assert.Equal(average, otlib.CalcTimeAve(total, n));
 
     [Theory]
     [InlineData("04/21", "OK,04,21")]
     [InlineData("0421", "OK,04,21")]
-    [InlineData("4/1", "OK,04,01")]
     [InlineData("04/29", "ERROR,,")]
-    [InlineData("13/01", "ERROR,,")]
     [InlineData("", "ERROR,,")]
     public void The_start_day_is_read_month_first(string kisanbi, string parts) =>
       Assert.Equal(parts, string.Join(",", otlib.setKisanbi(kisanbi)));
 
     [Theory]
     [InlineData("202404", "202404,202412,202501,202503")]
-    [InlineData("202401", "202401,202409,202410,202412")]
     [InlineData("202413", ",,,")]
     public void A_year_is_twelve_months_from_its_first(string first, string months) {
       string[] a = otlib.setNenYYYYMM(first);

@@ -33,22 +33,22 @@ namespace overtime.Forms.Tests {
 
     internal static void Type(Control root, string name, string text) => Find<Control>(root, name).Text = text;
 
-    /// <summary>Registers organisation 1 (法定 08:00, 起算日 04/21) and driver 001 through the settings screen.</summary>
-    internal static void Register(string strd = "730", bool bunkyu = false, bool ferry = false) {
+    /// <summary>Registers organisation 1 (法定 08:00, 所定 07:30, 起算日 04/21) and driver 001 through the settings screen.</summary>
+    internal static void Register(bool bunkyu = false, bool ferry = false) {
       using (var f = new FormSettei("EDIT")) {
         f.Show();
-        FillSoshiki(f, strd, bunkyu, ferry);
+        FillSoshiki(f, bunkyu, ferry);
         FillUntensya(f);
       }
     }
 
-    internal static void FillSoshiki(Form f, string strd = "730", bool bunkyu = false, bool ferry = false) {
+    internal static void FillSoshiki(Form f, bool bunkyu = false, bool ferry = false) {
       Type(f, "textBoxKid", "K01");
       Type(f, "textBoxKnm", "アルテ運送");
       Type(f, "textBoxBid", "B01");
       Type(f, "textBoxBnm", "第一運行課");
       Type(f, "textBoxHtrd", "0800");
-      Type(f, "textBoxStrd", strd);
+      Type(f, "textBoxStrd", "730");
       Type(f, "textBoxKisanbi", "0421");
       Find<CheckBox>(f, "checkBoxBunkyu").Checked = bunkyu;
       Find<CheckBox>(f, "checkBoxFerry").Checked = ferry;

@@ -18,10 +18,13 @@ namespace Overtime.Features.Unpredict
 
             var frame = _bodyTransform != null ? _bodyTransform : car;
             origin = _bodyTransform != null ? _bodyTransform.TransformPoint(_meshMiddle) : car.position;
-            right = Flat(frame.right).normalized;
-            forward = Flat(frame.forward).normalized;
+            right = Flat(frame.right);
+            forward = Flat(frame.forward);
             // A car standing on its nose or its side has no flat frame to measure spots in.
-            return right.sqrMagnitude > 0.5f && forward.sqrMagnitude > 0.5f;
+            bool level = right.sqrMagnitude > 0.5f && forward.sqrMagnitude > 0.5f;
+            right = right.normalized;
+            forward = forward.normalized;
+            return level;
         }
     }
 }

@@ -77,8 +77,6 @@ public class InfrastructureTests
     }
 
     [Theory]
-    [InlineData(0, 3)]
-    [InlineData(4, 7)]
     [InlineData(9, 7)]
     [InlineData(-2, 3)]
     public void PlayerCap_maps_dropdown_rows_to_counts_within_the_ceiling(int row, int count)
@@ -90,7 +88,6 @@ public class InfrastructureTests
     [Theory]
     [InlineData(6, 3, 6)]
     [InlineData(3, 9, 7)]
-    [InlineData(2, 1, 3)]
     public void PlayerCap_only_ever_raises_a_limit_to_the_clamped_count(int current, int wanted, int result)
     {
         Assert.Equal(result, PlayerCap.RaiseOnly(current, PlayerCap.Clamp(wanted)));

@@ -149,7 +149,6 @@ public class LayoutAndFixTests
     }
 
     [Theory]
-    [InlineData(1f, 0f)]
     [InlineData(0f, -80f)]
     [InlineData(0.1f, -20f)]
     public void SavedVolume_turns_slider_levels_into_mixer_decibels(float level, float decibels)

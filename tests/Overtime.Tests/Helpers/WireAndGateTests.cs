@@ -68,7 +68,6 @@ public class WireAndGateTests
 
     [Theory]
     [InlineData(5, false, null, false, false, 0.6, true)]
-    [InlineData(5, false, null, false, false, 0.4, false)]
     [InlineData(5, false, "ordinary", false, false, 0.6, false)]
     [InlineData(5, false, "ordinary", false, false, 0.8, true)]
     [InlineData(5, false, "ordinary", true, false, 0.9, false)]

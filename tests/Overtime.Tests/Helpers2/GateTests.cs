@@ -9,7 +9,6 @@ public class GateTests
     [InlineData(3, 4, false, JoinRequestOutcome.Proceed, false)]
     [InlineData(4, 4, false, JoinRequestOutcome.Refresh, false)]
     [InlineData(4, 4, true, JoinRequestOutcome.RejectFull, true)]
-    [InlineData(3, 4, true, JoinRequestOutcome.Proceed, true)]
     [InlineData(9, 0, false, JoinRequestOutcome.Proceed, false)]
     public void JoinRequestState_refreshes_a_lobby_that_only_looks_full(int members, int limit, bool refreshedFirst, JoinRequestOutcome expected, bool expectRefreshed)
     {

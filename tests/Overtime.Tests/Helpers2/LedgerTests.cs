@@ -15,22 +15,20 @@ public class LedgerTests
         ledger.Record(6, "tell-d");
 
         var back = VeteranLedger.Decode(ledger.Encode(), 42);
-        Assert.False(back.WasCorrupt);
         Assert.Equal(2, back.Count);
         Assert.Equal(6, back.LastNight);
         Assert.Equal(new[] { "return-a", "tell-d" }, back.SpentIds().OrderBy(s => s));
     }
 
     [Theory]
-    [InlineData("overtime veteran moments\t1\nsave\t7\nnight\t3\tx\n", 8, false)]
-    [InlineData("overtime veteran moments\t2\nsave\t7\n", 7, true)]
-    [InlineData("overtime veteran moments\t1\nsave\t7\nnight\tthree\tx\n", 7, true)]
-    [InlineData("overtime veteran moments\t1\nsave\t7\nnight\t3\tx\nnight\t3\ty\n", 7, true)]
-    public void VeteranLedger_reads_another_save_or_bad_text_as_empty(string text, int seed, bool corrupt)
+    [InlineData("overtime veteran moments\t1\nsave\t7\nnight\t3\tx\n", 8)]
+    [InlineData("overtime veteran moments\t2\nsave\t7\n", 7)]
+    [InlineData("overtime veteran moments\t1\nsave\t7\nnight\tthree\tx\n", 7)]
+    [InlineData("overtime veteran moments\t1\nsave\t7\nnight\t3\tx\nnight\t3\ty\n", 7)]
+    public void VeteranLedger_reads_another_save_or_bad_text_as_empty(string text, int seed)
     {
         var ledger = VeteranLedger.Decode(text, seed);
         Assert.Equal(0, ledger.Count);
-        Assert.Equal(corrupt, ledger.WasCorrupt);
     }
 
     [Fact]

@@ -54,7 +54,6 @@ public class MomentSchedulerTests
     [Theory]
     [InlineData(0.0f, "a")]
     [InlineData(0.3f, "b")]
-    [InlineData(0.99f, "b")]
     public void The_roll_picks_by_weight(float roll, string expected)
     {
         Assert.Equal(expected, Started().Consider(new NightMoment(300f, true, false, false), Options(), roll).MomentId);

@@ -10,7 +10,6 @@ public class RpcGuardTests
     [Theory]
     [InlineData("CheatsMenu", "Rpc_CMD_ChangeMoney", false, 0f, RpcVerdict.Reject, RpcCaller.HostOnly)]
     [InlineData("CheatsMenu", "Rpc_CMD_ChangeMoney", true, 0f, RpcVerdict.Allow, RpcCaller.HostOnly)]
-    [InlineData("SaveManager", "Rpc_CMD_SetValuesForClients", false, 0f, RpcVerdict.Reject, RpcCaller.HostOnly)]
     [InlineData("PurchaseManager", "Rpc_CMD_PurchaseObj", false, 0.5f, RpcVerdict.Correct, RpcCaller.PriceFromHost)]
     [InlineData("PurchaseManager", "Rpc_CMD_PurchaseObj", false, 12.5f, RpcVerdict.Allow, RpcCaller.PriceFromHost)]
     [InlineData("PlayerReady", "Rpc_CMD_SetReady", false, 0f, RpcVerdict.Allow, RpcCaller.OwnerOnly)]

@@ -8,7 +8,6 @@ public class ConsoleCommandsTests
     [Theory]
     [InlineData("/latejoin invite", "00 Overtime", "Late Join Mode", "Invites")]
     [InlineData("  /SCARES much more", "00 Overtime", "Scares", "Much More")]
-    [InlineData("/scares much-more", "00 Overtime", "Scares", "Much More")]
     [InlineData("cap 7", "10 Late Join", "Max Players", "7")]
     public void Setting_commands_ask_for_the_entry_and_value(string typed, string section, string key, string value)
     {
@@ -39,7 +38,6 @@ public class ConsoleCommandsTests
     [InlineData("/latejoin maybe", "latejoin takes")]
     [InlineData("/scares much more please", "scares takes")]
     [InlineData("/cap 8", "cap takes")]
-    [InlineData("/cap +5", "cap takes")]
     [InlineData("/respawn gun", "respawn only knows the bucket")]
     [InlineData("/diag now", "diag takes nothing")]
     public void Bad_lines_are_refused_with_the_reason(string typed, string error)

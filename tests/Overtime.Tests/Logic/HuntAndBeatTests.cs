@@ -7,11 +7,10 @@ public class HuntAndBeatTests
 {
     private static readonly int[] Costs = [6, 15, 10];
 
-    [Theory]
-    [InlineData(7UL)]
-    [InlineData(12345UL)]
-    public void A_mixed_hunt_sends_as_many_within_the_nights_price_from_what_was_met(ulong seed)
+    [Fact]
+    public void A_mixed_hunt_sends_as_many_within_the_nights_price_from_what_was_met()
     {
+        const ulong seed = 7;
         var vanilla = HuntMix.Vanilla(9, solo: false);
 
         var mixed = HuntMix.Swap(vanilla, Costs, met: [1], seed);

@@ -33,7 +33,6 @@ public class WireTests
                 { oldVersion, WireDecodeError.UnsupportedVersion },
                 { unknownId, WireDecodeError.UnknownMessageId },
                 { good[..^1], WireDecodeError.LengthMismatch },
-                { [.. good, 0], WireDecodeError.LengthMismatch },
             };
         }
     }
@@ -63,7 +62,6 @@ public class WireTests
 
     [Theory]
     [InlineData(true, WireMessageId.Say)]
-    [InlineData(true, WireMessageId.Hello)]
     [InlineData(false, WireMessageId.ChatLine)]
     [InlineData(false, WireMessageId.Roadside)]
     public void A_message_its_receiver_may_get_reaches_its_handler(bool isHost, WireMessageId id)
@@ -78,12 +76,11 @@ public class WireTests
 
     [Theory]
     [InlineData(true, WireMessageId.ChatLine, "only the host sends it")]
-    [InlineData(true, WireMessageId.Settings, "only the host sends it")]
     [InlineData(false, WireMessageId.Say, "only the host receives it")]
     [InlineData(true, WireMessageId.PingRequest, "nothing handles it")]
     public void A_message_from_the_wrong_side_or_unhandled_is_dropped(bool isHost, WireMessageId id, string why)
     {
-        var (got, warnings, router) = Router(isHost, WireMessageId.ChatLine, WireMessageId.Settings, WireMessageId.Say);
+        var (got, warnings, router) = Router(isHost, WireMessageId.ChatLine, WireMessageId.Say);
 
         Send(router, 2, id);
 

@@ -45,6 +45,7 @@ public class CallsAndRoadsideTests(PluginFixture plugin)
         JSONAccess.Instance.LoadCategoryFromText("DIALOGUE");
         CurrentDayManager day = CurrentDayManager.Instance;
         Telephone phone = Telephone.Instance;
+        (int night, int saved) = (day.curDay, SaveManager.Instance.curDay);
         SaveManager.Instance.curDay = day.curDay = 9;
         try
         {
@@ -67,6 +68,7 @@ public class CallsAndRoadsideTests(PluginFixture plugin)
             day.curOccurrence = 0;
             PlayerPrefs.DeleteKey(first);
             PlayerPrefs.DeleteKey(second);
+            (day.curDay, SaveManager.Instance.curDay) = (night, saved);
         }
     }
 
@@ -77,6 +79,7 @@ public class CallsAndRoadsideTests(PluginFixture plugin)
         plugin.Set("00 Overtime", "Solo Story Variety", "Full");
         CurrentDayManager day = CurrentDayManager.Instance;
         ChaseWhenNear chase = ChaseWhenNear.Instance;
+        (int night, int saved) = (day.curDay, SaveManager.Instance.curDay);
         SaveManager.Instance.curDay = day.curDay = 1;
         int completed = day.occurrencesCompleted;
         try
@@ -96,7 +99,8 @@ public class CallsAndRoadsideTests(PluginFixture plugin)
             FusionNetworkManager.Instance.OnSceneLoadDone(StandInWorld.Runner);
             plugin.Set("00 Overtime", "Story Variety", "Auto");
             plugin.Set("00 Overtime", "Solo Story Variety", "Auto");
-            foreach (string key in new[] { "Dry", "DryBefore", "Counted" }) PlayerPrefs.DeleteKey("OvertimeRoadside." + key);
+            foreach (string key in new[] { "Dry", "DryBefore", "Counted", "Nights" + SaveManager.CurrentSaveSlot }) PlayerPrefs.DeleteKey("OvertimeRoadside." + key);
+            (day.curDay, SaveManager.Instance.curDay) = (night, saved);
         }
     }
 
@@ -108,7 +112,7 @@ public class CallsAndRoadsideTests(PluginFixture plugin)
         CurrentDayManager day = CurrentDayManager.Instance;
         day.crawlingDentist = new GameObject("Crawling Dentist");
         day.crawlingDentist.SetActive(false);
-        int seed = SaveManager.Instance.seed;
+        (int seed, int dayWas, int saved) = (SaveManager.Instance.seed, day.curDay, SaveManager.Instance.curDay);
         SaveManager.Instance.seed = 0;
         try
         {
@@ -131,7 +135,7 @@ public class CallsAndRoadsideTests(PluginFixture plugin)
         finally
         {
             UnityEngine.Object.Destroy(day.crawlingDentist);
-            SaveManager.Instance.seed = seed;
+            (SaveManager.Instance.seed, day.curDay, SaveManager.Instance.curDay) = (seed, dayWas, saved);
             day.listOfOccurrences.Clear();
             day.curOccurrence = 0;
             plugin.Set("00 Overtime", "Story Variety", "Auto");

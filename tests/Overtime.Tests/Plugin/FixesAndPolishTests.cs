@@ -27,10 +27,13 @@ public class FixesAndPolishTests
         Camera.main.transform.position = new Vector3(0, 1.5f, 0);
         StunMine mine = Stage.Make<StunMine>(StandInWorld.Runner.LocalPlayer, new Vector3(0, 1.5f, 3));
         mine.gameObject.AddComponent<Collider>();
+        int held = local.inventoryMan.holdingIndex;
         local.inventoryMan.holdingIndex = 54;
 
         Stage.Frames(60, local.inventoryMan.CleanSpillHose);
 
+        local.inventoryMan.holdingIndex = held;
+        UnityEngine.Object.Destroy(mine.gameObject);
         Assert.True(mine.caught);
     }
 

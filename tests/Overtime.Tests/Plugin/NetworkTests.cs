@@ -100,7 +100,8 @@ public class NetworkTests(PluginFixture plugin)
     public unsafe void An_rpc_sent_for_one_player_goes_to_that_player_only()
     {
         SimulationMessage? left = null;
-        Runner.RpcSent += message => left = message;
+        Action<SimulationMessage> keep = message => left = message;
+        Runner.RpcSent += keep;
 
         int sent = LoneRpcModule.ToOne(Stage.Guest, () =>
         {
@@ -108,6 +109,7 @@ public class NetworkTests(PluginFixture plugin)
             Runner.SendRpc(&message);
         });
 
+        Runner.RpcSent -= keep;
         Assert.Equal(1, sent);
         Assert.Equal(Stage.Guest, left!.Value.Target);
     }

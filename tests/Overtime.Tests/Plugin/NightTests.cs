@@ -15,10 +15,11 @@ public class NightTests(PluginFixture plugin)
     {
         plugin.Set("70 Polish", "Skip Tutorials", "Always");
         plugin.Set("70 Polish", "Solo Skip Tutorials", "Always");
+        int night = CurrentDayManager.Instance.curDay;
         CurrentDayManager.Instance.curDay = 4;
+        Car car = Stage.Make<Car>();
         try
         {
-            Stage.Make<Car>();
             Stage.Frames(1);
 
             CarTutorialManager tutorial = CarTutorialManager.Instance;
@@ -26,6 +27,8 @@ public class NightTests(PluginFixture plugin)
         }
         finally
         {
+            CurrentDayManager.Instance.curDay = night;
+            UnityEngine.Object.Destroy(car.gameObject);
             plugin.Set("70 Polish", "Skip Tutorials", "Returning Players");
             plugin.Set("70 Polish", "Solo Skip Tutorials", "Returning Players");
         }
@@ -67,27 +70,36 @@ public class NightTests(PluginFixture plugin)
     public void A_story_night_everybody_finished_raises_the_hosts_played_to_mark()
     {
         Action back = plugin.KeepPlayedTo(forget: true);
+        int night = SaveManager.Instance.curDay;
         SaveManager.Instance.curDay = 5;
         StoreManager store = StoreManager.Instance;
         store.RPC_ResetCompletedDay();
         store.amountOfCompletions = store.playerMans.Count - 1;
+        try
+        {
+            store.Rpc_CMD_AnotherPlayerCompleted();
+            store.RPC_ResetCompletedDay();
 
-        store.Rpc_CMD_AnotherPlayerCompleted();
-        store.RPC_ResetCompletedDay();
-
-        Assert.Equal(5, PlayerPrefs.GetInt("OvertimeStory.PlayedTo", 0));
-        back();
+            Assert.Equal(5, PlayerPrefs.GetInt("OvertimeStory.PlayedTo", 0));
+        }
+        finally
+        {
+            back();
+            SaveManager.Instance.curDay = night;
+        }
     }
 
     [Fact]
     public void The_host_plans_the_night_when_it_is_set_up()
     {
         CurrentDayManager day = CurrentDayManager.Instance;
+        int night = day.curDay;
         day.curDay = 6;
 
         day.SetUpDay();
 
         Assert.Equal(6, NightPlanModule.PlanFor(day)!.Night);
+        day.curDay = night;
     }
 
     [Fact]
@@ -114,6 +126,7 @@ public class NightTests(PluginFixture plugin)
     [Fact]
     public void A_customer_shot_on_a_story_night_goes_in_the_saves_book_when_the_night_ends()
     {
+        int night = SaveManager.Instance.curDay;
         SaveManager.Instance.curDay = 7;
         FusionNetworkManager.Instance.OnSceneLoadDone(StandInWorld.Runner);
         var customer = Stage.Make<StoreBrowseBehaviour>(StandInWorld.Runner.LocalPlayer);
@@ -126,6 +139,8 @@ public class NightTests(PluginFixture plugin)
         body.Rpc_Die();
         store.Rpc_CMD_AnotherPlayerCompleted();
         store.RPC_ResetCompletedDay();
+        SaveManager.Instance.curDay = night;
+        UnityEngine.Object.Destroy(customer.gameObject);
 
         Assert.Contains(plugin.Module<ConsequencesModule>().Book()!.On(7), e => e.Kind == Consequence.HumanKilled);
     }
@@ -135,10 +150,13 @@ public class NightTests(PluginFixture plugin)
     {
         plugin.Set("00 Overtime", "Story Variety", "Full");
         plugin.Set("00 Overtime", "Solo Story Variety", "Full");
-        CurrentDayManager.Instance.curDay = 8;
+        CurrentDayManager day = CurrentDayManager.Instance;
+        (int night, int saved) = (day.curDay, SaveManager.Instance.curDay);
+        day.curDay = SaveManager.Instance.curDay = 8;
+        day.SetUpDay();
+        var customer = Stage.Make<StoreBrowseBehaviour>(StandInWorld.Runner.LocalPlayer);
         try
         {
-            var customer = Stage.Make<StoreBrowseBehaviour>(StandInWorld.Runner.LocalPlayer);
             customer.patienceCanvas = new GameObject("Patience Canvas");
             new GameObject("Bar").AddComponent<UnityEngine.UI.Image>().transform.SetParent(customer.patienceCanvas.transform);
 
@@ -148,6 +166,8 @@ public class NightTests(PluginFixture plugin)
         }
         finally
         {
+            (day.curDay, SaveManager.Instance.curDay) = (night, saved);
+            UnityEngine.Object.Destroy(customer.gameObject);
             plugin.Set("00 Overtime", "Story Variety", "Auto");
             plugin.Set("00 Overtime", "Solo Story Variety", "Auto");
         }
@@ -157,6 +177,7 @@ public class NightTests(PluginFixture plugin)
     public void Once_the_night_has_warmed_up_a_shipped_scare_is_sent_again()
     {
         CurrentDayManager day = CurrentDayManager.Instance;
+        (int night, int beat, GameObject ambulance) = (day.curDay, day.curOccurrence, day.ambulance);
         day.curDay = 5;
         day.ambulance = new GameObject("Ambulance");
         day.ambulance.SetActive(false);
@@ -165,6 +186,9 @@ public class NightTests(PluginFixture plugin)
 
         day.PlayNextOccurence();
 
-        Assert.True(day.ambulance.activeSelf);
+        bool sent = day.ambulance.activeSelf;
+        UnityEngine.Object.Destroy(day.ambulance);
+        (day.curDay, day.curOccurrence, day.ambulance) = (night, beat, ambulance);
+        Assert.True(sent);
     }
 }

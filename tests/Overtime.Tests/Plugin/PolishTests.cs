@@ -74,6 +74,7 @@ public class PolishTests(PluginFixture plugin)
     public void A_notice_that_borrowed_the_objective_line_gives_the_games_objective_back()
     {
         StoreManager store = StoreManager.Instance;
+        var was = (store.objectiveCanvas, store.objectiveText);
         store.objectiveCanvas = new GameObject("Objective Canvas");
         store.objectiveText = new GameObject("Objective").AddComponent<TMPro.TextMeshProUGUI>();
         store.NewObjective("Objectives", "Stock the shelves");
@@ -82,6 +83,10 @@ public class PolishTests(PluginFixture plugin)
         Assert.Equal("The lights are out", store.objectiveText.text);
         ObjectiveLineModule.Release("a test notice");
 
-        Assert.Equal("Stock the shelves", store.objectiveText.text);
+        string back = store.objectiveText.text;
+        UnityEngine.Object.Destroy(store.objectiveCanvas);
+        UnityEngine.Object.Destroy(store.objectiveText.gameObject);
+        (store.objectiveCanvas, store.objectiveText) = was;
+        Assert.Equal("Stock the shelves", back);
     }
 }

@@ -8,9 +8,9 @@ namespace Overtime.Tests.Plugin;
 [Collection("Plugin")]
 public class SettingsTests(PluginFixture plugin)
 {
-    private static OvertimeConfig Bound(string? fileText, out string path)
+    private OvertimeConfig Bound(string? fileText, out string path)
     {
-        path = Path.Combine(Path.GetTempPath(), "overtime-settings-" + Guid.NewGuid().ToString("N") + ".cfg");
+        path = Path.Combine(plugin.Root, "settings-" + Guid.NewGuid().ToString("N") + ".cfg");
         if (fileText != null) File.WriteAllText(path, fileText);
         var config = new OvertimeConfig();
         config.Bind(new ConfigFile(path, false));
