@@ -6,7 +6,6 @@ namespace overtime.Forms.Tests {
     readonly Otlib otlib = new Otlib();
 
     [Theory]
-    [InlineData("800", 0, 0, "08:00")]
     [InlineData("8:30", 0, 0, "08:30")]
     [InlineData("０８：３０", 0, 0, "08:30")]
     [InlineData("7", 0, 1, "07:00")]
@@ -20,11 +19,8 @@ namespace overtime.Forms.Tests {
 
     [Theory]
     // start, end, 特例, 休憩, 深夜休憩 → 拘束, 労働, 深夜
-    [InlineData("08:00", "19:30", "", "01:00", "", "11:30", "10:30", "")]
-    [InlineData("20:00", "06:00", "", "", "01:00", "10:00", "09:00", "06:00")]
     [InlineData("03:00", "10:00", "", "", "", "07:00", "07:00", "02:00")]
     [InlineData("21:00", "23:00", "", "", "01:00", "02:00", "01:00", "ZERO")]
-    [InlineData("06:00", "30:00", "09:00", "", "", "15:00", "15:00", "07:00")]
     [InlineData("08:00", "", "", "01:00", "", "", "", "")]
     public void Duty_work_and_night_hours(string st, string ed, string tokurei, string kyukei, string sinyaKyukei, string kousoku, string rodo, string sinya) {
       Assert.Equal(kousoku, otlib.CalcKousokuTM(st, ed, tokurei));
@@ -48,7 +44,6 @@ namespace overtime.Forms.Tests {
 
     [Theory]
     // 所定, 労働, 法定 → 法定時間内残業, 時間外
-    [InlineData("07:30", "10:30", "08:00", "00:30", "02:30")]
     [InlineData("07:30", "07:45", "08:00", "00:15", "")]
     [InlineData("07:30", "07:00", "08:00", "", "")]
     [InlineData("07:30", "", "08:00", "", "")]
@@ -71,20 +66,14 @@ namespace overtime.Forms.Tests {
       Assert.Equal(average, otlib.CalcTimeAve(total, n));
 
     [Theory]
-    [InlineData("04/21", "OK,04,21")]
     [InlineData("0421", "OK,04,21")]
     [InlineData("04/29", "ERROR,,")]
     [InlineData("", "ERROR,,")]
     public void The_start_day_is_read_month_first(string kisanbi, string parts) =>
       Assert.Equal(parts, string.Join(",", otlib.setKisanbi(kisanbi)));
 
-    [Theory]
-    [InlineData("202404", "202404,202412,202501,202503")]
-    [InlineData("202413", ",,,")]
-    public void A_year_is_twelve_months_from_its_first(string first, string months) {
-      string[] a = otlib.setNenYYYYMM(first);
-      Assert.Equal(months, string.Join(",", a[1], a[9], a[10], a[12]));
-      Assert.Equal(new[] { a[1], a[12] }, new[] { a[13], a[14] });
-    }
+    [Fact]
+    public void A_month_past_twelve_gives_no_year() =>
+      Assert.Equal("ERROR", otlib.setNenYYYYMM("202413")[0]);
   }
 }

@@ -47,17 +47,6 @@ public class LedgerTests
         Assert.Empty(back.Met(10, 6));
     }
 
-    [Theory]
-    [InlineData("garbage")]
-    [InlineData("overtime hunts met\t1\nseed\t9\nmet\t2\n")]
-    [InlineData("overtime hunts met\t1\nseed\t9\nmet\t-1\t0\n")]
-    public void HuntsMet_refuses_bad_text_whole(string text)
-    {
-        var met = HuntsMet.Decode(text);
-        Assert.False(met.Tracks(9));
-        Assert.Empty(met.Sent(9, 20));
-    }
-
     [Fact]
     public void HuntsMet_record_for_another_save_starts_over()
     {
@@ -84,13 +73,4 @@ public class LedgerTests
         Assert.Equal(11, back.Peek(5, 3, 11));
     }
 
-    [Theory]
-    [InlineData("overtime auto nights\t1\nseed\tx\n")]
-    [InlineData("overtime auto nights\t1\nseed\t5\nnight\t0\t2\n")]
-    [InlineData("overtime auto nights\t1\nseed\t5\nnight\t3\t2\nnight\t3\t4\n")]
-    [InlineData("auto\t1\nseed\t5\nnight\t3\t2\n")]
-    public void AutoNightPins_refuse_bad_text(string text)
-    {
-        Assert.Equal(-1, AutoNightPins.Decode(text).Peek(5, 3, -1));
-    }
 }

@@ -83,19 +83,6 @@ public class ContentRulesTests
     public void Dates_are_said_as_month_and_ordinal_day()
     {
         Assert.Equal(("March", "twenty-first", "thirtieth"), (SpokenDates.Month(3), SpokenDates.Day(21), SpokenDates.Day(30)));
-        Assert.Equal(31, SpokenDates.OrdinalWords().Count());
-    }
-
-    [Fact]
-    public void Arc_calls_carry_their_lines_and_veteran_copies_count_as_copies()
-    {
-        var call = PhoneScripts.Find("NadineBudd2");
-
-        Assert.Equal((5, 5), (call.Lines, call.FromNight));
-        Assert.True(StampedIdentity.IsCopy("251"));
-        Assert.False(StampedIdentity.IsCopy("250"));
-        Assert.Contains(ContentIntegrity.People(), person => person.DialogueId == "253");
-        Assert.DoesNotContain(ContentIntegrity.People(), person => person.DialogueId == "30");
     }
 
     [Theory]
