@@ -187,11 +187,17 @@ public sealed class OvertimeConfig
                     new AcceptableValueRange<float>((float)spec.Min!.Value, (float)spec.Max!.Value)));
             case ConfigValueKind.Choice:
                 return file.Bind(spec.Section, spec.Key, (string)spec.DefaultValue, new ConfigDescription(spec.FullDescription,
-                    new AcceptableValueList<string>(spec.Choices.ToArray())));
+                    new ChoiceList(spec.DefaultAsChoice()!, spec.Choices.ToArray())));
             default:
                 return file.Bind(spec.Section, spec.Key, Convert.ToString(spec.DefaultValue, CultureInfo.InvariantCulture)!,
                     new ConfigDescription(spec.FullDescription));
         }
+    }
+
+    /// <summary>A row's options; a value off the list reads as the row's default, not the first option.</summary>
+    private sealed class ChoiceList(string fallback, string[] choices) : AcceptableValueList<string>(choices)
+    {
+        public override object Clamp(object value) => IsValid(value) ? value : fallback;
     }
 
     /// <summary>

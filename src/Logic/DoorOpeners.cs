@@ -43,11 +43,8 @@ namespace Overtime.Logic
         public string PetName { get; }
         public string What { get; }
 
-        /// <summary>
-        /// The default struct has kind Player, the first enum value, with player id 0, so this
-        /// prints "player 0".
-        /// </summary>
-        public static DoorOpener Unknown => default(DoorOpener);
+        /// <summary>Nobody heard at the door; prints "nobody the host saw".</summary>
+        public static DoorOpener Unknown => new DoorOpener(DoorOpenerKind.Unknown);
 
         public override string ToString()
         {

@@ -4,11 +4,9 @@ public enum HintMoment
 {
     IdScanned,
     RecordOpened,
-    TokenFound,
     TokenPickedUp,
     TrashAppeared,
     EmotiScopePickedUp,
-    EmotiScopeTaken,
     EntityAnnoyed,
     LowReviewRepeated,
     StockPenaltyRose,

@@ -72,11 +72,11 @@ namespace Overtime.Logic {
         public static readonly IReadOnlyList<CutHint> All = new CutHint[] {
             new CutHint("The Entity is irritated and will now SEARCH VENTS", HintMoment.EntityAnnoyed, 0, true),
 
-            new CutHint("Use this to buy cola at the VENDING MACHINE.", HintMoment.TokenFound, 0, true, "TokenHint"),
+            new CutHint("Use this to buy cola at the VENDING MACHINE.", HintMoment.TokenPickedUp, 0, true, "TokenHint"),
 
             new CutHint("Low Review Score 2", HintMoment.LowReviewRepeated, 0, true),
 
-            new CutHint("EmotiScopeRentedHint", HintMoment.EmotiScopeTaken, 0, false),
+            new CutHint("EmotiScopeRentedHint", HintMoment.EmotiScopePickedUp, 0, false),
             new CutHint("ComparePhotoHint", HintMoment.IdScanned, 2, false),
             new CutHint("ReturningCustomersHint", HintMoment.IdScanned, 4, false),
             new CutHint("LookAtThemHint", HintMoment.IdScanned, 6, false),

@@ -640,7 +640,7 @@ namespace Overtime.Logic
             {
                 // A slot right after a CAR token is skipped, so the call never sits immediately
                 // behind a car.
-                if (at > 0 && tokens[at - 1] is Car) continue;
+                if (at > 0 && tokens[at - 1] == Car) continue;
                 if (mealBreaks.Contains(at)) continue;
                 int after = 0;
                 for (int j = at; j < end; j++) if (tokens[j] is Customer) after++;

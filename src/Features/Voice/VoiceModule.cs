@@ -262,7 +262,7 @@ internal sealed class VoiceModule : ModuleBase
             => _live?.OnInputMode(voiceDetection);
     }
 
-    /// <summary>Picks the application an encoder is created with.</summary>
+    /// <summary>Picks the application an encoder is created with, and tunes it once opened.</summary>
     [HarmonyPatch(typeof(Wrapper), "opus_encoder_create")]
     internal static class EncoderCreatePatch
     {
@@ -274,6 +274,15 @@ internal sealed class VoiceModule : ModuleBase
                 // The game's requested application is passed in, so MicPlan can leave it unchanged
                 // when the studio mic is off.
                 application = (OpusApplicationType)MicPlan.ApplicationFor(instance.StudioMic, (int)application);
+            }
+        }
+
+        /// <summary>With the studio mic on, the opened encoder is tuned too.</summary>
+        private static void Postfix(nint __result)
+        {
+            if (_live is { StudioMic: true } instance)
+            {
+                instance.TuneEncoder(__result);
             }
         }
     }

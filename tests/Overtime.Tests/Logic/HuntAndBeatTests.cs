@@ -75,4 +75,12 @@ public class HuntAndBeatTests
         Assert.False(DoorQueue.BeatsStillAhead(3, false, beat + 3));
         Assert.False(DoorQueue.BeatsStillAhead(3, true, beat));
     }
+
+    [Fact]
+    public void A_roadside_call_is_never_placed_right_behind_a_car() =>
+        Assert.Equal([2, 3, 5], RoadsideNights.PlaceOptions(["NPC", "NPC", "NPC", "CAR", "NPC", "NPC", "NPC", "END DAY"], 1, true));
+
+    [Fact]
+    public void A_door_nobody_was_heard_at_was_opened_by_nobody_the_host_saw() =>
+        Assert.Equal("nobody the host saw", new DoorOpeners().Opened("Back", 0).ToString());
 }

@@ -88,6 +88,10 @@ public class SessionRulesTests
     }
 
     [Fact]
+    public void Extra_customers_a_night_run_as_the_settings_help_says() =>
+        Assert.Equal([1, 2, 2, 3, 3, 3, 4], Enumerable.Range(1, 7).Select(NightCurve.ExtraCustomers));
+
+    [Fact]
     public void A_shot_after_a_serve_replaces_it_and_a_second_shot_does_not()
     {
         var tally = new NightTally(4);

@@ -122,6 +122,7 @@ public class NetworkTests(PluginFixture plugin)
         {
             IntPtr encoder = Wrapper.opus_encoder_create(SamplingRate.Sampling48000, 1, OpusApplicationType.Voip);
             Assert.Equal(OpusApplicationType.Audio, Wrapper.StateOf(encoder).Application);
+            Assert.Equal(1, Wrapper.StateOf(encoder).Settings[OpusCtlSetRequest.OPUS_SET_INBAND_FEC_REQUEST]);
         }
         finally
         {

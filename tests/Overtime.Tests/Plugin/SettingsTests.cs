@@ -66,6 +66,10 @@ public class SettingsTests(PluginFixture plugin)
     }
 
     [Fact]
+    public void A_choice_off_the_list_in_the_file_reads_as_the_rows_default() =>
+        Assert.Equal(ScareLevel.More, Bound("[00 Overtime]\nScares = Loads\n", out _).Scares);
+
+    [Fact]
     public void Chaos_mode_adjusts_the_rows_it_names_and_tells_their_watchers()
     {
         var config = Bound(null, out _);
