@@ -1,5 +1,6 @@
 using System.Reflection;
 using Fusion;
+using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.SceneManagement;
@@ -39,7 +40,7 @@ public static class StandInWorld
         // The platform the game runs on is Steam's.
         new GameObject(nameof(PlatformManager_Steam)).AddComponent<PlatformManager_Steam>();
 
-        FusionNetworkManager.Instance._runner = Runner;
+        Play(Runner);
 
         LocalPlayer = Body(Runner.LocalPlayer);
         ClientPlayer client = new GameObject(nameof(ClientPlayer)).AddComponent<ClientPlayer>();
@@ -48,6 +49,25 @@ public static class StandInWorld
         var camera = new GameObject("Main Camera") { tag = "MainCamera" }.AddComponent<Camera>();
         LocalPlayer.fpsScript.playerCamera = camera;
         client.camHolder = camera.gameObject;
+    }
+
+    /// <summary>
+    /// Makes the world a guest's in the host's session: the game plays on a runner started as a client of the
+    /// host's (Runner), on a seat of its own, until it is shut down.
+    /// </summary>
+    public static NetworkRunner Join()
+    {
+        NetworkRunner guest = new GameObject(nameof(NetworkRunner)).AddComponent<NetworkRunner>();
+        guest.StartAsClient(Runner);
+        Play(guest);
+        return guest;
+    }
+
+    // The game's network manager runs its session on the runner and hears the runner's callbacks.
+    private static void Play(NetworkRunner runner)
+    {
+        FusionNetworkManager.Instance._runner = runner;
+        runner.AddCallbacks(new Il2CppReferenceArray<INetworkRunnerCallbacks>(new INetworkRunnerCallbacks[] { FusionNetworkManager.Instance }));
     }
 
     /// <summary>A player's body as the store lists it: networked, with inventory, controller and input.</summary>

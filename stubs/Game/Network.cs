@@ -5,7 +5,7 @@ using Steamworks;
 using UnityEngine;
 using G = Il2CppSystem.Collections.Generic;
 
-public class FusionNetworkManager : MonoBehaviour
+public class FusionNetworkManager : MonoBehaviour, INetworkRunnerCallbacks
 {
     public static FusionNetworkManager Instance;
     public FusionNetworkManager() => Instance = this;
@@ -25,7 +25,8 @@ public class FusionNetworkManager : MonoBehaviour
     public void OnPlayerJoined(NetworkRunner runner, PlayerRef player) { }
     public void OnPlayerLeft(NetworkRunner runner, PlayerRef player) => _spawnedPlayers.Remove(player);
     public void OnSceneLoadDone(NetworkRunner runner) { }
-    public void OnShutdown(NetworkRunner runner) => shutDown = true;
+    public void OnShutdown(NetworkRunner runner, ShutdownReason shutdownReason) => shutDown = true;
+    public void OnReliableDataReceived(NetworkRunner runner, PlayerRef player, ReliableKey key, Il2CppSystem.ArraySegment<byte> data) { }
     public NetworkObject SpawnItem(NetworkObject prefab, Vector3 position, Quaternion rotation, PlayerRef? inputAuthority)
     {
         if (prefab == null) return null;

@@ -1,9 +1,11 @@
-// Stand-in for Photon Fusion's NetworkRunner on a single machine: one runner, started as host, whose local player
-// (player 1) is the server. Other players are seats a host adds; nothing goes over a wire. Reliable data sent to the
-// local player (or to the server, which is this machine) reaches this runner's callbacks on its next Update; data for
-// any other seat is only announced through ReliableDataSent, as RPC messages are through RpcSent. The two native send
-// methods are registered so the plugin can call them through IL2CPP.il2cpp_runtime_invoke, with the IL2CPP argument
-// layout: a value-type argument by address, a reference-type argument as the object's pointer.
+// Stand-in for Photon Fusion's NetworkRunner on a single machine: a runner started as host, whose local player
+// (player 1) is the server, or as a client of such a runner, on a seat the host adds. Other players are seats a host
+// adds; nothing goes over a wire. The callbacks hear the scene loaded on the runner's first Update. Reliable data sent
+// to the local player, to the server, or by a host to a client's seat reaches the receiving runner's callbacks on its
+// next Update; data for any other seat is only announced through ReliableDataSent, as RPC messages are through
+// RpcSent. The two native send methods are registered so the plugin can call them through
+// IL2CPP.il2cpp_runtime_invoke, with the IL2CPP argument layout: a value-type argument by address, a reference-type
+// argument as the object's pointer.
 using Il2CppInterop.Runtime;
 using Il2CppInterop.Runtime.InteropTypes;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
@@ -23,6 +25,8 @@ public class NetworkRunner : MonoBehaviour
     private readonly List<PlayerRef> _players = new();
     private readonly Dictionary<PlayerRef, NetworkObject> _playerObjects = new();
     private readonly Queue<(PlayerRef Sender, ReliableKey Key, byte[] Data)> _inbox = new();
+    private NetworkRunner _host;
+    private bool _sceneLoading;
 
     static unsafe NetworkRunner()
     {
@@ -67,10 +71,25 @@ public class NetworkRunner : MonoBehaviour
     public void StartAsHost()
     {
         if (IsRunning) return;
+        Begin(true, PlayerRef.FromEncoded(1));
+    }
+
+    /// <summary>Stand-in for StartGame in client mode: the local player is the seat the host's runner adds.</summary>
+    public void StartAsClient(NetworkRunner host)
+    {
+        if (IsRunning) return;
+        _host = host;
+        Begin(false, host.AddPlayer());
+        foreach (PlayerRef player in host._players) if (player != LocalPlayer) Join(player);
+    }
+
+    private void Begin(bool server, PlayerRef local)
+    {
         IsRunning = true;
         IsShutdown = false;
-        IsServer = true;
-        LocalPlayer = PlayerRef.FromEncoded(1);
+        IsServer = server;
+        LocalPlayer = local;
+        _sceneLoading = true;
         lock (Running) Running.Add(this);
         Join(LocalPlayer);
     }
@@ -94,6 +113,9 @@ public class NetworkRunner : MonoBehaviour
         _players.Clear();
         _playerObjects.Clear();
         _inbox.Clear();
+        // The host sees a client that shuts down leave.
+        _host?.Disconnect(LocalPlayer);
+        _host = null;
         if (destroyGameObject) Destroy(gameObject);
     }
 
@@ -156,21 +178,29 @@ public class NetworkRunner : MonoBehaviour
         if (data == null) throw new ArgumentNullException(nameof(data));
         if (!IsRunning) throw new InvalidOperationException("the runner is not running");
         ReliableDataSent?.Invoke(player, key, (byte[])data.Clone());
-        if (player == LocalPlayer) _inbox.Enqueue((LocalPlayer, key, (byte[])data.Clone()));
+        NetworkRunner to = player == LocalPlayer ? this : ClientOn(player);
+        to?._inbox.Enqueue((LocalPlayer, key, (byte[])data.Clone()));
     }
 
     public void SendReliableDataToServer(ReliableKey key, byte[] data)
     {
         if (data == null) throw new ArgumentNullException(nameof(data));
         if (!IsRunning) throw new InvalidOperationException("the runner is not running");
-        ReliableDataSent?.Invoke(LocalPlayer, key, (byte[])data.Clone());
-        // This machine is the server, so what is sent to the server arrives here.
-        if (IsServer) _inbox.Enqueue((LocalPlayer, key, (byte[])data.Clone()));
+        // On the host this runner is the server, so what is sent to the server arrives here.
+        NetworkRunner server = _host ?? this;
+        ReliableDataSent?.Invoke(server.LocalPlayer, key, (byte[])data.Clone());
+        server._inbox.Enqueue((LocalPlayer, key, (byte[])data.Clone()));
     }
 
-    // Reliable data arrives a frame after it was sent, as it would over the connection.
+    // The scene the runner started in has loaded by its first frame; reliable data arrives a frame after it was sent,
+    // as it would over the connection.
     private void Update()
     {
+        if (_sceneLoading && IsRunning)
+        {
+            _sceneLoading = false;
+            foreach (INetworkRunnerCallbacks callback in _callbacks.ToList()) callback.OnSceneLoadDone(this);
+        }
         int count = _inbox.Count;
         for (int i = 0; i < count && IsRunning; i++)
         {
@@ -189,6 +219,11 @@ public class NetworkRunner : MonoBehaviour
     {
         _players.Add(player);
         foreach (INetworkRunnerCallbacks callback in _callbacks.ToList()) callback.OnPlayerJoined(this, player);
+    }
+
+    private NetworkRunner ClientOn(PlayerRef player)
+    {
+        lock (Running) return Running.FirstOrDefault(r => r._host == this && r.LocalPlayer == player);
     }
 
     private static NetworkRunner RunnerAt(IntPtr pointer) =>

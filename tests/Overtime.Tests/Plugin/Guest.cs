@@ -15,11 +15,8 @@ internal sealed class Guest : IDisposable
 
     public Guest(PluginFixture plugin)
     {
-        FusionNetworkManager.Instance.OnSceneLoadDone(Runner);
         Player = Runner.AddPlayer();
         Runner.ReliableDataSent += OnSent;
-        // What the game's runner callbacks do for a player who joins.
-        FusionNetworkManager.Instance.OnPlayerJoined(Runner, Player);
         var hello = new Hello(Overtime.Plugin.Version, plugin.Config.Hash(), false, ContentStamp.From(ContentHealth.Current));
         Say(WireMessageId.Hello, hello.Encode());
         Stage.Frames(3);

@@ -93,6 +93,7 @@ public class HuntsDoorsAndBoardTests(PluginFixture plugin)
         day.curDay = save.curDay = 4;
         try
         {
+            FusionNetworkManager.Instance.OnSceneLoadDone(StandInWorld.Runner);
             day.SetUpDay();
             Stage.Frames(10);
             handle.Rpc_Interact(StandInWorld.Runner.LocalPlayer);

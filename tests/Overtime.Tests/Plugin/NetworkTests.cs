@@ -38,6 +38,28 @@ public class NetworkTests(PluginFixture plugin)
     }
 
     [Fact]
+    public void A_guest_plays_by_the_hosts_settings_until_its_session_closes()
+    {
+        NetworkRunner guest = StandInWorld.Join();
+        try
+        {
+            Stage.Frames(1);
+            var block = new Dictionary<string, string> { ["00 Overtime / Scares"] = "Much More" };
+            Runner.SendReliableDataToPlayer(guest.LocalPlayer, default, Wire.Encode(WireMessageId.Settings, SettingsBlock.Encode(block)));
+            Stage.Frames(1);
+            Assert.Equal("Much More", plugin.Config.GetChoice("00 Overtime", "Scares"));
+        }
+        finally
+        {
+            guest.Shutdown();
+            FusionNetworkManager.Instance._runner = Runner;
+            FusionNetworkManager.Instance.OnSceneLoadDone(Runner);
+            Stage.Frames(1);
+        }
+        Assert.NotEqual("Much More", plugin.Config.GetChoice("00 Overtime", "Scares"));
+    }
+
+    [Fact]
     public void A_guest_admitted_mid_shift_is_sent_the_shift_numbers_once_it_says_hello()
     {
         using var guest = new Guest(plugin);
@@ -89,8 +111,6 @@ public class NetworkTests(PluginFixture plugin)
     {
         StoreManager.Instance.EnterCutscene();
         PlayerRef guest = Runner.AddPlayer();
-
-        FusionNetworkManager.Instance.OnPlayerJoined(Runner, guest);
         StoreManager.Instance.ExitCutscene();
 
         Assert.DoesNotContain(guest, Runner.ActivePlayers);
