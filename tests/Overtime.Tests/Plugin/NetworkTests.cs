@@ -62,9 +62,20 @@ public class NetworkTests(PluginFixture plugin)
     [Fact]
     public void A_guest_admitted_mid_shift_is_sent_the_shift_numbers_once_it_says_hello()
     {
-        using var guest = new Guest(plugin);
+        var (store, day) = (StoreManager.Instance, CurrentDayManager.Instance);
+        var (revenue, night) = (store.actualRevenue, day.curDay);
+        (store.actualRevenue, day.curDay) = (412.5f, 3);
+        try
+        {
+            using var guest = new Guest(plugin);
 
-        Assert.Contains(guest.Received, m => m.Id == WireMessageId.ShiftState);
+            Assert.True(ShiftState.TryDecode(Assert.Single(guest.Received, m => m.Id == WireMessageId.ShiftState).Payload, out ShiftState shift));
+            Assert.Equal((412.5f, 3), (shift.Revenue, shift.CurrentDay));
+        }
+        finally
+        {
+            (store.actualRevenue, day.curDay) = (revenue, night);
+        }
     }
 
     [Fact]

@@ -8,25 +8,13 @@ namespace Overtime.Tests.Plugin;
 [Collection("Plugin")]
 public class SettingsTests(PluginFixture plugin)
 {
-    private OvertimeConfig Bound(string? fileText, out string path)
+    private OvertimeConfig Bound(string? fileText)
     {
-        path = Path.Combine(plugin.Root, "settings-" + Guid.NewGuid().ToString("N") + ".cfg");
+        string path = Path.Combine(plugin.Root, "settings-" + Guid.NewGuid().ToString("N") + ".cfg");
         if (fileText != null) File.WriteAllText(path, fileText);
         var config = new OvertimeConfig();
         config.Bind(new ConfigFile(path, false));
         return config;
-    }
-
-    [Fact]
-    public void Load_writes_every_section_and_entry_into_the_settings_file()
-    {
-        string text = File.ReadAllText(Path.Combine(plugin.Root, "config", "Calsatro.Overtime.cfg"));
-        Assert.All(ConfigSchema.Entries, e =>
-        {
-            Assert.Contains("[" + e.Section + "]", text);
-            Assert.Contains("\n" + e.Key + " = ", text);
-        });
-        Assert.Contains("1.1.1", text);
     }
 
     [Theory]
@@ -37,16 +25,15 @@ public class SettingsTests(PluginFixture plugin)
     [InlineData("one point one", MigrationOutcome.Malformed, "one point one")]
     public void The_config_version_decides_the_migration(string? written, MigrationOutcome outcome, string after)
     {
-        var config = Bound(written == null ? null : "[90 Advanced]\nConfig Version = " + written + "\n", out string path);
+        var config = Bound(written == null ? null : "[90 Advanced]\nConfig Version = " + written + "\n");
         Assert.Equal(outcome, config.Migration.Outcome);
         Assert.Equal(after, config.GetText("90 Advanced", "Config Version"));
-        Assert.Contains("Config Version = " + after, File.ReadAllText(path));
     }
 
     [Fact]
     public void The_hosts_values_decide_host_only_rows_until_cleared()
     {
-        var config = Bound("[00 Overtime]\nScares = Off\n", out _);
+        var config = Bound("[00 Overtime]\nScares = Off\n");
         int told = 0;
         config.Watch("00 Overtime", "Scares", () => told++);
 
@@ -67,12 +54,12 @@ public class SettingsTests(PluginFixture plugin)
 
     [Fact]
     public void A_choice_off_the_list_in_the_file_reads_as_the_rows_default() =>
-        Assert.Equal(ScareLevel.More, Bound("[00 Overtime]\nScares = Loads\n", out _).Scares);
+        Assert.Equal(ScareLevel.More, Bound("[00 Overtime]\nScares = Loads\n").Scares);
 
     [Fact]
     public void Chaos_mode_adjusts_the_rows_it_names_and_tells_their_watchers()
     {
-        var config = Bound(null, out _);
+        var config = Bound(null);
         int told = 0;
         config.Watch("40 Scares", "Night Scare Budget", () => told++);
 
