@@ -36,8 +36,9 @@ public static class StandInWorld
                 holder.AddComponent<NetworkObject>().InputAuthority = Runner.LocalPlayer;
             holder.AddComponent(type);
         }
-        // The platform the game runs on is Steam's.
-        new GameObject(nameof(PlatformManager_Steam)).AddComponent<PlatformManager_Steam>();
+        StoreScene();
+        // The platform the game runs on is Steam's, where the session's lobby was hosted.
+        new GameObject(nameof(PlatformManager_Steam)).AddComponent<PlatformManager_Steam>().HostLobby();
 
         FusionNetworkManager.Instance._runner = Runner;
 
@@ -50,10 +51,40 @@ public static class StandInWorld
         client.camHolder = camera.gameObject;
     }
 
+    /// <summary>
+    /// What the store scene hangs on its managers: the dialogue history's node and list, the hint line,
+    /// the hunt's monsters (as HuntMix names them) and the phone's ringing.
+    /// </summary>
+    private static void StoreScene()
+    {
+        ChatLogNode node = new GameObject("Chat Log Node").AddComponent<ChatLogNode>();
+        node.nameText = Text("Name", node.transform);
+        node.subtitleText = Text("Subtitle", node.transform);
+        SpeakingManager.Instance.chatLogNode = node.gameObject;
+        SpeakingManager.Instance.chatLogNodeHolder = new GameObject("Chat Log").transform;
+        StoreManager.Instance.hintText = Text("Hint", null);
+        HuntManager.Instance.monsterObjs = new(new[] { "Crawler", "Demented", "Jack In The Box" }.Select(name =>
+        {
+            var monster = new GameObject(name);
+            monster.AddComponent<NetworkObject>();
+            monster.AddComponent<Enemy>();
+            return monster;
+        }).ToArray());
+        EventManager.Instance.phoneRingingSfx = new GameObject("Phone Ringing");
+        EventManager.Instance.phoneRingingSfx.SetActive(false);
+    }
+
+    private static TMPro.TextMeshProUGUI Text(string name, Transform? parent)
+    {
+        var text = new GameObject(name).AddComponent<TMPro.TextMeshProUGUI>();
+        text.transform.SetParent(parent);
+        return text;
+    }
+
     /// <summary>A player's body as the store lists it: networked, with inventory, controller and input.</summary>
     public static PlayerManager Body(PlayerRef player)
     {
-        var body = new GameObject("Player " + player.PlayerId);
+        var body = new GameObject("Player " + player.PlayerId) { tag = "Player" };
         NetworkObject net = body.AddComponent<NetworkObject>();
         net.InputAuthority = player;
         Runner.SetPlayerObject(player, net);

@@ -31,7 +31,12 @@ public class CurrentDayManager : NetworkBehaviour
 
     public void HuntCaused() => alreadyCausedHunt = true;
     public void SetUpDay() { alreadySetUpDay = true; startedDay = true; }
-    public void ActuallySpawnNPC() => npcIndex++;
+    // The next of tonight's customers comes in: their prefab, spawned through the network manager.
+    public void ActuallySpawnNPC()
+    {
+        GameObject prefab = todaysNpcs[npcIndex++].prefab;
+        FusionNetworkManager.Instance.SpawnItem(prefab.GetComponent<NetworkObject>(), prefab.transform.position, prefab.transform.rotation, null);
+    }
     public void SpawnCar() => carsSpawnedToday++;
     public void SpawnThief() { }
     public void PlayNextOccurence() { if (pendingOccurrences > 0) pendingOccurrences--; curOccurrence++; }
@@ -138,7 +143,17 @@ public class HuntManager : NetworkBehaviour
         G.List<int> queue = StoreManager.Instance == null ? null : StoreManager.Instance.forceSpawnQueue;
         for (int i = 0; queue != null && i < queue.Count; i++) SpawnEnemy(queue[i]);
     }
-    public void SpawnEnemy(int enemyType) => enemiesSpawned++;
+    // The monster of that kind comes in through the network manager on one of the hunt's spawn points (where
+    // the prefab stands when there are none), and joins the hunt's lists.
+    public void SpawnEnemy(int enemyType)
+    {
+        GameObject prefab = monsterObjs[enemyType];
+        Transform at = huntSpawnPoints == null || huntSpawnPoints.Length == 0 ? prefab.transform : huntSpawnPoints[UnityEngine.Random.Range(0, huntSpawnPoints.Length)];
+        NetworkObject made = FusionNetworkManager.Instance.SpawnItem(prefab.GetComponent<NetworkObject>(), at.position, at.rotation, null);
+        allEnemyHolders.Add(made.gameObject);
+        allEnemies.Add(made.GetComponentInChildren<Enemy>());
+        enemiesSpawned++;
+    }
     public void CheckEnemiesLeft() { if (allEnemies.Count == 0) huntInProgress = false; }
 }
 
@@ -293,6 +308,8 @@ public class TransactionManager : NetworkBehaviour
     public GameObject cardObj, cardObj_, idCard, notIds, scanBTN;
     public StoreBrowseBehaviour curNpcScript;
     public Il2CppReferenceArray<Sprite> idPhotos, signatures;
+    // The photo on the card last put up; none for a photo id of -1.
+    public Sprite idPhoto;
     public Collider initialInteractionCollider;
     public G.List<int> itemsToScan = new();
     public CashRegister registerScript;
@@ -308,7 +325,12 @@ public class TransactionManager : NetworkBehaviour
         amountOfItemsScanned = 0;
     }
     public void Rpc_CompleteTransaction() { transactionInProgress = false; curNpcScript = null; }
-    public void SetIDValues(string name) { }
+    // Puts the named customer's card up with the photo its record's photo id points at.
+    public void SetIDValues(string name)
+    {
+        int photo = int.Parse(JSONAccess.Instance.GetIDDatabaseText(name, "PHOTO ID"), System.Globalization.CultureInfo.InvariantCulture);
+        idPhoto = photo < 0 ? null : idPhotos[photo];
+    }
 }
 
 public class CashRegister : MonoBehaviour

@@ -55,13 +55,30 @@ public class PlatformManager_Steam : PlatformManager
     public CSteamID _currentLobby;
     public NetworkErrors lastError;
     public string lastSteamError;
-    public bool inGame, hosting;
+    public bool inGame;
 
-
-    public void HostLobby() => hosting = true;
-    public void OnLobbyCreated() { }
+    // Steam's callbacks reach the handlers below; the game runs them each frame.
+    public void Awake()
+    {
+        Callback<LobbyCreated_t>.Create(OnLobbyCreated);
+        Callback<LobbyDataUpdate_t>.Create(OnLobbyDataUpdated);
+        Callback<GameLobbyJoinRequested_t>.Create(OnGameLobbyJoinRequested);
+    }
+    public void Update() => SteamAPI.RunCallbacks();
+    // Hosting reads the pending lobby settings as the player cap and asks Steam for a lobby of that size.
+    public void HostLobby()
+    {
+        s_MAXPLAYERS = PendingLobbySettings.maxPlayers;
+        SteamMatchmaking.CreateLobby(ELobbyType.k_ELobbyTypeFriendsOnly, s_MAXPLAYERS);
+    }
+    public void OnLobbyCreated(LobbyCreated_t callback) => _currentLobby = new CSteamID(callback.m_ulSteamIDLobby);
     public void OnLobbyEntered() { }
-    public void OnGameLobbyJoinRequested(GameLobbyJoinRequested_t callback) { }
+    // A lobby full on the count Steam last sent is turned down (joining one with room is not stood in for).
+    public void OnGameLobbyJoinRequested(GameLobbyJoinRequested_t callback)
+    {
+        CSteamID lobby = callback.m_steamIDLobby;
+        if (SteamMatchmaking.GetNumLobbyMembers(lobby) >= SteamMatchmaking.GetLobbyMemberLimit(lobby)) SteamError("The lobby is full.");
+    }
     public void OnLobbyDataUpdated(LobbyDataUpdate_t callback) { }
     public void UpdateLobbyPlayerCountData() { }
     public void ChangeFromLobbyToGame() => inGame = true;

@@ -18,8 +18,14 @@ public class Interactable : NetworkBehaviour
 
     public void ChangeInteractableStatusLocalOnly(bool status) => interactable = status;
     public virtual void Rpc_CMD_Interact(PlayerRef player) => Rpc_Interact(player);
-    public virtual void Rpc_Interact(PlayerRef player)
+    // A Fusion RPC: called here (not received, InvokeRpc) it goes out through the runner, and runs here as well.
+    public virtual unsafe void Rpc_Interact(PlayerRef player)
     {
+        if (!InvokeRpc && Runner != null)
+        {
+            SimulationMessage message = default;
+            Runner.SendRpc(&message);
+        }
         interactions++;
         interactEvent?.Invoke();
     }
@@ -96,7 +102,13 @@ public class Telephone : NetworkBehaviour
 
     public void Interact(PlayerManager playerMan) => Rpc_CMD_Interact(playerMan);
     public void Rpc_CMD_Interact(PlayerManager playerMan) => Rpc_ActuallyInteract();
-    public void Rpc_ActuallyInteract() { interacting = true; RunDialogue(); }
+    // Answering stops the ringing.
+    public void Rpc_ActuallyInteract()
+    {
+        interacting = true;
+        if (EventManager.Instance != null && EventManager.Instance.phoneRingingSfx != null) EventManager.Instance.phoneRingingSfx.SetActive(false);
+        RunDialogue();
+    }
     public void RunDialogue() => curChatIndex++;
     public void Rpc_CarBrokenDownEvent() { if (carBrokenDown != null) carBrokenDown.SetActive(true); }
     public void Rpc_CMD_PlayTelephoneChatterAudio() => Rpc_ActuallyPlayTelephoneChatterAudio();

@@ -26,6 +26,11 @@ public enum ELobbyType
     k_ELobbyTypeInvisible = 3,
 }
 
+public struct LobbyCreated_t
+{
+    public ulong m_ulSteamIDLobby;
+}
+
 public struct GameLobbyJoinRequested_t
 {
     public CSteamID m_steamIDLobby;
@@ -80,17 +85,16 @@ public static class SteamMatchmaking
     private static readonly Dictionary<CSteamID, Lobby> Lobbies = new();
     private static ulong _lastLobby = 109775240000000000UL;
 
-    /// <summary>Makes a lobby owned by the local user, who is its one member (the result comes at once, not by callback).</summary>
-    public static CSteamID CreateLobby(ELobbyType eLobbyType, int cMaxMembers)
+    /// <summary>Makes a lobby owned by the local user, who is its one member; its id comes as a LobbyCreated_t.</summary>
+    public static void CreateLobby(ELobbyType eLobbyType, int cMaxMembers) =>
+        SteamAPI.Queue(new LobbyCreated_t { m_ulSteamIDLobby = Make(SteamUser.GetSteamID(), eLobbyType, cMaxMembers).m_SteamID });
+
+    /// <summary>Stand-in helper: a friend's lobby of this size, whose invite the local user takes up (a GameLobbyJoinRequested_t).</summary>
+    public static CSteamID FriendInvites(CSteamID steamIDFriend, int cMaxMembers)
     {
-        lock (Lobbies)
-        {
-            var id = new CSteamID(++_lastLobby);
-            var lobby = new Lobby { Owner = SteamUser.GetSteamID(), Type = eLobbyType, MemberLimit = cMaxMembers };
-            lobby.Members.Add(lobby.Owner);
-            Lobbies[id] = lobby;
-            return id;
-        }
+        CSteamID id = Make(steamIDFriend, ELobbyType.k_ELobbyTypeFriendsOnly, cMaxMembers);
+        SteamAPI.Queue(new GameLobbyJoinRequested_t { m_steamIDLobby = id, m_steamIDFriend = steamIDFriend });
+        return id;
     }
 
     /// <summary>Stand-in helper: another user enters a lobby.</summary>
@@ -129,6 +133,18 @@ public static class SteamMatchmaking
             m_bSuccess = known ? (byte)1 : (byte)0,
         });
         return true;
+    }
+
+    private static CSteamID Make(CSteamID owner, ELobbyType type, int cMaxMembers)
+    {
+        lock (Lobbies)
+        {
+            var id = new CSteamID(++_lastLobby);
+            var lobby = new Lobby { Owner = owner, Type = type, MemberLimit = cMaxMembers };
+            lobby.Members.Add(owner);
+            Lobbies[id] = lobby;
+            return id;
+        }
     }
 
     private static bool OwnerSets(Lobby lobby, Action set)

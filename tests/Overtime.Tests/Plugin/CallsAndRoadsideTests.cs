@@ -59,6 +59,8 @@ public class CallsAndRoadsideTests(PluginFixture plugin)
             day.PlayNextOccurence();
 
             Assert.Equal("WrongNumber2", phone.whosCalling);
+            phone.Interact(StandInWorld.LocalPlayer);
+            Assert.False(EventManager.Instance.phoneRingingSfx.activeSelf);
         }
         finally
         {

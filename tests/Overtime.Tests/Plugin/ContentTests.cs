@@ -14,6 +14,28 @@ public class ContentTests
     }
 
     [Fact]
+    public void A_card_whose_photo_id_is_past_the_counters_photos_goes_up_without_one()
+    {
+        var record = new JSONAccess.DialogueEntry { name = "Card Test" };
+        record.values.Add(new JSONAccess.ValueEntry { key = "PHOTO ID", value = "7" });
+        var tables = JSONAccess.Instance._cacheByCategory;
+        if (!tables.ContainsKey("ID_DB")) tables["ID_DB"] = new JSONAccess.DialogueData();
+        tables["ID_DB"].entries.Add(record);
+        TransactionManager counter = TransactionManager.Instance;
+        (counter.idPhotos, counter.signatures) = (new(2), new(2));
+        try
+        {
+            counter.SetIDValues("Card Test");
+            Assert.Null(counter.idPhoto);
+        }
+        finally
+        {
+            tables["ID_DB"].entries.Remove(record);
+            (counter.idPhotos, counter.signatures) = (null, null);
+        }
+    }
+
+    [Fact]
     public void The_packs_rows_join_the_games_table_when_the_game_loads_it()
     {
         // The game's own table as its loader leaves it: the entry the pack adds rows to, in English.

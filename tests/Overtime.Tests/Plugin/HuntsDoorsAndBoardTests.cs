@@ -46,6 +46,8 @@ public class HuntsDoorsAndBoardTests(PluginFixture plugin)
             PlayerPrefs.DeleteKey(UnpredictHuntModule.MetKey(SaveManager.CurrentSaveSlot));
             (day.curDay, save.curDay, save.huntsDone, hunt.huntSpawnPoints) = (night, night, huntsDone, points);
             (hunt.monsterDifficultyPoints, hunt.monsterSingleplayerDifficultyPoints) = (costs, soloCosts);
+            foreach (GameObject monster in hunt.allEnemyHolders) UnityEngine.Object.Destroy(monster);
+            (hunt.allEnemies, hunt.allEnemyHolders) = (new(), new());
             Full("Auto");
         }
     }

@@ -6,37 +6,40 @@ namespace Overtime.Tests.Plugin;
 [Collection("Plugin")]
 public class LobbyTests(PluginFixture plugin)
 {
+    private static PlatformManager_Steam Steam => (PlatformManager_Steam)PlatformManager.Instance;
+
     [Fact]
     public void A_hosted_lobby_holds_the_max_players_setting()
     {
-        int before = PlatformManager.s_MAXPLAYERS;
+        (int before, CSteamID lobby) = (PlatformManager.s_MAXPLAYERS, Steam._currentLobby);
         plugin.Set("10 Late Join", "Max Players", "6");
         try
         {
-            ((PlatformManager_Steam)PlatformManager.Instance).HostLobby();
+            Steam.HostLobby();
+            Stage.Frames(1);
+
             Assert.Equal(6, PlatformManager.s_MAXPLAYERS);
+            Assert.Equal(6, SteamMatchmaking.GetLobbyMemberLimit(Steam._currentLobby));
         }
         finally
         {
             plugin.Set("10 Late Join", "Max Players", "3");
-            PlatformManager.s_MAXPLAYERS = before;
+            (PlatformManager.s_MAXPLAYERS, Steam._currentLobby) = (before, lobby);
         }
     }
 
     [Fact]
     public void A_join_request_for_a_lobby_that_looks_full_waits_for_a_fresh_count()
     {
-        CSteamID lobby = SteamMatchmaking.CreateLobby(ELobbyType.k_ELobbyTypeFriendsOnly, 1);
         var asked = new List<LobbyDataUpdate_t>();
-        var listen = Callback<LobbyDataUpdate_t>.Create(update => asked.Add(update));
-        var steam = (PlatformManager_Steam)PlatformManager.Instance;
+        var listen = Callback<LobbyDataUpdate_t>.Create(asked.Add);
+        CSteamID lobby = SteamMatchmaking.FriendInvites(new CSteamID(76561190000000002UL), 1);
 
-        steam.OnGameLobbyJoinRequested(new GameLobbyJoinRequested_t { m_steamIDLobby = lobby });
-        SteamAPI.RunCallbacks();
+        Stage.Frames(1);
         listen.Unregister();
 
-        LobbyDataUpdate_t refreshed = Assert.Single(asked);
-        Assert.Equal(lobby.m_SteamID, refreshed.m_ulSteamIDLobby);
-        steam.OnLobbyDataUpdated(refreshed);
+        Assert.Equal(lobby.m_SteamID, Assert.Single(asked).m_ulSteamIDLobby);
+        Assert.Equal("The lobby is full.", Steam.lastSteamError);
+        Steam.lastSteamError = null;
     }
 }

@@ -97,19 +97,17 @@ public class NetworkTests(PluginFixture plugin)
     }
 
     [Fact]
-    public unsafe void An_rpc_sent_for_one_player_goes_to_that_player_only()
+    public void A_door_pressed_for_one_player_goes_to_that_player_only()
     {
         SimulationMessage? left = null;
         Action<SimulationMessage> keep = message => left = message;
         Runner.RpcSent += keep;
+        var door = Stage.Make<Interactable>(Runner.LocalPlayer);
 
-        int sent = LoneRpcModule.ToOne(Stage.Guest, () =>
-        {
-            SimulationMessage message = default;
-            Runner.SendRpc(&message);
-        });
+        int sent = LoneRpcModule.ToOne(Stage.Guest, () => door.Rpc_Interact(Runner.LocalPlayer));
 
         Runner.RpcSent -= keep;
+        UnityEngine.Object.Destroy(door.gameObject);
         Assert.Equal(1, sent);
         Assert.Equal(Stage.Guest, left!.Value.Target);
     }

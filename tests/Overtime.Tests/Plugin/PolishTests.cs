@@ -18,6 +18,7 @@ public class PolishTests(PluginFixture plugin)
         guest.Say(WireMessageId.Say, new SaidLine("anyone at the pumps?").Encode());
 
         Assert.Contains(guest.Received, m => m.Id == WireMessageId.ChatLine);
+        Assert.Contains(UnityEngine.Object.FindObjectsOfType<ChatLogNode>(), n => n.subtitleText.text == "anyone at the pumps?");
     }
 
     [Fact]
@@ -38,6 +39,7 @@ public class PolishTests(PluginFixture plugin)
         {
             plugin.Module<ConsoleModule>().Runner!("scares off");
             Assert.Equal(ScareLevel.Off, plugin.Config.Scares);
+            Assert.Contains(UnityEngine.Object.FindObjectsOfType<ChatLogNode>(), n => n.subtitleText.text == "Scares is Off");
         }
         finally
         {

@@ -135,9 +135,12 @@ public class ReviewsAndEventsTests(PluginFixture plugin)
             }
 
             Assert.False(light.enabled);
+            Stage.Frames(60 * 3);
+            Assert.Single(HuntManager.Instance.allEnemies);
         }
         finally
         {
+            foreach (GameObject monster in HuntManager.Instance.allEnemyHolders) UnityEngine.Object.Destroy(monster);
             Stage.Frames(60 * 5);
             (day.curDay, day.ambulance, day.bathroomGuy, day.crawlingDentist, day.dentistInStorage, day.dentistOnBus, day.dentistOnRoof) = was;
             foreach (GameObject being in beings.Append(light.gameObject)) UnityEngine.Object.Destroy(being);
