@@ -188,9 +188,45 @@ public class JSONAccess : MonoBehaviour
         return null;
     }
 
+    // The game's own text tables, in the one language the stand-in ships: per category, each entry's name
+    // then its key and text pairs. Only what the plugin reads as the game's: the Misc groups a pack adds its
+    // rows to, and the date and sender rows it reads from them.
+    private const string ShippedLanguage = "ENGLISH";
+    private static readonly Dictionary<string, string[][]> ShippedText = new()
+    {
+        ["MISC"] = new[]
+        {
+            new[] { "EOD Report Names" }, new[] { "EOD Report Descs" }, new[] { "Reviews" }, new[] { "Reviewer Names" },
+            new[] { "Hints" }, new[] { "Objectives" }, new[] { "Diagetic Text" }, new[] { "Revenue Changes" },
+            new[] { "Shop Info" }, new[] { "Interact Prompts" }, new[] { "UI Text 3" }, new[] { "UI Text 4" },
+            new[] { "UI Text 5", "TODAY, 1993", "TODAY, 1993", "<DATE NUMBER> DEC, 1993", "<DATE NUMBER> DEC, 1993",
+                "Store Manager", "Store Manager", "FROM: Store Manager", "FROM: Store Manager" },
+        },
+        ["DIALOGUE"] = new string[0][],
+        ["ID_DB"] = new string[0][],
+        ["CAR_DB"] = new string[0][],
+    };
+
+    // The game loads its text tables as it starts.
+    public void Start()
+    {
+        foreach (string category in ShippedText.Keys) LoadCategoryFromText(category);
+    }
+
+    // A category already in the cache is kept; otherwise its shipped table is read in.
     public void LoadCategoryFromText(string category)
     {
-        if (category != null && !_cacheByCategory.ContainsKey(category)) _cacheByCategory[category] = new DialogueData();
+        if (category == null || _cacheByCategory.ContainsKey(category)) return;
+        var data = new DialogueData();
+        if (ShippedText.TryGetValue(category, out string[][] shipped))
+            foreach (string[] rows in shipped)
+            {
+                var entry = new DialogueEntry { name = rows[0] };
+                for (int i = 1; i + 1 < rows.Length; i += 2) entry.values.Add(new ValueEntry { key = rows[i], value = rows[i + 1] });
+                data.entries.Add(entry);
+            }
+        _cacheByCategory[category] = data;
+        _cachedLanguageByCategory[category] = ShippedLanguage;
     }
 }
 

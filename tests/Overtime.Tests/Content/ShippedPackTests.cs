@@ -48,5 +48,6 @@ public class ShippedPackTests
 
         ContentIntegrityReport report = ContentIntegrity.Verify(lookup, ContentSwitches.AllOn);
         Assert.True(report.Passed, report.Summary());
+        Assert.All(StoreLifeText.AllKeys(), row => Assert.True(lookup.Has("MISC", row.Group, row.Key), row.Group + " / " + row.Key));
     }
 }

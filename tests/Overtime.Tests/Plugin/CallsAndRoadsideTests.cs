@@ -40,9 +40,6 @@ public class CallsAndRoadsideTests(PluginFixture plugin)
         string first = PhoneScripts.FlagKey(SaveManager.CurrentSaveSlot, "WrongNumber");
         string second = PhoneScripts.FlagKey(SaveManager.CurrentSaveSlot, "WrongNumber2");
         PlayerPrefs.SetInt(first, 5);
-        JSONAccess.Instance._cacheByCategory["DIALOGUE"] = new JSONAccess.DialogueData();
-        JSONAccess.Instance._cachedLanguageByCategory["DIALOGUE"] = "ENGLISH";
-        JSONAccess.Instance.LoadCategoryFromText("DIALOGUE");
         CurrentDayManager day = CurrentDayManager.Instance;
         Telephone phone = Telephone.Instance;
         (int night, int saved) = (day.curDay, SaveManager.Instance.curDay);

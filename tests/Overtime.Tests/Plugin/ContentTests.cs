@@ -1,3 +1,6 @@
+using Overtime.Features.CutContent;
+using Overtime.Features.Polish;
+using Overtime.Logic;
 using UnityEngine;
 using Xunit;
 
@@ -14,27 +17,43 @@ public class ContentTests
     }
 
     [Fact]
-    public void The_packs_rows_join_the_games_table_when_the_game_loads_it()
+    public void The_packs_rows_join_the_tables_the_game_loads_at_its_start()
     {
-        // The game's own table as its loader leaves it: the entry the pack adds rows to, in English.
-        var names = new JSONAccess.DialogueEntry { name = "EOD Report Names" };
-        names.values.Add(new JSONAccess.ValueEntry { key = "1", value = "First customer" });
-        var table = new JSONAccess.DialogueData();
-        table.entries.Add(names);
-        JSONAccess.Instance._cacheByCategory["MISC"] = table;
-        JSONAccess.Instance._cachedLanguageByCategory["MISC"] = "ENGLISH";
-
-        JSONAccess.Instance.LoadCategoryFromText("MISC");
-
         Assert.Equal("Craig Harrelson", JSONAccess.Instance.GetMiscText("EOD Report Names", "206"));
+        Assert.True(ContentHealth.Current.Healthy, ContentHealth.Current.WhyNot());
+    }
+
+    [Fact]
+    public void The_managers_owed_call_names_the_customer_it_picked()
+    {
+        Assert.True(NamedCallText.Fill("Grace Wong"));
+        string line = JSONAccess.Instance.Lookup("DIALOGUE", "ManagerOwed", "ChatDialogue2");
+        NamedCallText.Restore();
+        Assert.Contains("Grace Wong", line);
+    }
+
+    [Fact]
+    public void A_store_order_is_said_on_the_objective_line()
+    {
+        StoreManager store = StoreManager.Instance;
+        var was = (store.objectiveCanvas, store.objectiveText);
+        store.objectiveCanvas = new GameObject("Objective Canvas");
+        store.objectiveCanvas.SetActive(false);
+        store.objectiveText = new GameObject("Objective").AddComponent<TMPro.TextMeshProUGUI>();
+
+        ObjectiveLineModule.Offer(new LineNotice("a test order", LineSource.Order, "Stock 12 items."));
+        Stage.Frames(5);
+        string said = store.objectiveText.text;
+        ObjectiveLineModule.EndOfNight();
+        UnityEngine.Object.Destroy(store.objectiveCanvas);
+        UnityEngine.Object.Destroy(store.objectiveText.gameObject);
+        (store.objectiveCanvas, store.objectiveText) = was;
+        Assert.Equal("Stock 12 items.", said);
     }
 
     [Fact]
     public void The_car_outside_remembers_the_lemonade_seller_who_was_shot()
     {
-        JSONAccess.Instance._cacheByCategory["DIALOGUE"] = new JSONAccess.DialogueData();
-        JSONAccess.Instance._cachedLanguageByCategory["DIALOGUE"] = "ENGLISH";
-        JSONAccess.Instance.LoadCategoryFromText("DIALOGUE");
         var stand = Stage.Make<LemonadeStand>();
         stand.pubertKilled = new GameObject("Killed");
         var car = new GameObject("Car").AddComponent<DialogueInteractable>();

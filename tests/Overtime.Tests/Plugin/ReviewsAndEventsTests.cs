@@ -16,12 +16,8 @@ public class ReviewsAndEventsTests(PluginFixture plugin)
     [Fact]
     public void Perfect_reviews_are_drawn_from_every_row_the_board_holds()
     {
-        // The board as the game loads it holds perfect rows past the ones the game's own roll reaches.
-        var board = new JSONAccess.DialogueEntry { name = "Reviews" };
-        for (int row = 1; row <= ContentIntegrity.PerfectReach + 12; row++)
-            board.values.Add(new JSONAccess.ValueEntry { key = "Perfect Review " + row, value = "Fine." });
-        using Restore misc = Load("MISC", board);
-
+        // The board the game loaded at its start holds, with the pack merged in, perfect rows past the ones the
+        // game's own roll reaches.
         List<int> shown = PerfectReviews(200);
 
         Assert.Contains(shown, row => row > ContentIntegrity.PerfectReach && row <= ContentIntegrity.PerfectReach + 12);
@@ -30,8 +26,6 @@ public class ReviewsAndEventsTests(PluginFixture plugin)
     [Fact]
     public void A_perfect_review_is_now_and_then_about_a_customer_this_save_had_in()
     {
-        using Restore misc = Load("MISC", new JSONAccess.DialogueEntry { name = "Reviews" });
-        using Restore dialogue = Load("DIALOGUE");
         // A save of its own, so the customers it met are read from its record: Craig Harrelson came in on night 3.
         int slot = SaveManager.CurrentSaveSlot;
         SaveManager.CurrentSaveSlot = 5;
@@ -156,30 +150,5 @@ public class ReviewsAndEventsTests(PluginFixture plugin)
             reviews.CreateReview(5, true, "Perfect");
             return reviews.shownReviewIndex;
         }).ToList();
-    }
-
-    /// <summary>
-    /// A category of the game's table as its loader leaves it, in English, with the pack merged in; the table
-    /// there before is loaded back when done.
-    /// </summary>
-    private static Restore Load(string category, params JSONAccess.DialogueEntry[] entries)
-    {
-        JSONAccess access = JSONAccess.Instance;
-        var before = access._cacheByCategory.ContainsKey(category) ? access._cacheByCategory[category] : new JSONAccess.DialogueData();
-        var table = new JSONAccess.DialogueData();
-        foreach (JSONAccess.DialogueEntry entry in entries) table.entries.Add(entry);
-        access._cacheByCategory[category] = table;
-        access._cachedLanguageByCategory[category] = "ENGLISH";
-        access.LoadCategoryFromText(category);
-        return new Restore(() =>
-        {
-            access._cacheByCategory[category] = before;
-            access.LoadCategoryFromText(category);
-        });
-    }
-
-    private sealed class Restore(Action undo) : IDisposable
-    {
-        public void Dispose() => undo();
     }
 }

@@ -24,7 +24,6 @@ public class StoryTests(PluginFixture plugin)
         int unlocked = SaveManager.EndlessModeUnlocked;
         Action playedToBack = plugin.KeepPlayedTo();
         SaveManager.EndlessModeUnlocked = 1;
-        PackIn();
         CurrentDayManager day = CurrentDayManager.Instance;
         (int dayWas, int saveWas) = (day.curDay, SaveManager.Instance.curDay);
         day.ambulance = new GameObject("Ambulance");
@@ -84,7 +83,6 @@ public class StoryTests(PluginFixture plugin)
     public void A_story_arcs_email_lands_in_the_inbox_on_its_night()
     {
         plugin.Set("46 Consequences", "Arcs Per Save", "9");
-        PackIn();
         EmailManager mail = EmailManager.Instance;
         var list = new GameObject("Inbox");
         GameObject row = Shaped(list, "Row", "Subject", "Sender Name"), view = Shaped(list, "View", "Sender", "Subject", "Text");
@@ -165,20 +163,6 @@ public class StoryTests(PluginFixture plugin)
             (save.huntsDone, day.curDay, save.curDay) = (huntsDone, dayWas, saveWas);
             PlayerPrefs.DeleteKey(met);
             plugin.Set("40 Scares", "Stalker Odds", "100");
-        }
-    }
-
-    /// <summary>The game loads its dialogue and misc tables, so the pack's rows are in.</summary>
-    private static void PackIn()
-    {
-        foreach (string category in new[] { "DIALOGUE", "MISC" })
-        {
-            if (ContentHealth.Current.Merged(ContentCategory.TableName(category)!))
-                continue;
-            if (!JSONAccess.Instance._cacheByCategory.ContainsKey(category))
-                JSONAccess.Instance._cacheByCategory[category] = new JSONAccess.DialogueData();
-            JSONAccess.Instance._cachedLanguageByCategory[category] = "ENGLISH";
-            JSONAccess.Instance.LoadCategoryFromText(category);
         }
     }
 
