@@ -56,10 +56,11 @@ public class FixesAndPolishTests
         Stage.Make<Spider>().Rpc_Annoyed();
 
         Assert.Contains("The Entity is irritated and will now SEARCH VENTS", StoreManager.Instance.hintQueue);
-        Stage.Make<InventoryManager>(StandInWorld.Runner.LocalPlayer).PickupNewObj(-5);
+        var hands = Stage.Make<InventoryManager>(StandInWorld.Runner.LocalPlayer);
+        hands.PickupNewObj(-5);
+        hands.PickupNewObj(11);
         Assert.Contains("Use this to buy cola at the VENDING MACHINE.", StoreManager.Instance.hintQueue);
-        // The EmotiScope's hint is the pack's, filed under the same moment its pickup raises.
-        Assert.Equal("EmotiScopeRentedHint", CutHints.Due(HintMoment.EmotiScopePickedUp, 0, 0, _ => false)?.Key);
+        Assert.Contains("EmotiScopeRentedHint", StoreManager.Instance.hintQueue);
     }
 
     [Fact]
