@@ -90,7 +90,10 @@ public class CallsAndRoadsideTests(PluginFixture plugin)
             Assert.False(chase.chasing);
 
             Stage.Frames(60 * 50);
-            Assert.True(chase.chasing || day.occurrencesCompleted > completed);
+            // A trap springs the held chase; a stranded driver or a copy completes the call instead.
+            var dealt = typeof(Overtime.Features.Unpredict.RoadsideModule).GetField("_outcome", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!;
+            bool trap = (RoadsideOutcome)dealt.GetValue(plugin.Module<Overtime.Features.Unpredict.RoadsideModule>())! == RoadsideOutcome.Trap;
+            Assert.Equal((trap, !trap), (chase.chasing, day.occurrencesCompleted > completed));
         }
         finally
         {

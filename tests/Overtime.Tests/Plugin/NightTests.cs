@@ -94,12 +94,14 @@ public class NightTests(PluginFixture plugin)
     {
         CurrentDayManager day = CurrentDayManager.Instance;
         int night = day.curDay;
-        day.curDay = 6;
+        day.curDay = 4;
 
         day.SetUpDay();
 
-        Assert.Equal(6, NightPlanModule.PlanFor(day)!.Night);
+        // Night 4 carries no variant: three extra customers, as the setting's help says.
+        NightPlan plan = NightPlanModule.PlanFor(day)!;
         day.curDay = night;
+        Assert.Equal((4, NightVariant.None, 3), (plan.Night, plan.Variant, plan.ExtraCustomers));
     }
 
     [Fact]
