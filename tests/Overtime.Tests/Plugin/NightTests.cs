@@ -1,4 +1,5 @@
 using Overtime.Features.Consequences;
+using Overtime.Features.Content.Customers;
 using Overtime.Features.Night;
 using Overtime.Host;
 using Overtime.Logic;
@@ -192,5 +193,47 @@ public class NightTests(PluginFixture plugin)
         UnityEngine.Object.Destroy(day.ambulance);
         (day.curDay, day.curOccurrence, day.ambulance) = (night, beat, ambulance);
         Assert.True(sent);
+    }
+
+    [Fact]
+    public void A_planned_night_queues_new_people_and_the_first_comes_in_dressed_as_who_was_planned()
+    {
+        CurrentDayManager day = CurrentDayManager.Instance;
+        (int night, int beat) = (day.curDay, day.curOccurrence);
+        (day.curDay, day.curOccurrence, day.npcIndex) = (4, 0, 0);
+        // The shipped customers whose bodies the pack's people borrow, as the generation manager lists them.
+        day.customerGenManager = Stage.Make<EndlessGenerationManager>();
+        day.customerGenManager.allRandomSpawningNpcs = new(CustomerRoster.All.Select(s => s.DonorDialogueId).Distinct().Select(id =>
+        {
+            var npc = ScriptableObject.CreateInstance<Npc>();
+            var speaker = Stage.Make<DialogueInteractable>(StandInWorld.Runner.LocalPlayer);
+            (npc.id, npc.prefab, speaker.dialogueId) = (id, speaker.gameObject, id);
+            return npc;
+        }).ToArray());
+        (day.listOfOccurrences, day.todaysNpcs) = (new(), new());
+        foreach (string token in new[] { "1", "2", "END DAY" }) day.listOfOccurrences.Add(token);
+        var before = UnityEngine.Object.FindObjectsOfType<DialogueInteractable>().ToList();
+        try
+        {
+            day.SetUpDay();
+            Assert.NotEqual(0, day.todaysNpcs.Count);
+            Assert.Equal(day.todaysNpcs.Count, day.listOfOccurrences.Count(t => t == "NPC"));
+            CustomerSpec planned = ExtraCustomerModule.SlotSpec(0)!;
+
+            day.ActuallySpawnNPC();
+
+            Assert.Equal(planned.DialogueId, UnityEngine.Object.FindObjectsOfType<DialogueInteractable>().Except(before).Single().dialogueId);
+        }
+        finally
+        {
+            foreach (Npc npc in day.customerGenManager.allRandomSpawningNpcs) { UnityEngine.Object.Destroy(npc.prefab); UnityEngine.Object.Destroy(npc); }
+            foreach (DialogueInteractable made in UnityEngine.Object.FindObjectsOfType<DialogueInteractable>().Except(before))
+                UnityEngine.Object.Destroy(made.gameObject);
+            UnityEngine.Object.Destroy(day.customerGenManager.gameObject);
+            (day.curDay, day.curOccurrence, day.npcIndex, day.customerGenManager) = (night, beat, 0, null);
+            (day.listOfOccurrences, day.todaysNpcs) = (new(), new());
+            // The night as it was is planned again, so no slot of this one is left armed.
+            day.SetUpDay();
+        }
     }
 }
