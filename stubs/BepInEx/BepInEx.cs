@@ -36,11 +36,7 @@ public class BepInDependency : Attribute
 }
 
 /// <summary>A loaded plugin as the loader lists it.</summary>
-public class PluginInfo
-{
-    public BepInPlugin Metadata { get; set; }
-    public object Instance { get; set; }
-}
+public class PluginInfo { }
 
 /// <summary>
 /// The loader's folders. Each folder under the root follows it unless set on its own; a host points
@@ -48,7 +44,7 @@ public class PluginInfo
 /// </summary>
 public static class Paths
 {
-    static string _root, _config, _plugins;
+    static string _root, _config;
 
     public static Version BepInExVersion { get; set; } = new(6, 0, 0);
 
@@ -64,16 +60,10 @@ public static class Paths
         set => _config = value;
     }
 
-    public static string PluginPath
-    {
-        get => _plugins ?? Path.Combine(BepInExRootPath, "plugins");
-        set => _plugins = value;
-    }
-
-    /// <summary>Puts the loader's root at a folder and lets config and plugins follow it.</summary>
+    /// <summary>Puts the loader's root at a folder and lets config follow it.</summary>
     public static void SetRoot(string bepInExRootPath)
     {
         _root = bepInExRootPath;
-        _config = _plugins = null;
+        _config = null;
     }
 }

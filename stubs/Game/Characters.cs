@@ -10,7 +10,7 @@ using UnityEngine.UI;
 public class StoreBrowseBehaviour : NetworkBehaviour
 {
     public bool addToReport, countsAsCustomer = true, forceTalkAtVeryStart, hasPatience, hasStolenItems, hasTransactionCompleteEvent,
-        inCar, isDoppelganger, isThief, leaving, overrideDefaultTransactionItems, waitingAtCounter, wanderAroundAimlessly, interactable = true;
+        inCar, isDoppelganger, isThief, leaving, overrideDefaultTransactionItems, waitingAtCounter, wanderAroundAimlessly;
     public float curPatience, maxPatience;
     public DialogueInteractable dialogueInteractable;
     public string idDatabaseName, killedIDString;
@@ -22,7 +22,7 @@ public class StoreBrowseBehaviour : NetworkBehaviour
     public void OnEnable() { }
     public void Rpc_StartPatience(float patience) { hasPatience = true; maxPatience = patience; curPatience = patience; }
     public void Rpc_CancelPatience() => hasPatience = false;
-    public void TurnOffInteractable() => interactable = false;
+    public void TurnOffInteractable() { }
 }
 
 public class RegularBrowsingNPC : NetworkBehaviour
@@ -37,36 +37,34 @@ public class RegularBrowsingNPC : NetworkBehaviour
 
 public class NuisanceCustomer : NetworkBehaviour
 {
-    public int nuisanceType = -1;
-    public bool beingANuisance, leftStore;
+    public bool beingANuisance;
     public GameObject curNuisanceObject;
 
     public void SelectNuisanceType() { }
     public void Rpc_EndNuisance() { beingANuisance = false; curNuisanceObject = null; }
-    public void WalkOutOfStore() => leftStore = true;
+    public void WalkOutOfStore() { }
 }
 
 public class DialogueInteractable : NetworkBehaviour
 {
     public bool cantQuestionFromComputer, faceNearestPlayer, interacting, nonCustomerDialogueInteractable, replaceInitialDialogueWithForced,
         setNameToRandomSteamUser;
-    public string dialogueId, playerName, lastQuestion;
+    public string dialogueId, playerName;
     public Transform head;
     public Animator mouthAnim;
     public StoreBrowseBehaviour pathfindScript;
-    public Vector3 lookTarget;
 
     public void Start() { }
-    public void AskQuestion(string question) => lastQuestion = question;
+    public void AskQuestion(string question) { }
     public void ExitDialogue() => interacting = false;
     public void CantPause() { PlayerManager local = ClientPlayer.Instance == null ? null : ClientPlayer.Instance.playerMan; if (local != null) local.canPause = false; }
     public void Rpc_SetName(string name) => playerName = name;
-    public void Rpc_CMD_StartLerpLookAtTarget(Vector3 target) => lookTarget = target;
+    public void Rpc_CMD_StartLerpLookAtTarget(Vector3 target) { }
 }
 
 public class Hittable : NetworkBehaviour
 {
-    public bool alreadySaidShotDialogue, dontPunishForKilling, dead;
+    public bool alreadySaidShotDialogue, dontPunishForKilling;
     public StoreBrowseBehaviour browseScript;
     public DialogueInteractable dialogueScript;
     public GameObject fireObj;
@@ -77,7 +75,7 @@ public class Hittable : NetworkBehaviour
     public void Rpc_CMD_Hit() { }
     public void Rpc_Hit() { }
     public void Rpc_CMD_Die() { }
-    public void Rpc_Die() { dead = true; health = 0f; }
+    public void Rpc_Die() => health = 0f;
 }
 
 public class ChaseNearestPlayer : NetworkBehaviour
@@ -111,9 +109,7 @@ public class ChaseWhenNear : NetworkBehaviour
 
 public class Enemy : NetworkBehaviour
 {
-    public Vector3 nonPlayerTarget;
-
-    public void ChaseNonPlayerTarget(Vector3 target) => nonPlayerTarget = target;
+    public void ChaseNonPlayerTarget(Vector3 target) { }
 }
 
 public class Cow : NetworkBehaviour
@@ -129,9 +125,7 @@ public class Cow : NetworkBehaviour
 
 public class MaterialFader : MonoBehaviour
 {
-    public float fadeSeconds = -1f;
-
-    public void PlayFadeOut(float seconds) => fadeSeconds = seconds;
+    public void PlayFadeOut(float seconds) { }
 }
 
 public class Pet : NetworkBehaviour
@@ -159,9 +153,8 @@ public class DumpsterMonster : NetworkBehaviour
     public DumpsterMonster() => Instance = this;
 
     public Il2CppReferenceArray<Transform> positions;
-    public int position = -1;
 
-    public void SetPosition(int pos) => position = pos;
+    public void SetPosition(int pos) { }
 }
 
 public class FakeBusEvent : NetworkBehaviour
@@ -175,7 +168,7 @@ public class FakeBusEvent : NetworkBehaviour
 
 public class Car : NetworkBehaviour
 {
-    public bool alreadyFaded, done;
+    public bool alreadyFaded;
     public AudioSource carEngineRunning;
     public string carLicencePlate, localizedCarLicencePlate;
     public TextMeshProUGUI licensePlate;
@@ -183,7 +176,7 @@ public class Car : NetworkBehaviour
     public PetrolTank petrolTank;
 
     public void Start() { }
-    public void Rpc_CarDone() => done = true;
+    public void Rpc_CarDone() { }
 }
 
 public class PetrolTank : MonoBehaviour

@@ -11,10 +11,8 @@ using G = Il2CppSystem.Collections.Generic;
 
 public class MainMenu : MonoBehaviour
 {
-    public bool quitRequested;
-
     public void Start() { }
-    public void QuitGame() => quitRequested = true;
+    public void QuitGame() { }
 }
 
 public class EndMenu : MonoBehaviour
@@ -26,10 +24,8 @@ public class EndMenu : MonoBehaviour
 
 public class PauseMenu : MonoBehaviour
 {
-    public int backPresses;
-
     public void BackButtonPressed() => BackPressed_Internal();
-    public void BackPressed_Internal() => backPresses++;
+    public void BackPressed_Internal() { }
 }
 
 public class SplashScreenScene : MonoBehaviour
@@ -51,25 +47,19 @@ public class LobbyUIManager : MonoBehaviour
     public float _moveToGame;
     public TextMeshProUGUI lobbyTitleText;
     public G.List<PlayerLobbyHandler> playerLobbyHandlers = new();
-    public bool fadedOut;
 
     public void OnPlayButtonClicked() => Invoke(nameof(FadeOut), _moveToGame);
-    public void FadeOut() => fadedOut = true;
+    public void FadeOut() { }
 }
 
 public class CreateLobbySettings : MonoBehaviour
 {
     public int maxPlayers = 4;
     public TMP_Dropdown lobbyDropdown, maxPlayersDropdown;
-    public bool lobbyStarted;
 
     public void OnEnable() { }
     public void ChangeMaxPlayers(int players) => maxPlayers = players + 1;
-    public void StartLobby()
-    {
-        PendingLobbySettings.maxPlayers = maxPlayers;
-        lobbyStarted = true;
-    }
+    public void StartLobby() => PendingLobbySettings.maxPlayers = maxPlayers;
 }
 
 public static class PendingLobbySettings
@@ -86,7 +76,6 @@ public class SpeakingManager : MonoBehaviour
     public Transform chatLogNodeHolder;
     public G.Queue<ChatLogNode> chatQueue = new();
     public bool inChat;
-    public int clicks;
 
     public void AddChatLogNode(string id, string key)
     {
@@ -105,7 +94,7 @@ public class SpeakingManager : MonoBehaviour
         return JSONAccess.Instance == null ? null : JSONAccess.Instance.Lookup("DIALOGUE", id, key);
     }
     public void AutoClickNext() => ClickNext();
-    public void ClickNext() => clicks++;
+    public void ClickNext() { }
     public void TurnOffInChat() => inChat = false;
     public void CancelAllDialogue()
     {
@@ -247,7 +236,5 @@ public class MicPickerDropdown : MonoBehaviour
 
 public class DissonanceInputModeDropdown : MonoBehaviour
 {
-    public bool voiceDetection;
-
-    public void SetRecorder(bool voiceDetection) => this.voiceDetection = voiceDetection;
+    public void SetRecorder(bool voiceDetection) { }
 }

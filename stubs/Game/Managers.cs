@@ -234,7 +234,6 @@ public class ReviewsManager : NetworkBehaviour
     public ReviewBar decorBar, hygieneBar, stockBar;
     public float decorPoints, hygienePenalty, overallRating, stockPenalty, targDecorPoints;
     public string lowestRating;
-    public int reviewHints;
     // The row of the review last put up.
     public int shownReviewIndex;
 
@@ -243,7 +242,7 @@ public class ReviewsManager : NetworkBehaviour
         Rpc_SpawnReview(perfectReview, reviewIndex, 0, 0, reviewLevel);
     public void Rpc_SpawnReview(bool perfectReview, int reviewIndex, int reviewerNameIndex, int stars_, string reviewLevel)
         => shownReviewIndex = reviewIndex;
-    public void CheckReviewScoreHint() => reviewHints++;
+    public void CheckReviewScoreHint() { }
     public void UpdateStockPenalty() { }
     public void UpdateReviewUI() { }
 }
@@ -259,15 +258,15 @@ public class EndOfDayReport : NetworkBehaviour
     public EndOfDayReport() => Instance = this;
 
     public bool alreadyCompleted;
-    public int amountOfCompletions, playerCount, shownCharacter;
+    public int amountOfCompletions, playerCount;
     public TextMeshProUGUI amountToLookAtText;
-    public GameObject noTickDownObj, quotaMissed, quotaReached, nextDayButton;
+    public GameObject noTickDownObj, quotaMissed, quotaReached;
     public Il2CppReferenceArray<Sprite> npcIcons;
 
     public void CheckWhosCompletedDay() { if (playerCount > 0 && amountOfCompletions >= playerCount) alreadyCompleted = true; }
     public void Rpc_CMD_AnotherPlayerCompleted() { amountOfCompletions++; CheckWhosCompletedDay(); }
     public void Rpc_UpdatePlayerCount(int count) => playerCount = count;
-    public void Rpc_ShowNextCharacter(int id) => shownCharacter = id;
+    public void Rpc_ShowNextCharacter(int id) { }
     public void Rpc_ShowQuota() { }
     public void Rpc_StartCustomerReport() { }
     public void Rpc_CMD_LoadEndScene() { }
@@ -519,10 +518,9 @@ public class CheatsMenu : NetworkBehaviour
 public class SpinWheelManager : NetworkBehaviour
 {
     public bool spinning;
-    public int tokensSpawned;
 
     public void Rpc_Spin() { }
-    public void Rpc_SpawnToken() => tokensSpawned++;
+    public void Rpc_SpawnToken() { }
 }
 
 public class UIDService : Il2CppSystem.Object

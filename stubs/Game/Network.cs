@@ -13,7 +13,6 @@ public class FusionNetworkManager : MonoBehaviour, INetworkRunnerCallbacks
     public NetworkRunner _runner;
     public G.Dictionary<PlayerRef, NetworkObject> _spawnedPlayers = new();
     public GameObject playerPrefab;
-    public bool shutDown;
 
     public bool IsSoloMode() => GetPlayerConnectedCount(default) <= 1;
     public int GetPlayerConnectedCount(PlayerRef ignored)
@@ -25,7 +24,7 @@ public class FusionNetworkManager : MonoBehaviour, INetworkRunnerCallbacks
     public void OnPlayerJoined(NetworkRunner runner, PlayerRef player) { }
     public void OnPlayerLeft(NetworkRunner runner, PlayerRef player) => _spawnedPlayers.Remove(player);
     public void OnSceneLoadDone(NetworkRunner runner) { }
-    public void OnShutdown(NetworkRunner runner, ShutdownReason shutdownReason) => shutDown = true;
+    public void OnShutdown(NetworkRunner runner, ShutdownReason shutdownReason) { }
     public void OnReliableDataReceived(NetworkRunner runner, PlayerRef player, ReliableKey key, Il2CppSystem.ArraySegment<byte> data) { }
     public NetworkObject SpawnItem(NetworkObject prefab, Vector3 position, Quaternion rotation, PlayerRef? inputAuthority)
     {
@@ -54,9 +53,7 @@ public class PlatformManager : MonoBehaviour
 public class PlatformManager_Steam : PlatformManager
 {
     public CSteamID _currentLobby;
-    public NetworkErrors lastError;
     public string lastSteamError;
-    public bool inGame;
 
     // Steam's callbacks reach the handlers below; the game runs them each frame.
     public void Awake()
@@ -82,7 +79,7 @@ public class PlatformManager_Steam : PlatformManager
     }
     public void OnLobbyDataUpdated(LobbyDataUpdate_t callback) { }
     public void UpdateLobbyPlayerCountData() { }
-    public void ChangeFromLobbyToGame() => inGame = true;
-    public void HandleEndSessionReturn(NetworkErrors errorType) => lastError = errorType;
+    public void ChangeFromLobbyToGame() { }
+    public void HandleEndSessionReturn(NetworkErrors errorType) { }
     public void SteamError(string text) => lastSteamError = text;
 }

@@ -24,7 +24,6 @@ public class PlayerManager : NetworkBehaviour
     public ThirdPersonManager thirdPersonMan;
     public Il2CppStructArray<float> timeDetected;
     public TeleportPlayer tpPlayer;
-    public int footsteps;
     public float timeOnFire;
 
     public KeyCode ConvertStringToKeyCode(string keyName) => Enum.TryParse(keyName, true, out KeyCode key) ? key : KeyCode.None;
@@ -37,7 +36,7 @@ public class PlayerManager : NetworkBehaviour
     public void HideShelfPrompts() { }
     public void Unpause() => paused = false;
     public void TurnPauseBackOn() => canPause = true;
-    public void PlayFootstep() => footsteps++;
+    public void PlayFootstep() { }
     public void OnTriggerEnter(Collider other) { }
     public void Rpc_SetPlayerName(string name) => playerName = name;
     public void Rpc_CMD_SetPlayerName() { }
@@ -61,14 +60,14 @@ public class ClientPlayer : MonoBehaviour
 
 public class FPSController : NetworkBehaviour
 {
-    public bool lockCam, lockMove, lookAtState, cursorLocked;
+    public bool lockCam, lockMove, lookAtState;
     public Transform objectToLookAt;
     public Camera playerCamera;
     public Vector3 NetPosition;
     public Quaternion NetRotation;
 
-    public void LockCursor() => cursorLocked = true;
-    public void UnlockCursor() => cursorLocked = false;
+    public void LockCursor() { }
+    public void UnlockCursor() { }
 }
 
 public class ThirdPersonManager : MonoBehaviour
@@ -84,13 +83,13 @@ public class TeleportPlayer : MonoBehaviour
 
 public class InventoryManager : NetworkBehaviour
 {
-    public bool downed, gunJammed, useItemPaused;
+    public bool downed, gunJammed;
     public int holdingIndex;
     public Il2CppStructArray<int> inventoryIds;
     public string playerId;
 
     public void GunUnjam() => gunJammed = false;
-    public void UnpauseUseItem() => useItemPaused = false;
+    public void UnpauseUseItem() { }
     public void PickupNewObj(int index) => holdingIndex = index;
     public void CleanSpillHose() { }
     public KeyCode ConvertStringToKeyCode(string keyName) => Enum.TryParse(keyName, true, out KeyCode key) ? key : KeyCode.None;
@@ -121,9 +120,7 @@ public class PlayerLobbyHandler : NetworkBehaviour
 
 public class PlayerReady : NetworkBehaviour
 {
-    public bool ready;
-
-    public void Rpc_CMD_SetReady() => ready = true;
+    public void Rpc_CMD_SetReady() { }
 }
 
 public static class InputConstants

@@ -14,7 +14,6 @@ public class Interactable : NetworkBehaviour
     public UnityEvent interactEvent = new(), localOnlyInteractEvent = new();
     public AudioSource interactSFX;
     public Animator interactAnim;
-    public int interactions;
 
     public void ChangeInteractableStatusLocalOnly(bool status) => interactable = status;
     public virtual void Rpc_CMD_Interact(PlayerRef player) => Rpc_Interact(player);
@@ -26,7 +25,6 @@ public class Interactable : NetworkBehaviour
             SimulationMessage message = default;
             Runner.SendRpc(&message);
         }
-        interactions++;
         interactEvent?.Invoke();
     }
 }
@@ -39,7 +37,6 @@ public class IDCard : Interactable
     public string dbName;
     public float extraTimeBeforeFirstOccurrence;
     public Image signature;
-    public int scans;
 
     public void Start() { }
     public int HitCount()
@@ -48,8 +45,8 @@ public class IDCard : Interactable
         for (int i = 0; i < AmountOfHits.Length; i++) if (AmountOfHits.Get(i) != PlayerRef.None) count++;
         return count;
     }
-    public void ScanID() => scans++;
-    public void ScanID(string name) { dbName = name; scans++; }
+    public void ScanID() { }
+    public void ScanID(string name) => dbName = name;
     public void StopInteract() { interacting = false; curPlayerMan = null; }
     public override void Rpc_Interact(PlayerRef player) => base.Rpc_Interact(player);
 }
@@ -68,24 +65,18 @@ public class GeneratorSwitch : Interactable
 
 public class GunCase : NetworkBehaviour
 {
-    public int interactions;
-
-    public void Rpc_Interact(PlayerRef playerRef) => interactions++;
+    public void Rpc_Interact(PlayerRef playerRef) { }
 }
 
 public class Trash : NetworkBehaviour
 {
-    public int interactions;
-
     public void OnEnable() { }
-    public void Rpc_Interact(PlayerRef player) => interactions++;
+    public void Rpc_Interact(PlayerRef player) { }
 }
 
 public class Vent : NetworkBehaviour
 {
-    public int interactions;
-
-    public void Rpc_Interact(PlayerRef player) => interactions++;
+    public void Rpc_Interact(PlayerRef player) { }
 }
 
 public class Telephone : NetworkBehaviour
@@ -96,23 +87,21 @@ public class Telephone : NetworkBehaviour
     public GameObject carBrokenDown;
     public int curChatIndex;
     public Outline outline;
-    public bool telephoneDone, interacting;
+    public bool telephoneDone;
     public string whosCalling;
-    public int chatterPlayed;
 
     public void Interact(PlayerManager playerMan) => Rpc_CMD_Interact(playerMan);
     public void Rpc_CMD_Interact(PlayerManager playerMan) => Rpc_ActuallyInteract();
     // Answering stops the ringing.
     public void Rpc_ActuallyInteract()
     {
-        interacting = true;
         if (EventManager.Instance != null && EventManager.Instance.phoneRingingSfx != null) EventManager.Instance.phoneRingingSfx.SetActive(false);
         RunDialogue();
     }
     public void RunDialogue() => curChatIndex++;
     public void Rpc_CarBrokenDownEvent() { if (carBrokenDown != null) carBrokenDown.SetActive(true); }
     public void Rpc_CMD_PlayTelephoneChatterAudio() => Rpc_ActuallyPlayTelephoneChatterAudio();
-    public void Rpc_ActuallyPlayTelephoneChatterAudio() => chatterPlayed++;
+    public void Rpc_ActuallyPlayTelephoneChatterAudio() { }
 }
 
 public class Computer : NetworkBehaviour
@@ -125,14 +114,14 @@ public class Computer : NetworkBehaviour
     public Transform descScrollRect;
     public DialogueInteractable dialogueScript;
     public TextMeshProUGUI dobText;
-    public bool interacting, npcAtCounter, turnedOn;
+    public bool interacting, npcAtCounter;
     public bool Interacting => interacting;
 
     public void ClickResult(string index) => curDBName = index;
     public void Rpc_ClickResult() { }
     public void SetIDValues() { }
     public void LeaveComputerImmediate() => interacting = false;
-    public void Rpc_TurnOnComputer() => turnedOn = true;
+    public void Rpc_TurnOnComputer() { }
 }
 
 public class CarComputer : NetworkBehaviour
@@ -177,10 +166,8 @@ public class AStarDoorGraphUpdater : MonoBehaviour
 
 public class DecorObject : NetworkBehaviour
 {
-    public int particles;
-
-    public void IncreaseParticles() => particles++;
-    public void DecreaseParticles() => particles--;
+    public void IncreaseParticles() { }
+    public void DecreaseParticles() { }
 }
 
 public class CreatingPoster : NetworkBehaviour

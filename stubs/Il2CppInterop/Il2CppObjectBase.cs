@@ -49,7 +49,4 @@ public class Il2CppObjectBase
     public static T FromPointer<T>(IntPtr pointer) where T : class => FromPointer(pointer) as T;
 
     public T TryCast<T>() where T : class => this as T;
-
-    public T Cast<T>() where T : class =>
-        this as T ?? throw new InvalidCastException($"Can't cast object of type {GetType().Name} to type {typeof(T).Name}");
 }

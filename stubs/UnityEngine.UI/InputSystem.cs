@@ -1,5 +1,5 @@
 // Stand-in for the Unity Input System (UnityEngine.InputSystem) as the plugin uses it: the current mouse and gamepad
-// with controls a host or test sets (Set/Press/Release), and PlayerInput with its action asset, maps and actions.
+// with their controls, and PlayerInput with its action asset, maps and actions.
 namespace UnityEngine.InputSystem;
 
 public class InputControl<TValue> : Il2CppSystem.Object
@@ -7,9 +7,6 @@ public class InputControl<TValue> : Il2CppSystem.Object
     private TValue _value;
 
     public TValue ReadValue() => _value;
-
-    // Stand-in only: what the device reports from now on.
-    public void Set(TValue value) => _value = value;
 }
 
 public class Vector2Control : InputControl<Vector2> { }
@@ -22,9 +19,6 @@ public class DpadControl : Vector2Control { }
 public class ButtonControl : InputControl<float>
 {
     public bool isPressed => ReadValue() >= 0.5f;
-
-    public void Press() => Set(1f);
-    public void Release() => Set(0f);
 }
 
 public class Mouse : Il2CppSystem.Object
@@ -91,7 +85,6 @@ public class InputActionMap : Il2CppSystem.Object
     public InputActionMap(string name) { this.name = name; }
 
     public string name { get; }
-    public IReadOnlyList<InputAction> actions => _actions;
 
     public InputAction FindAction(string actionNameOrId, bool throwIfNotFound = false) =>
         _actions.FirstOrDefault(a => a.Answers(actionNameOrId))
@@ -108,8 +101,6 @@ public class InputActionMap : Il2CppSystem.Object
 public class InputActionAsset : ScriptableObject
 {
     private readonly List<InputActionMap> _maps = new();
-
-    public IReadOnlyList<InputActionMap> actionMaps => _maps;
 
     public InputActionMap FindActionMap(string nameOrId, bool throwIfNotFound = false) =>
         _maps.FirstOrDefault(m => string.Equals(m.name, nameOrId, StringComparison.OrdinalIgnoreCase))
@@ -137,9 +128,6 @@ public class InputActionAsset : ScriptableObject
 public class PlayerInput : MonoBehaviour
 {
     private InputActionAsset _actions;
-
-    public PlayerInput() { }
-    public PlayerInput(IntPtr pointer) : base(pointer) { }
 
     public InputActionAsset actions
     {

@@ -26,9 +26,6 @@ public abstract class TMP_Text : Graphic
     private const float Advance = 0.5f, LineHeight = 1.2f;
     private string _text = string.Empty;
 
-    protected TMP_Text() { }
-    protected TMP_Text(IntPtr pointer) : base(pointer) { }
-
     public string text { get => _text; set => _text = value ?? string.Empty; }
     public TMP_FontAsset font { get; set; }
     public float fontSize { get; set; } = 36f;
@@ -139,11 +136,7 @@ public abstract class TMP_Text : Graphic
     }
 }
 
-public class TextMeshProUGUI : TMP_Text
-{
-    public TextMeshProUGUI() { }
-    public TextMeshProUGUI(IntPtr pointer) : base(pointer) { }
-}
+public class TextMeshProUGUI : TMP_Text { }
 
 public class TMP_Dropdown : Selectable
 {
@@ -151,10 +144,7 @@ public class TMP_Dropdown : Selectable
     private Kept<DropdownEvent> _onValueChanged;
     private int _value;
 
-    public TMP_Dropdown() { Init(); }
-    public TMP_Dropdown(IntPtr pointer) : base(pointer) { Init(); }
-
-    private void Init()
+    public TMP_Dropdown()
     {
         _options.Set(this, new());
         _onValueChanged.Set(this, new DropdownEvent());
@@ -209,7 +199,6 @@ public class TMP_Dropdown : Selectable
 
     public class OptionData : Il2CppSystem.Object
     {
-        public OptionData() { }
         public OptionData(string text) { this.text = text; }
 
         public string text { get; set; }

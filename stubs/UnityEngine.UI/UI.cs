@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine.UI as the plugin uses it: graphics (Image), selectables with their navigation, Button with
-// onClick (Click, for a host acting out a press), LayoutElement and LayoutRebuilder.
+// onClick, LayoutElement and LayoutRebuilder.
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
 
@@ -7,9 +7,6 @@ namespace UnityEngine.UI;
 
 public class Graphic : UIBehaviour
 {
-    public Graphic() { }
-    public Graphic(IntPtr pointer) : base(pointer) { }
-
     public bool raycastTarget { get; set; } = true;
 
     // A UI object's transform is a RectTransform; a plain one is turned into one when first asked for.
@@ -21,9 +18,6 @@ public class Graphic : UIBehaviour
 public class Image : Graphic
 {
     private float _fillAmount = 1f;
-
-    public Image() { }
-    public Image(IntPtr pointer) : base(pointer) { }
 
     public float fillAmount { get => _fillAmount; set => _fillAmount = Mathf.Clamp01(value); }
 }
@@ -41,9 +35,6 @@ public struct Navigation
 
 public class Selectable : UIBehaviour
 {
-    public Selectable() { }
-    public Selectable(IntPtr pointer) : base(pointer) { }
-
     // A new selectable finds its neighbours itself until given explicit ones.
     public Navigation navigation { get; set; } = new() { mode = Navigation.Mode.Automatic };
     public bool interactable { get; set; } = true;
@@ -56,7 +47,6 @@ public class Button : Selectable
     private Kept<ButtonClickedEvent> _onClick;
 
     public Button() { _onClick.Set(this, new ButtonClickedEvent()); }
-    public Button(IntPtr pointer) : base(pointer) { _onClick.Set(this, new ButtonClickedEvent()); }
 
     public ButtonClickedEvent onClick
     {
@@ -64,20 +54,11 @@ public class Button : Selectable
         set => _onClick.Set(this, value);
     }
 
-    // Stand-in only: the button is pressed; like a real press it does nothing while hidden, disabled or not interactable.
-    public void Click()
-    {
-        if (isActiveAndEnabled && IsInteractable()) onClick.Invoke();
-    }
-
     public class ButtonClickedEvent : UnityEvent { }
 }
 
 public class LayoutElement : UIBehaviour
 {
-    public LayoutElement() { }
-    public LayoutElement(IntPtr pointer) : base(pointer) { }
-
     public bool ignoreLayout { get; set; }
     // Below zero means not set, leaving the height to the object's own rect.
     public float minHeight { get; set; } = -1f;

@@ -1,17 +1,10 @@
-// Stand-in for UnityEngine's Animator: it holds the states its controller has (added by the host), the current state
-// per layer and the triggers set. Nothing animates; Play switches the state at once.
+// Stand-in for UnityEngine's Animator: it holds the states its controller has and the current state per layer.
+// Nothing animates; Play switches the state at once.
 namespace UnityEngine;
 
 public class RuntimeAnimatorController : Object
 {
     internal readonly HashSet<int> States = new();
-
-    // Host-side: names the states the controller has.
-    public RuntimeAnimatorController AddState(string stateName)
-    {
-        States.Add(Animator.StringToHash(stateName));
-        return this;
-    }
 }
 
 public struct AnimatorStateInfo
@@ -24,10 +17,8 @@ public struct AnimatorStateInfo
 public class Animator : Behaviour
 {
     private readonly Dictionary<int, int> _current = new();
-    private readonly HashSet<int> _triggers = new();
 
     public RuntimeAnimatorController runtimeAnimatorController { get; set; }
-    public float speed { get; set; } = 1f;
     public bool applyRootMotion { get; set; }
     public bool fireEvents { get; set; } = true;
 
@@ -50,7 +41,6 @@ public class Animator : Behaviour
 
     public void Play(int stateNameHash, int layer, float normalizedTime) => _current[Math.Max(0, layer)] = stateNameHash;
 
-    public void SetTrigger(string name) => _triggers.Add(StringToHash(name));
-    public void ResetTrigger(string name) => _triggers.Remove(StringToHash(name));
-    public bool IsTriggerSet(string name) => _triggers.Contains(StringToHash(name));
+    public void SetTrigger(string name) { }
+    public void ResetTrigger(string name) { }
 }

@@ -18,18 +18,6 @@ public static class Application
     public static string version { get; set; } = "1.0";
     public static string unityVersion { get; set; } = "2022.3.0f1";
     public static bool runInBackground { get; set; }
-    private static bool _quit;
-
-    // Raises quitting once and saves PlayerPrefs; the host decides when its process ends.
-    public static void Quit()
-    {
-        if (_quit) return;
-        _quit = true;
-        quitting?.Invoke();
-        PlayerPrefs.Save();
-    }
-
-    internal static void Reset() => _quit = false;
 }
 
 public static class PlayerPrefs
@@ -80,7 +68,6 @@ public static class PlayerPrefs
     }
 
     public static void SetInt(string key, int value) { Load(); Values[key] = value; }
-    public static void SetFloat(string key, float value) { Load(); Values[key] = value; }
     public static void SetString(string key, string value) { Load(); Values[key] = value ?? string.Empty; }
     public static int GetInt(string key) => GetInt(key, 0);
     public static int GetInt(string key, int defaultValue) { Load(); return Values.TryGetValue(key, out var v) && v is int i ? i : defaultValue; }
@@ -89,7 +76,6 @@ public static class PlayerPrefs
     public static string GetString(string key, string defaultValue) { Load(); return Values.TryGetValue(key, out var v) && v is string s ? s : defaultValue; }
     public static bool HasKey(string key) { Load(); return Values.ContainsKey(key); }
     public static void DeleteKey(string key) { Load(); Values.Remove(key); }
-    public static void DeleteAll() { _loaded = true; Values.Clear(); }
 
     public static void Save()
     {
@@ -108,12 +94,5 @@ public static class PlayerPrefs
         {
             Debug.LogWarning("PlayerPrefs could not be saved: " + ex.Message);
         }
-    }
-
-    // Host-side: forgets the values in memory so the next read loads the file again (after persistentDataPath changes).
-    public static void Reload()
-    {
-        Values.Clear();
-        _loaded = false;
     }
 }

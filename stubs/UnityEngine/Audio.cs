@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine's audio (AudioClip, AudioSource) and UnityEngine.Audio (AudioMixer, AudioMixerGroup).
-// Nothing sounds; sources keep their settings and whether and what they play, mixers keep their parameters.
+// Nothing sounds; sources keep their settings, mixers keep their parameters.
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using UnityEngine.Audio;
 
@@ -14,8 +14,6 @@ namespace UnityEngine
 
     public class AudioSource : Behaviour
     {
-        private readonly List<AudioClip> _oneShots = new();
-
         public AudioClip clip { get; set; }
         public AudioMixerGroup outputAudioMixerGroup { get; set; }
         public float volume { get; set; } = 1f;
@@ -29,16 +27,11 @@ namespace UnityEngine
         public float maxDistance { get; set; } = 500f;
         public AudioRolloffMode rolloffMode { get; set; }
         public float time { get; set; }
-        public bool isPlaying { get; private set; }
-        public IReadOnlyList<AudioClip> OneShotsPlayed => _oneShots;
 
-        public void Play() { isPlaying = clip != null; time = 0f; }
-        public void Stop() => isPlaying = false;
+        public void Play() => time = 0f;
+        public void Stop() { }
 
-        public void PlayOneShot(AudioClip clip, float volumeScale)
-        {
-            if (clip != null) _oneShots.Add(clip);
-        }
+        public void PlayOneShot(AudioClip clip, float volumeScale) { }
     }
 }
 
@@ -48,14 +41,6 @@ namespace UnityEngine.Audio
     {
         private readonly Dictionary<string, float> _parameters = new();
         private readonly List<AudioMixerGroup> _groups = new();
-
-        // Host-side: adds a group under a path such as "Master/SFX".
-        public AudioMixerGroup AddGroup(string path)
-        {
-            var group = new AudioMixerGroup { name = path.Split('/').Last(), Path = path, audioMixer = this };
-            _groups.Add(group);
-            return group;
-        }
 
         // Groups whose path has the given text as one of its parts, or that are named it.
         public Il2CppReferenceArray<AudioMixerGroup> FindMatchingGroups(string subPath) =>
@@ -73,6 +58,5 @@ namespace UnityEngine.Audio
     public class AudioMixerGroup : Object
     {
         internal string Path = string.Empty;
-        public AudioMixer audioMixer { get; internal set; }
     }
 }

@@ -33,7 +33,6 @@ public class Component : Object
 
     public bool CompareTag(string tag) => gameObject.CompareTag(tag);
     public T GetComponent<T>() => gameObject.GetComponent<T>();
-    public Il2CppArrayBase<T> GetComponents<T>() => gameObject.GetComponents<T>();
     public T GetComponentInChildren<T>() => gameObject.GetComponentInChildren<T>(false);
     public T GetComponentInChildren<T>(bool includeInactive) => gameObject.GetComponentInChildren<T>(includeInactive);
     public Il2CppArrayBase<T> GetComponentsInChildren<T>() => gameObject.GetComponentsInChildren<T>(false);
@@ -141,7 +140,6 @@ public class MonoBehaviour : Behaviour
     public Coroutine StartCoroutine(Il2CppSystem.Collections.IEnumerator routine) => EngineLoop.StartCoroutine(this, routine);
 
     public void Invoke(string methodName, float time) => EngineLoop.ScheduleInvoke(this, methodName, time);
-    public void CancelInvoke() => EngineLoop.CancelInvokes(this, null);
     public void CancelInvoke(string methodName) => EngineLoop.CancelInvokes(this, methodName);
     public bool IsInvoking(string methodName) => EngineLoop.IsInvoking(this, methodName);
 }

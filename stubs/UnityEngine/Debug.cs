@@ -5,7 +5,6 @@ public enum LogType { Error = 0, Assert = 1, Warning = 2, Log = 3, Exception = 4
 
 public static class Debug
 {
-    public static void Log(object message) => Write(LogType.Log, message?.ToString(), null);
     public static void LogWarning(object message) => Write(LogType.Warning, message?.ToString(), null);
     public static void LogError(object message) => Write(LogType.Error, message?.ToString(), null);
     public static void LogException(Exception exception) => Write(LogType.Exception, exception?.GetType().Name + ": " + exception?.Message + Environment.NewLine + exception?.StackTrace, null);

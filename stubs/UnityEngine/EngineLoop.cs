@@ -53,22 +53,6 @@ public static class EngineLoop
         RunDestroys();
     }
 
-    // Clears every object, scene, routine and pending call, and winds Time back to zero (for tests).
-    public static void Reset()
-    {
-        lock (Routines) Routines.Clear();
-        lock (Invokes) Invokes.Clear();
-        lock (Destroys) Destroys.Clear();
-        foreach (Object o in Object.Snapshot()) o.WasCollected = true;
-        lock (Object.Live) Object.Live.Clear();
-        Time.Reset();
-        Input.Reset();
-        SceneManagement.SceneManager.Reset();
-        Application.Reset();
-    }
-
-    public static int PendingRoutines { get { lock (Routines) return Routines.Count(r => !r.Done); } }
-
     private static bool IsLive(MonoBehaviour mb) => !mb.WasCollected && mb.enabled && mb.GameObjectRaw is { } go && go.activeInHierarchy;
 
     private static List<MonoBehaviour> LiveBehaviours() => Object.Snapshot().OfType<MonoBehaviour>().Where(IsLive).ToList();

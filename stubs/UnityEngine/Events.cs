@@ -22,8 +22,6 @@ public abstract class UnityEventBase : Il2CppSystem.Object
     private readonly List<PersistentCall> _persistent = new();
     protected readonly List<Delegate> Listeners = new();
 
-    protected UnityEventBase() { }
-
     // Host-side: adds a call as if wired in the scene; it calls target's method by name (private ones too) on Invoke.
     public void AddPersistentListener(Object target, string methodName) =>
         _persistent.Add(new PersistentCall { Target = target, MethodName = methodName });
@@ -78,24 +76,17 @@ public abstract class UnityEventBase : Il2CppSystem.Object
 
 public class UnityEvent : UnityEventBase
 {
-    public UnityEvent() { }
-
     public void AddListener(UnityAction call) => Listeners.Add(call);
     public void Invoke() => InvokeAll(Array.Empty<object>());
 }
 
 public class UnityEvent<T0> : UnityEventBase
 {
-    public UnityEvent() { }
-
     public void AddListener(UnityAction<T0> call) => Listeners.Add(call);
     public void Invoke(T0 arg0) => InvokeAll(new object[] { arg0 });
 }
 
 public class UnityEvent<T0, T1> : UnityEventBase
 {
-    public UnityEvent() { }
-
-    public void AddListener(UnityAction<T0, T1> call) => Listeners.Add(call);
     public void Invoke(T0 arg0, T1 arg1) => InvokeAll(new object[] { arg0, arg1 });
 }

@@ -125,8 +125,6 @@ public sealed class GameObject : Object
         }
     }
 
-    public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
-
     public T GetComponentInChildren<T>(bool includeInactive) =>
         SelfAndDescendants().Where(g => includeInactive || g.activeInHierarchy)
             .SelectMany(g => g._components).OfType<T>().FirstOrDefault();

@@ -1,5 +1,5 @@
-// Stand-in for UnityEngine's legacy Input, KeyCode and Cursor. Keys are pressed and released by the host
-// (Input.PressKey/ReleaseKey/Type); a press counts as "down" in the next frame the loop ticks.
+// Stand-in for UnityEngine's legacy Input, KeyCode and Cursor: the keys held, gone down this frame and typed (none
+// here, as nothing presses them).
 namespace UnityEngine;
 
 public enum KeyCode
@@ -30,30 +30,6 @@ public static class Input
     private static readonly Dictionary<KeyCode, int> DownAt = new();
     private static string _typed = string.Empty;
     private static int _typedAt = -1;
-
-    // Host-side input.
-    public static void PressKey(KeyCode key)
-    {
-        if (Held.Add(key)) DownAt[key] = Time.frameCount + 1;
-    }
-
-    public static void ReleaseKey(KeyCode key) => Held.Remove(key);
-
-
-    public static void Type(string text)
-    {
-        _typed = text ?? string.Empty;
-        _typedAt = Time.frameCount + 1;
-    }
-
-    internal static void Reset()
-    {
-        Held.Clear();
-        DownAt.Clear();
-        _typedAt = -1;
-        Cursor.lockState = CursorLockMode.None;
-        Cursor.visible = true;
-    }
 
     public static bool anyKey => Held.Count > 0;
     public static string inputString => _typedAt == Time.frameCount ? _typed : string.Empty;

@@ -15,15 +15,8 @@ public struct Vector2 : IEquatable<Vector2>
 
     public static Vector2 operator +(Vector2 a, Vector2 b) => new(a.x + b.x, a.y + b.y);
     public static Vector2 operator -(Vector2 a, Vector2 b) => new(a.x - b.x, a.y - b.y);
-    public static Vector2 operator -(Vector2 a) => new(-a.x, -a.y);
-    public static Vector2 operator *(Vector2 a, float d) => new(a.x * d, a.y * d);
-    public static Vector2 operator *(float d, Vector2 a) => new(a.x * d, a.y * d);
-    public static Vector2 operator *(Vector2 a, Vector2 b) => new(a.x * b.x, a.y * b.y);
-    public static Vector2 operator /(Vector2 a, float d) => new(a.x / d, a.y / d);
     public static bool operator ==(Vector2 a, Vector2 b) => (a - b).sqrMagnitude < 1e-10f;
     public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
-    public static implicit operator Vector2(Vector3 v) => new(v.x, v.y);
-    public static implicit operator Vector3(Vector2 v) => new(v.x, v.y, 0f);
 
     public bool Equals(Vector2 other) => x.Equals(other.x) && y.Equals(other.y);
     public override bool Equals(object obj) => obj is Vector2 v && Equals(v);
@@ -115,9 +108,6 @@ public struct Quaternion : IEquatable<Quaternion>
         Vector3 t = 2f * Vector3.Cross(u, v);
         return v + q.w * t + Vector3.Cross(u, t);
     }
-
-    public static bool operator ==(Quaternion a, Quaternion b) => Dot(a, b) > 0.999999f;
-    public static bool operator !=(Quaternion a, Quaternion b) => !(a == b);
 
     public static float Dot(Quaternion a, Quaternion b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
     public static Quaternion Inverse(Quaternion q) { float n = Dot(q, q); return n < 1e-12f ? identity : new Quaternion(-q.x / n, -q.y / n, -q.z / n, q.w / n); }
@@ -236,9 +226,6 @@ public struct Color : IEquatable<Color>
 
     public static Color white => new(1f, 1f, 1f, 1f);
 
-    public static bool operator ==(Color a, Color b) => a.Equals(b);
-    public static bool operator !=(Color a, Color b) => !a.Equals(b);
-
     public bool Equals(Color other) => r.Equals(other.r) && g.Equals(other.g) && b.Equals(other.b) && a.Equals(other.a);
     public override bool Equals(object obj) => obj is Color c && Equals(c);
     public override int GetHashCode() => HashCode.Combine(r, g, b, a);
@@ -258,8 +245,6 @@ public struct Rect : IEquatable<Rect>
     public float xMax { get => x + width; set => width = value - x; }
     public float yMax { get => y + height; set => height = value - y; }
 
-    public static bool operator ==(Rect a, Rect b) => a.Equals(b);
-    public static bool operator !=(Rect a, Rect b) => !a.Equals(b);
     public bool Equals(Rect o) => x.Equals(o.x) && y.Equals(o.y) && width.Equals(o.width) && height.Equals(o.height);
     public override bool Equals(object obj) => obj is Rect r && Equals(r);
     public override int GetHashCode() => HashCode.Combine(x, y, width, height);
@@ -294,8 +279,6 @@ public struct Bounds : IEquatable<Bounds>
 
     public float SqrDistance(Vector3 p) => (Vector3.Max(min, Vector3.Min(max, p)) - p).sqrMagnitude;
 
-    public static bool operator ==(Bounds a, Bounds b) => a.center == b.center && a.extents == b.extents;
-    public static bool operator !=(Bounds a, Bounds b) => !(a == b);
     public bool Equals(Bounds other) => _center.Equals(other._center) && _extents.Equals(other._extents);
     public override bool Equals(object obj) => obj is Bounds b && Equals(b);
     public override int GetHashCode() => HashCode.Combine(_center, _extents);
@@ -308,14 +291,10 @@ public static class Mathf
     public const float Rad2Deg = 180f / MathF.PI;
 
     public static float Abs(float f) => MathF.Abs(f);
-    public static int Abs(int i) => Math.Abs(i);
     public static float Sqrt(float f) => MathF.Sqrt(f);
     public static float Min(float a, float b) => a < b ? a : b;
-    public static int Min(int a, int b) => a < b ? a : b;
     public static float Max(float a, float b) => a > b ? a : b;
-    public static int Max(int a, int b) => a > b ? a : b;
     public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
-    public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
     public static float Clamp01(float value) => Clamp(value, 0f, 1f);
     public static float Repeat(float t, float length) => Clamp(t - MathF.Floor(t / length) * length, 0f, length);
 }

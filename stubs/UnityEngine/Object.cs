@@ -29,8 +29,6 @@ public class Object : Il2CppSystem.Object
     public HideFlags hideFlags { get; set; }
     public int GetInstanceID() => _instanceId;
 
-    internal bool IsDestroyed => WasCollected;
-
     public static bool operator ==(Object a, Object b)
     {
         bool aNull = a is null || a.WasCollected, bNull = b is null || b.WasCollected;
@@ -39,7 +37,6 @@ public class Object : Il2CppSystem.Object
     }
 
     public static bool operator !=(Object a, Object b) => !(a == b);
-    public static implicit operator bool(Object o) => !(o is null) && !o.WasCollected;
     public override bool Equals(object other) => other is Object o ? this == o : other is null && WasCollected;
     public override int GetHashCode() => _instanceId;
     public override string ToString() => $"{name} ({GetType().Name})";
@@ -97,7 +94,6 @@ public class Object : Il2CppSystem.Object
     }
 
     public static T FindObjectOfType<T>() where T : Object => FindAll<T>(typeof(T), false).FirstOrDefault();
-    public static T FindObjectOfType<T>(bool includeInactive) where T : Object => FindAll<T>(typeof(T), includeInactive).FirstOrDefault();
     public static T FindFirstObjectByType<T>() where T : Object => FindObjectOfType<T>();
     public static Object FindObjectOfType(Il2CppSystem.Type type, bool includeInactive) =>
         type == null ? null : FindAll<Object>(type.ManagedType, includeInactive).FirstOrDefault();

@@ -35,7 +35,6 @@ public class Collider : Component
 public class MeshCollider : Collider
 {
     public Mesh sharedMesh { get; set; }
-    public bool convex { get; set; }
     protected override Bounds LocalBounds => sharedMesh?.bounds ?? base.LocalBounds;
 }
 

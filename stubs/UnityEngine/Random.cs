@@ -48,6 +48,4 @@ public static class Random
         ulong span = (ulong)((long)maxExclusive - minInclusive);
         return (int)(minInclusive + (long)(Next() % span));
     }
-
-    public static float Range(float minInclusive, float maxInclusive) => minInclusive + (maxInclusive - minInclusive) * value;
 }

@@ -8,9 +8,6 @@ namespace UnityEngine
 {
     public class ScriptableObject : Object
     {
-        public ScriptableObject() { }
-        public ScriptableObject(IntPtr pointer) : base(pointer) { }
-
         public static T CreateInstance<T>() where T : ScriptableObject => (T)CreateInstance(typeof(T));
         public static ScriptableObject CreateInstance(Type type) => (ScriptableObject)Cloner.Construct(type);
         public static ScriptableObject CreateInstance(Il2CppSystem.Type type) => CreateInstance(type.ManagedType);
@@ -25,13 +22,6 @@ namespace UnityEngine
     public class Shader : Object
     {
         private static readonly Dictionary<string, Shader> Known = new();
-
-        // Host-side: makes a shader findable by name (a stand-in game has none until it adds them).
-        public static Shader Add(string name)
-        {
-            if (!Known.TryGetValue(name, out var shader) || shader == null) Known[name] = shader = new Shader { name = name };
-            return shader;
-        }
 
         public static Shader Find(string name) => Known.TryGetValue(name ?? string.Empty, out var s) && s != null ? s : null;
     }
@@ -58,8 +48,6 @@ namespace UnityEngine
         public Shader shader { get; set; }
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
 
-        // Host-side: declares a property the shader has.
-        public void AddProperty(string name) => _properties.Add(name);
         public bool HasProperty(string name) => _properties.Contains(name) || _colors.ContainsKey(name);
         public void SetColor(string name, Color value) { _colors[name] = value; _properties.Add(name); }
         public Color GetColor(string name) => _colors.TryGetValue(name, out var c) ? c : Color.white;
@@ -67,17 +55,7 @@ namespace UnityEngine
 
     public sealed class MaterialPropertyBlock
     {
-        private readonly Dictionary<string, Color> _colors = new();
-
-        public void SetColor(string name, Color value) => _colors[name] = value;
-        public Color GetColor(string name) => _colors.TryGetValue(name, out var c) ? c : default;
-        public bool isEmpty => _colors.Count == 0;
-        public void Clear() => _colors.Clear();
-        internal void CopyTo(MaterialPropertyBlock other)
-        {
-            other._colors.Clear();
-            foreach (var p in _colors) other._colors[p.Key] = p.Value;
-        }
+        public void SetColor(string name, Color value) { }
     }
 
     public class Mesh : Object
@@ -108,7 +86,6 @@ namespace UnityEngine
 
     public class Renderer : Component
     {
-        private readonly MaterialPropertyBlock _block = new();
         private Il2CppReferenceArray<Material> _materials = new(0);
 
         public bool enabled { get; set; } = true;
@@ -130,8 +107,8 @@ namespace UnityEngine
         public Material material { get => sharedMaterial; set => sharedMaterial = value; }
         public Il2CppReferenceArray<Material> sharedMaterials { get => new(_materials.ToArray()); set => _materials = new Il2CppReferenceArray<Material>(value?.ToArray() ?? Array.Empty<Material>()); }
 
-        public void GetPropertyBlock(MaterialPropertyBlock properties) => _block.CopyTo(properties);
-        public void SetPropertyBlock(MaterialPropertyBlock properties) => properties.CopyTo(_block);
+        public void GetPropertyBlock(MaterialPropertyBlock properties) { }
+        public void SetPropertyBlock(MaterialPropertyBlock properties) { }
     }
 
     public class MeshRenderer : Renderer
@@ -145,10 +122,7 @@ namespace UnityEngine
         public override Bounds bounds => sharedMesh != null ? WorldBounds.Of(transform, sharedMesh.bounds) : base.bounds;
     }
 
-    public class LODGroup : Component
-    {
-        public bool enabled { get; set; } = true;
-    }
+    public class LODGroup : Component { }
 
     public enum LightType { Spot = 0, Directional = 1, Point = 2, Area = 3 }
 
@@ -182,24 +156,7 @@ namespace UnityEngine
 
     public class ParticleSystem : Component
     {
-        public bool isPlaying { get; private set; }
-
-        public void Play() => Play(true);
-
-        public void Play(bool withChildren)
-        {
-            isPlaying = true;
-            if (withChildren) foreach (var child in Children()) child.Play(false);
-        }
-
-
-        public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
-        {
-            isPlaying = false;
-            if (withChildren) foreach (var child in Children()) child.Stop(false, stopBehavior);
-        }
-
-        private IEnumerable<ParticleSystem> Children() => gameObject.GetComponentsInChildren<ParticleSystem>(true).Where(p => p != this);
+        public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior) { }
     }
 
     public static class QualitySettings

@@ -24,8 +24,6 @@ public struct Scene : IEquatable<Scene>
         return new(Object.Snapshot().OfType<GameObject>().Where(g => g.SceneHandle == h && g.transform.parent == null).ToArray());
     }
 
-    public static bool operator ==(Scene a, Scene b) => a.handle == b.handle;
-    public static bool operator !=(Scene a, Scene b) => a.handle != b.handle;
     public bool Equals(Scene other) => handle == other.handle;
     public override bool Equals(object obj) => obj is Scene s && Equals(s);
     public override int GetHashCode() => handle;
@@ -66,7 +64,6 @@ public static class SceneManager
         {
             foreach (Scene old in Loaded.ToList()) Unload(old);
             _active = scene;
-            Time.LevelLoadedAt = Time.timeAsDouble;
         }
         Loaded.Add(scene);
         sceneLoaded?.Invoke(scene, mode);

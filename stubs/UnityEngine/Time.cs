@@ -14,8 +14,6 @@ public static class Time
     public static double unscaledTimeAsDouble => _unscaled;
     public static float realtimeSinceStartup => (float)_unscaled;
     public static double realtimeSinceStartupAsDouble => _unscaled;
-    public static float timeSinceLevelLoad => (float)(_time - LevelLoadedAt);
-    internal static double LevelLoadedAt;
 
     internal static void Advance(float seconds)
     {
@@ -24,12 +22,5 @@ public static class Time
         _unscaled += seconds;
         _time += seconds;
         frameCount++;
-    }
-
-    internal static void Reset()
-    {
-        _time = _unscaled = LevelLoadedAt = 0;
-        deltaTime = unscaledDeltaTime = 0f;
-        frameCount = 0;
     }
 }

@@ -13,9 +13,6 @@ public class Transform : Component, IEnumerable
     private Quaternion _localRotation = Quaternion.identity;
     private Vector3 _localScale = Vector3.one;
 
-    public Transform() { }
-    public Transform(IntPtr pointer) : base(pointer) { }
-
     internal void CopyLocalTo(Transform other)
     {
         other._localPosition = _localPosition;
@@ -164,9 +161,6 @@ public class Transform : Component, IEnumerable
 
 public class RectTransform : Transform
 {
-    public RectTransform() { }
-    public RectTransform(IntPtr pointer) : base(pointer) { }
-
     public Vector2 anchorMin { get; set; } = new(0.5f, 0.5f);
     public Vector2 anchorMax { get; set; } = new(0.5f, 0.5f);
     public Vector2 pivot { get; set; } = new(0.5f, 0.5f);

@@ -1,5 +1,5 @@
-// Stand-in for UnityEngine.Video (VideoPlayer, VideoClip and their enums). Nothing is decoded: Prepare marks the player
-// prepared and raises prepareCompleted. The url setter is also reachable as the internal call
+// Stand-in for UnityEngine.Video (VideoPlayer, VideoClip and their enums). Nothing is decoded: Prepare raises
+// prepareCompleted. The url setter is also reachable as the internal call
 // "UnityEngine.Video.VideoPlayer::set_url_Injected" (through IL2CPP.ResolveICall), taking a span of UTF-16 characters.
 using System.Runtime.InteropServices;
 using Il2CppInterop.Runtime;
@@ -19,7 +19,6 @@ public class VideoClip : Object
 public class VideoPlayer : Behaviour
 {
     private readonly Dictionary<ushort, float> _volumes = new();
-    private readonly Dictionary<ushort, bool> _tracks = new();
     private readonly Dictionary<ushort, AudioSource> _targets = new();
 
     public delegate void EventHandler(VideoPlayer source);
@@ -52,18 +51,12 @@ public class VideoPlayer : Behaviour
     public VideoClip clip { get; set; }
     public VideoAudioOutputMode audioOutputMode { get; set; } = VideoAudioOutputMode.Direct;
     public ushort controlledAudioTrackCount { get; set; } = 1;
-    public bool isPrepared { get; private set; }
     public double length => clip?.length ?? 0d;
 
-    public void Prepare()
-    {
-        isPrepared = true;
-        prepareCompleted?.Invoke(this);
-    }
+    public void Prepare() => prepareCompleted?.Invoke(this);
 
-    public void EnableAudioTrack(ushort trackIndex, bool enabled) => _tracks[trackIndex] = enabled;
+    public void EnableAudioTrack(ushort trackIndex, bool enabled) { }
     public float GetDirectAudioVolume(ushort trackIndex) => _volumes.TryGetValue(trackIndex, out float v) ? v : 1f;
     public void SetDirectAudioVolume(ushort trackIndex, float volume) => _volumes[trackIndex] = volume;
     public AudioSource GetTargetAudioSource(ushort trackIndex) => _targets.TryGetValue(trackIndex, out var s) ? s : null;
-    public void SetTargetAudioSource(ushort trackIndex, AudioSource source) => _targets[trackIndex] = source;
 }

@@ -3,30 +3,15 @@ using UnityEngine;
 
 namespace Obi
 {
-    public class ObiSolver : MonoBehaviour
-    {
-        public ObiSolver() { }
-        public ObiSolver(IntPtr pointer) : base(pointer) { }
-    }
+    public class ObiSolver : MonoBehaviour { }
 }
 
 namespace HLG.Runtime.Serialisation
 {
-    /// <summary>The game's own key/value preferences store (kept in memory here).</summary>
+    /// <summary>The game's own key/value preferences store (nothing is kept here).</summary>
     public static class PlayerPrefsManager
     {
-        private static readonly Dictionary<string, string> Values = new();
-
-        public static void AddOrReplace(string key, string value)
-        {
-            lock (Values) Values[key] = value;
-        }
-
-        /// <summary>Stand-in helper: the value stored under a key, or null.</summary>
-        public static string Get(string key)
-        {
-            lock (Values) return Values.TryGetValue(key, out string value) ? value : null;
-        }
+        public static void AddOrReplace(string key, string value) { }
     }
 }
 

@@ -6,9 +6,6 @@ namespace Pathfinding
 {
     public class AIPath : MonoBehaviour
     {
-        public AIPath() { }
-        public AIPath(IntPtr pointer) : base(pointer) { }
-
         public float maxSpeed = 1f;
         public bool canMove = true;
 
@@ -18,9 +15,6 @@ namespace Pathfinding
 
     public class AIDestinationSetter : MonoBehaviour
     {
-        public AIDestinationSetter() { }
-        public AIDestinationSetter(IntPtr pointer) : base(pointer) { }
-
         public Transform target;
     }
 
@@ -32,9 +26,6 @@ namespace Pathfinding
 
 public class AstarPath : MonoBehaviour
 {
-    public AstarPath() { }
-    public AstarPath(IntPtr pointer) : base(pointer) { }
-
     /// <summary>The live pathfinder, set when it wakes.</summary>
     public static AstarPath active;
 

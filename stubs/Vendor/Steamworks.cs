@@ -34,13 +34,11 @@ public struct LobbyCreated_t
 public struct GameLobbyJoinRequested_t
 {
     public CSteamID m_steamIDLobby;
-    public CSteamID m_steamIDFriend;
 }
 
 public struct LobbyDataUpdate_t
 {
     public ulong m_ulSteamIDLobby;
-    public ulong m_ulSteamIDMember;
     public byte m_bSuccess;
 }
 
@@ -93,7 +91,7 @@ public static class SteamMatchmaking
     public static CSteamID FriendInvites(CSteamID steamIDFriend, int cMaxMembers)
     {
         CSteamID id = Make(steamIDFriend, ELobbyType.k_ELobbyTypeFriendsOnly, cMaxMembers);
-        SteamAPI.Queue(new GameLobbyJoinRequested_t { m_steamIDLobby = id, m_steamIDFriend = steamIDFriend });
+        SteamAPI.Queue(new GameLobbyJoinRequested_t { m_steamIDLobby = id });
         return id;
     }
 
@@ -129,7 +127,6 @@ public static class SteamMatchmaking
         SteamAPI.Queue(new LobbyDataUpdate_t
         {
             m_ulSteamIDLobby = steamIDLobby.m_SteamID,
-            m_ulSteamIDMember = steamIDLobby.m_SteamID,
             m_bSuccess = known ? (byte)1 : (byte)0,
         });
         return true;

@@ -9,7 +9,6 @@ public abstract class AcceptableValueBase
 
     /// <summary>The nearest value the setting accepts.</summary>
     public abstract object Clamp(object value);
-    public abstract bool IsValid(object value);
     /// <summary>The comment line the settings file carries for this limit.</summary>
     public abstract string ToDescriptionString();
 }
@@ -27,7 +26,7 @@ public class AcceptableValueList<T> : AcceptableValueBase where T : IEquatable<T
     public virtual T[] AcceptableValues { get; }
 
     public override object Clamp(object value) => IsValid(value) ? value : AcceptableValues[0];
-    public override bool IsValid(object value) => value is T v && AcceptableValues.Any(a => a.Equals(v));
+    public bool IsValid(object value) => value is T v && AcceptableValues.Any(a => a.Equals(v));
     public override string ToDescriptionString() =>
         "# Acceptable values: " + string.Join(", ", AcceptableValues.Select(v => TomlTypeConverter.ConvertToString(v, typeof(T))));
 }
@@ -53,7 +52,6 @@ public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
         return v;
     }
 
-    public override bool IsValid(object value) => value is T v && MinValue.CompareTo(v) <= 0 && MaxValue.CompareTo(v) >= 0;
     public override string ToDescriptionString() =>
         "# Acceptable value range: From " + TomlTypeConverter.ConvertToString(MinValue, typeof(T)) + " to " + TomlTypeConverter.ConvertToString(MaxValue, typeof(T));
 }

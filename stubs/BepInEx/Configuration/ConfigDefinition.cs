@@ -24,16 +24,14 @@ public sealed class ConfigDefinition : IEquatable<ConfigDefinition>
 
 public class ConfigDescription
 {
-    public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
+    public ConfigDescription(string description, AcceptableValueBase acceptableValues = null)
     {
         Description = description ?? "";
         AcceptableValues = acceptableValues;
-        Tags = tags ?? Array.Empty<object>();
     }
 
     public string Description { get; }
     public AcceptableValueBase AcceptableValues { get; }
-    public object[] Tags { get; }
 
     public static ConfigDescription Empty { get; } = new ConfigDescription("");
 }

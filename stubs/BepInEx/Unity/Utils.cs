@@ -1,5 +1,4 @@
 // Stand-in for BepInEx.Unity.IL2CPP.Utils(.Collections) (BepInEx 6): running a managed iterator as an Il2Cpp coroutine.
-using UnityEngine;
 
 namespace BepInEx.Unity.IL2CPP.Utils.Collections
 {
@@ -7,16 +6,5 @@ namespace BepInEx.Unity.IL2CPP.Utils.Collections
     {
         /// <summary>Wraps a managed iterator as an Il2Cpp enumerator that MonoBehaviour.StartCoroutine takes.</summary>
         public static Il2CppSystem.Collections.IEnumerator WrapToIl2Cpp(this System.Collections.IEnumerator self) => new(self);
-    }
-}
-
-namespace BepInEx.Unity.IL2CPP.Utils
-{
-    using BepInEx.Unity.IL2CPP.Utils.Collections;
-
-    public static class MonoBehaviourExtensions
-    {
-        public static Coroutine StartCoroutine(this MonoBehaviour self, System.Collections.IEnumerator coroutine) =>
-            self.StartCoroutine(coroutine.WrapToIl2Cpp());
     }
 }

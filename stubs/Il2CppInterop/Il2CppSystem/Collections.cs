@@ -20,7 +20,6 @@ namespace Il2CppSystem.Collections
         public System.Collections.IEnumerator Managed => _managed;
 
         public bool MoveNext() => _managed != null && _managed.MoveNext();
-        public Object Current => _managed?.Current as Object;
         object System.Collections.IEnumerator.Current => _managed?.Current;
         public void Reset() => _managed?.Reset();
     }
@@ -69,13 +68,8 @@ namespace Il2CppSystem.Collections.Generic
 
         public int Count => _items.Count;
         public TValue this[TKey key] { get => _items[key]; set => _items[key] = value; }
-        public ICollection<TKey> Keys => _items.Keys;
-        public ICollection<TValue> Values => _items.Values;
-        public void Add(TKey key, TValue value) => _items.Add(key, value);
         public bool ContainsKey(TKey key) => _items.ContainsKey(key);
-        public bool TryGetValue(TKey key, out TValue value) => _items.TryGetValue(key, out value);
         public bool Remove(TKey key) => _items.Remove(key);
-        public void Clear() => _items.Clear();
         public Enumerator<KeyValuePair<TKey, TValue>> GetEnumerator() => new(_items);
         IEnumerator<KeyValuePair<TKey, TValue>> IEnumerable<KeyValuePair<TKey, TValue>>.GetEnumerator() => GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
@@ -88,9 +82,7 @@ namespace Il2CppSystem.Collections.Generic
         public int Count => _items.Count;
         public void Enqueue(T item) => _items.Enqueue(item);
         public T Dequeue() => _items.Dequeue();
-        public T Peek() => _items.Peek();
         public Il2CppArrayBase<T> ToArray() => new(_items.ToArray());
-        public bool Contains(T item) => _items.Contains(item);
         public void Clear() => _items.Clear();
         public Enumerator<T> GetEnumerator() => new(_items);
         IEnumerator<T> IEnumerable<T>.GetEnumerator() => GetEnumerator();

@@ -44,10 +44,7 @@ public class NetworkRunner : MonoBehaviour
             });
     }
 
-    public NetworkRunner() { }
-    public NetworkRunner(IntPtr pointer) : base(pointer) { }
-
-    /// <summary>The running runner (the last started), which objects not spawned by a runner belong to.</summary>
+    /// <summary>The running runner (the last started), which the networked objects belong to.</summary>
     public static NetworkRunner Default
     {
         get { lock (Running) return Running.LastOrDefault(r => r != null); }
@@ -152,15 +149,6 @@ public class NetworkRunner : MonoBehaviour
         networkObject = NetworkObject.Find(objectId.Raw);
         if (networkObject != null && networkObject.Runner != this) networkObject = null;
         return networkObject != null;
-    }
-
-    /// <summary>Makes a copy of a prefab in the session, owned by this runner, with an optional input authority.</summary>
-    public NetworkObject Spawn(NetworkObject prefab, Vector3? position = null, Quaternion? rotation = null, PlayerRef? inputAuthority = null)
-    {
-        NetworkObject spawned = Instantiate(prefab, position ?? prefab.transform.position, rotation ?? prefab.transform.rotation);
-        spawned.Runner = this;
-        spawned.InputAuthority = inputAuthority ?? PlayerRef.None;
-        return spawned;
     }
 
     /// <summary>Raised for every RPC message sent, with its target (None: everyone the RPC names).</summary>

@@ -7,33 +7,25 @@ namespace Fusion;
 
 public class SimulationBehaviour : MonoBehaviour
 {
-    public SimulationBehaviour() { }
-    public SimulationBehaviour(IntPtr pointer) : base(pointer) { }
-
     public SimulationBehaviourRuntimeFlags Flags { get; set; }
-
-    public virtual NetworkRunner Runner => NetworkRunner.Default;
 }
 
 public class NetworkBehaviour : SimulationBehaviour
 {
-    public NetworkBehaviour() { }
-    public NetworkBehaviour(IntPtr pointer) : base(pointer) { }
-
     /// <summary>Set while an RPC method runs as the receiving end (the call is not sent again).</summary>
     public bool InvokeRpc { get; set; }
 
     /// <summary>The networked object this behaviour belongs to (on its own object or a parent).</summary>
     public NetworkObject Object => GetComponentInParent<NetworkObject>(true);
 
-    public override NetworkRunner Runner => Object?.Runner;
+    public NetworkRunner Runner => Object?.Runner;
 
     public NetworkBehaviourId Id
     {
         get
         {
             NetworkObject owner = Object;
-            return owner == null ? default : new NetworkBehaviourId { Object = owner.Id, Behaviour = owner.IndexOf(this) };
+            return owner == null ? default : new NetworkBehaviourId { Behaviour = owner.IndexOf(this) };
         }
     }
 }
@@ -45,11 +37,8 @@ public class NetworkObject : MonoBehaviour
 
     // Readonly, so a copy made by Instantiate gets an id of its own.
     private readonly uint _id;
-    private NetworkRunner _runner;
 
-    public NetworkObject() : this(IntPtr.Zero) { }
-
-    public NetworkObject(IntPtr pointer) : base(pointer)
+    public NetworkObject()
     {
         lock (ById)
         {
@@ -60,12 +49,8 @@ public class NetworkObject : MonoBehaviour
 
     public NetworkId Id => new() { Raw = _id };
 
-    /// <summary>The runner the object lives in: the one it was spawned by, else the running one.</summary>
-    public NetworkRunner Runner
-    {
-        get => _runner ?? NetworkRunner.Default;
-        set => _runner = value;
-    }
+    /// <summary>The runner the object lives in: the running one.</summary>
+    public NetworkRunner Runner => NetworkRunner.Default;
 
     /// <summary>The player whose input drives the object; None for objects nobody controls.</summary>
     public PlayerRef InputAuthority { get; set; }
@@ -106,17 +91,12 @@ public interface INetworkRunnerCallbacks
 /// </summary>
 public class NetworkEvents : Behaviour, INetworkRunnerCallbacks
 {
-    public NetworkEvents() { }
-    public NetworkEvents(IntPtr pointer) : base(pointer) { }
-
     public class RunnerEvent : UnityEngine.Events.UnityEvent<NetworkRunner> { }
     public class PlayerEvent : UnityEngine.Events.UnityEvent<NetworkRunner, PlayerRef> { }
     public class ShutdownEvent : UnityEngine.Events.UnityEvent<NetworkRunner, ShutdownReason> { }
 
     public class ReliableDataEvent : UnityEngine.Events.UnityEventBase
     {
-        public void AddListener(Action<NetworkRunner, PlayerRef, ReliableKey, Il2CppSystem.ArraySegment<byte>> call) => Listeners.Add(call);
-        public void RemoveListener(Action<NetworkRunner, PlayerRef, ReliableKey, Il2CppSystem.ArraySegment<byte>> call) => Listeners.Remove(call);
         public void Invoke(NetworkRunner runner, PlayerRef player, ReliableKey key, Il2CppSystem.ArraySegment<byte> data) =>
             InvokeAll(new object[] { runner, player, key, data });
     }

@@ -29,15 +29,12 @@ public struct NetworkId : IEquatable<NetworkId>
     public bool Equals(NetworkId other) => Raw == other.Raw;
     public override bool Equals(object obj) => obj is NetworkId other && Equals(other);
     public override int GetHashCode() => (int)Raw;
-    public static bool operator ==(NetworkId a, NetworkId b) => a.Raw == b.Raw;
-    public static bool operator !=(NetworkId a, NetworkId b) => a.Raw != b.Raw;
     public override string ToString() => "[Id:" + Raw + "]";
 }
 
-/// <summary>A behaviour's id: its object and its place among the object's networked behaviours.</summary>
+/// <summary>A behaviour's id: its place among its object's networked behaviours.</summary>
 public struct NetworkBehaviourId
 {
-    public NetworkId Object;
     public int Behaviour;
 }
 
@@ -45,9 +42,6 @@ public struct NetworkBehaviourId
 public struct ReliableKey : IEquatable<ReliableKey>
 {
     public int Key0, Key1, Key2, Key3;
-
-    public static ReliableKey FromInts(int key0 = 0, int key1 = 0, int key2 = 0, int key3 = 0) =>
-        new() { Key0 = key0, Key1 = key1, Key2 = key2, Key3 = key3 };
 
     public bool Equals(ReliableKey other) => Key0 == other.Key0 && Key1 == other.Key1 && Key2 == other.Key2 && Key3 == other.Key3;
     public override bool Equals(object obj) => obj is ReliableKey other && Equals(other);
@@ -82,9 +76,6 @@ public struct NetworkPrefabId
 public struct NetworkArray<T>
 {
     private readonly T[] _items;
-
-    public NetworkArray(int length) => _items = new T[length];
-    public NetworkArray(T[] items) => _items = items;
 
     public int Length => _items?.Length ?? 0;
     public T Get(int index) => _items[index];

@@ -24,11 +24,7 @@ namespace Photon.Voice.Unity
 {
     using POpusCodec.Enums;
 
-    public class VoiceConnection : MonoBehaviour
-    {
-        public VoiceConnection() { }
-        public VoiceConnection(IntPtr pointer) : base(pointer) { }
-    }
+    public class VoiceConnection : MonoBehaviour { }
 
     public class Recorder : MonoBehaviour
     {
@@ -37,9 +33,6 @@ namespace Photon.Voice.Unity
             Unity,
             Photon,
         }
-
-        public Recorder() { }
-        public Recorder(IntPtr pointer) : base(pointer) { }
 
         public SamplingRate SamplingRate { get; set; } = SamplingRate.Sampling24000;
         public OpusCodec.FrameDuration FrameDuration { get; set; } = OpusCodec.FrameDuration.Frame20ms;
@@ -50,17 +43,11 @@ namespace Photon.Voice.Unity
         /// <summary>Set by the game once it has configured the recorder.</summary>
         public object UserData { get; set; }
 
-        /// <summary>Whether capture runs; a restart leaves it running with the settings now set.</summary>
-        public bool IsRecording { get; private set; }
-
-        public void RestartRecording() => IsRecording = true;
+        public void RestartRecording() { }
     }
 
     public class WebRtcAudioDsp : MonoBehaviour
     {
-        public WebRtcAudioDsp() { }
-        public WebRtcAudioDsp(IntPtr pointer) : base(pointer) { }
-
         public bool AEC { get; set; }
         public bool AecHighPass { get; set; }
         public bool AGC { get; set; } = true;
@@ -106,8 +93,6 @@ namespace POpusCodec
     /// <summary>An opened encoder as the stand-in keeps it.</summary>
     public sealed class OpusEncoderState
     {
-        public SamplingRate SamplingRate { get; init; }
-        public int Channels { get; init; }
         public OpusApplicationType Application { get; init; }
         public Dictionary<OpusCtlSetRequest, int> Settings { get; } = new();
     }
@@ -124,7 +109,7 @@ namespace POpusCodec
             if (!Enum.IsDefined(Fs) || channels is < 1 or > 2 || !Enum.IsDefined(application))
                 throw new ArgumentException("opus_encoder_create: bad argument");
             var handle = new IntPtr(Interlocked.Increment(ref _lastHandle));
-            lock (Encoders) Encoders[handle] = new OpusEncoderState { SamplingRate = Fs, Channels = channels, Application = application };
+            lock (Encoders) Encoders[handle] = new OpusEncoderState { Application = application };
             return handle;
         }
 

@@ -11,8 +11,6 @@ public class Il2CppArrayBase<T> : Il2CppObjectBase, IList<T>, IReadOnlyList<T>
 
     public Il2CppArrayBase(T[] items) { Items = items == null ? Array.Empty<T>() : (T[])items.Clone(); }
 
-    public Il2CppArrayBase(IEnumerable<T> items) { Items = items?.ToArray() ?? Array.Empty<T>(); }
-
     public int Length => Items.Length;
     public int Count => Items.Length;
     public bool IsReadOnly => false;
@@ -51,15 +49,10 @@ public class Il2CppStructArray<T> : Il2CppArrayBase<T> where T : unmanaged
     public Il2CppStructArray(int size) : base(size) { }
     public Il2CppStructArray(T[] items) : base(items) { }
 
-    public static implicit operator Il2CppStructArray<T>(T[] items) => items == null ? null : new Il2CppStructArray<T>(items);
     public static implicit operator T[](Il2CppStructArray<T> array) => array == null ? null : (T[])array.Items.Clone();
 }
 
 public class Il2CppStringArray : Il2CppArrayBase<string>
 {
-    public Il2CppStringArray(int size) : base(size) { }
     public Il2CppStringArray(string[] items) : base(items) { }
-
-    public static implicit operator Il2CppStringArray(string[] items) => items == null ? null : new Il2CppStringArray(items);
-    public static implicit operator string[](Il2CppStringArray array) => array == null ? null : (string[])array.Items.Clone();
 }
