@@ -4,9 +4,8 @@ namespace UnityEngine.InputSystem;
 
 public class InputControl<TValue> : Il2CppSystem.Object
 {
-    private TValue _value;
-
-    public TValue ReadValue() => _value;
+    // Nothing moves or presses a control here.
+    public TValue ReadValue() => default;
 }
 
 public class Vector2Control : InputControl<Vector2> { }

@@ -1,11 +1,8 @@
-// Stand-in for UnityEngine's Animator: it holds the states its controller has and the current state per layer.
+// Stand-in for UnityEngine's Animator: its controller has no states; it holds the current state per layer.
 // Nothing animates; Play switches the state at once.
 namespace UnityEngine;
 
-public class RuntimeAnimatorController : Object
-{
-    internal readonly HashSet<int> States = new();
-}
+public class RuntimeAnimatorController : Object { }
 
 public struct AnimatorStateInfo
 {
@@ -37,7 +34,7 @@ public class Animator : Behaviour
     public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) =>
         _current.TryGetValue(layerIndex, out int s) ? new AnimatorStateInfo(s) : default;
 
-    public bool HasState(int layerIndex, int stateID) => runtimeAnimatorController != null && runtimeAnimatorController.States.Contains(stateID);
+    public bool HasState(int layerIndex, int stateID) => false;
 
     public void Play(int stateNameHash, int layer, float normalizedTime) => _current[Math.Max(0, layer)] = stateNameHash;
 

@@ -40,11 +40,8 @@ namespace UnityEngine.Audio
     public class AudioMixer : Object
     {
         private readonly Dictionary<string, float> _parameters = new();
-        private readonly List<AudioMixerGroup> _groups = new();
-
-        // Groups whose path has the given text as one of its parts, or that are named it.
-        public Il2CppReferenceArray<AudioMixerGroup> FindMatchingGroups(string subPath) =>
-            new(_groups.Where(g => g.Path.Split('/').Contains(subPath) || g.Path.Contains(subPath ?? string.Empty, StringComparison.OrdinalIgnoreCase)).ToArray());
+        // A stand-in mixer has no groups.
+        public Il2CppReferenceArray<AudioMixerGroup> FindMatchingGroups(string subPath) => new(0);
 
         public bool SetFloat(string name, float value)
         {
@@ -55,8 +52,5 @@ namespace UnityEngine.Audio
         public bool GetFloat(string name, out float value) => _parameters.TryGetValue(name, out value);
     }
 
-    public class AudioMixerGroup : Object
-    {
-        internal string Path = string.Empty;
-    }
+    public class AudioMixerGroup : Object { }
 }

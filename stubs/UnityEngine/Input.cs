@@ -26,15 +26,10 @@ public enum KeyCode
 
 public static class Input
 {
-    private static readonly HashSet<KeyCode> Held = new();
-    private static readonly Dictionary<KeyCode, int> DownAt = new();
-    private static string _typed = string.Empty;
-    private static int _typedAt = -1;
-
-    public static bool anyKey => Held.Count > 0;
-    public static string inputString => _typedAt == Time.frameCount ? _typed : string.Empty;
-    public static bool GetKey(KeyCode key) => Held.Contains(key);
-    public static bool GetKeyDown(KeyCode key) => DownAt.TryGetValue(key, out int f) && f == Time.frameCount;
+    public static bool anyKey => false;
+    public static string inputString => string.Empty;
+    public static bool GetKey(KeyCode key) => false;
+    public static bool GetKeyDown(KeyCode key) => false;
 }
 
 public enum CursorLockMode { None = 0, Locked = 1, Confined = 2 }

@@ -21,9 +21,8 @@ namespace UnityEngine
 
     public class Shader : Object
     {
-        private static readonly Dictionary<string, Shader> Known = new();
-
-        public static Shader Find(string name) => Known.TryGetValue(name ?? string.Empty, out var s) && s != null ? s : null;
+        // A stand-in game ships no shaders.
+        public static Shader Find(string name) => null;
     }
 
     public class Sprite : Object

@@ -19,7 +19,6 @@ public class VideoClip : Object
 public class VideoPlayer : Behaviour
 {
     private readonly Dictionary<ushort, float> _volumes = new();
-    private readonly Dictionary<ushort, AudioSource> _targets = new();
 
     public delegate void EventHandler(VideoPlayer source);
 
@@ -58,5 +57,5 @@ public class VideoPlayer : Behaviour
     public void EnableAudioTrack(ushort trackIndex, bool enabled) { }
     public float GetDirectAudioVolume(ushort trackIndex) => _volumes.TryGetValue(trackIndex, out float v) ? v : 1f;
     public void SetDirectAudioVolume(ushort trackIndex, float volume) => _volumes[trackIndex] = volume;
-    public AudioSource GetTargetAudioSource(ushort trackIndex) => _targets.TryGetValue(trackIndex, out var s) ? s : null;
+    public AudioSource GetTargetAudioSource(ushort trackIndex) => null;
 }
