@@ -95,9 +95,9 @@ public static class SteamMatchmaking
         return id;
     }
 
-    /// <summary>Stand-in helper: another user enters a lobby.</summary>
-    public static bool AddLobbyMember(CSteamID steamIDLobby, CSteamID steamIDUser) =>
-        With(steamIDLobby, l => { if (!l.Members.Contains(steamIDUser)) l.Members.Add(steamIDUser); return true; });
+    /// <summary>Stand-in helper: another user enters a lobby, or leaves it.</summary>
+    public static bool SetLobbyMember(CSteamID steamIDLobby, CSteamID steamIDUser, bool inLobby) =>
+        With(steamIDLobby, l => { l.Members.Remove(steamIDUser); if (inLobby) l.Members.Add(steamIDUser); return true; });
 
     public static string GetLobbyData(CSteamID steamIDLobby, string pchKey) =>
         With(steamIDLobby, l => l.Data.TryGetValue(pchKey ?? "", out string value) ? value : "") ?? "";

@@ -2,6 +2,7 @@ using Fusion;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using Overtime.Host;
 using Overtime.Logic;
+using Steamworks;
 
 namespace Overtime.Tests.Plugin;
 
@@ -15,6 +16,8 @@ internal sealed class Guest : IDisposable
 
     public Guest(PluginFixture plugin)
     {
+        // A guest enters the host's Steam lobby, then joins its session.
+        SteamMatchmaking.SetLobbyMember(Lobby, _steamId, true);
         Player = Runner.AddPlayer();
         Runner.ReliableDataSent += OnSent;
         var hello = new Hello(Overtime.Plugin.Version, plugin.Config.Hash(), false, ContentStamp.From(ContentHealth.Current));
@@ -23,6 +26,12 @@ internal sealed class Guest : IDisposable
     }
 
     public PlayerRef Player { get; }
+
+    private static CSteamID Lobby => ((PlatformManager_Steam)PlatformManager.Instance)._currentLobby;
+
+    private static ulong _guests;
+
+    private readonly CSteamID _steamId = new(76561190000000100UL + ++_guests);
 
     public List<WireMessage> Received { get; } = new();
 
@@ -42,5 +51,6 @@ internal sealed class Guest : IDisposable
     {
         Runner.ReliableDataSent -= OnSent;
         Runner.Disconnect(Player);
+        SteamMatchmaking.SetLobbyMember(Lobby, _steamId, false);
     }
 }
