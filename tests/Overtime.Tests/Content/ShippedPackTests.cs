@@ -49,5 +49,11 @@ public class ShippedPackTests
         ContentIntegrityReport report = ContentIntegrity.Verify(lookup, ContentSwitches.AllOn);
         Assert.True(report.Passed, report.Summary());
         Assert.All(StoreLifeText.AllKeys(), row => Assert.True(lookup.Has("MISC", row.Group, row.Key), row.Group + " / " + row.Key));
+        // The consequence and endgame people are stamped on bodies too, so each needs a whole record.
+        foreach (CustomerSpec person in ConsequenceContent.Speakers().Concat(EndgameContent.Speakers()))
+            foreach (var (category, entry, key) in ContentIntegrity.PersonKeys.Select(key => ("DIALOGUE", person.DialogueId, key)).Concat(new[] {
+                ("DIALOGUE", person.DialogueId, person.Person + " Photo1"), ("MISC", "EOD Report Names", person.DialogueId),
+                ("MISC", "EOD Report Descs", person.DialogueId), ("ID_DB", person.DatabaseName, "Name"), ("ID_DB", person.DatabaseName, "PHOTO ID") }))
+                Assert.True(lookup.Has(category, entry, key), entry + " / " + key);
     }
 }
