@@ -1,5 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
+using Overtime.Features.Fixes;
 
 namespace Overtime.Core;
 
@@ -12,24 +13,18 @@ internal static partial class Inventory
     private static void ReadWine(out string wine, out string sde, out string product)
     {
         wine = sde = product = null;
-        IntPtr ntdll = GetModuleHandleW("ntdll.dll");
+        IntPtr ntdll = SplashVideo.GetModuleHandleW("ntdll.dll");
         if (ntdll == IntPtr.Zero) return;
-        IntPtr version = GetProcAddress(ntdll, "wine_get_version");
+        IntPtr version = SplashVideo.GetProcAddress(ntdll, "wine_get_version");
         if (version == IntPtr.Zero) return;
         wine = Marshal.PtrToStringAnsi(Marshal.GetDelegateForFunctionPointer<WineVersion>(version)());
 
-        IntPtr host = GetProcAddress(ntdll, "wine_get_host_version");
+        IntPtr host = SplashVideo.GetProcAddress(ntdll, "wine_get_host_version");
         if (host == IntPtr.Zero) return;
         Marshal.GetDelegateForFunctionPointer<WineHostVersion>(host)(out IntPtr system, out IntPtr release);
         sde = Marshal.PtrToStringAnsi(system);
         product = Marshal.PtrToStringAnsi(release);
     }
-
-    [DllImport("kernel32", CharSet = CharSet.Unicode)]
-    private static extern IntPtr GetModuleHandleW(string moduleName);
-
-    [DllImport("kernel32", CharSet = CharSet.Ansi, BestFitMapping = false)]
-    private static extern IntPtr GetProcAddress(IntPtr module, string procName);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
     private delegate IntPtr WineVersion();

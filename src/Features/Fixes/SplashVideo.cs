@@ -153,10 +153,10 @@ internal static partial class SplashVideo {
     }
 
     [DllImport("kernel32", CharSet = CharSet.Unicode)]
-    private static extern IntPtr GetModuleHandleW(string moduleName);
+    internal static extern IntPtr GetModuleHandleW(string moduleName);
 
     [DllImport("kernel32", CharSet = CharSet.Ansi, BestFitMapping = false)]
-    private static extern IntPtr GetProcAddress(IntPtr module, string procName);
+    internal static extern IntPtr GetProcAddress(IntPtr module, string procName);
 
     [StructLayout(LayoutKind.Sequential)]
     private struct ManagedSpan {
