@@ -69,8 +69,10 @@ internal abstract class ModuleBase : IOvertimeModule
 
     public void Unload()
     {
-        // Unload calls only Revert; the Harmony patches are left as they are.
+        // Revert runs first, then this module's Harmony patches are removed.
         Revert();
+        _harmony?.UnpatchAll(_harmony.Id);
+        _harmony = null;
     }
 
     /// <summary>Hook for anything beyond the Harmony patches, such as an event subscription.</summary>
