@@ -202,7 +202,7 @@ internal sealed class Unstuck
         var cards = Object.FindObjectsOfType<IDCard>();
         for (var i = 0; i < cards.Length; i++)
         {
-            if (cards[i] != null && cards[i].interacting)
+            if (cards[i] != null && cards[i].interacting && Is(cards[i].curPlayerMan, local))
             {
                 // Set before the stop, so the card lets go of the local player rather than whoever
                 // it last held.
@@ -220,7 +220,7 @@ internal sealed class Unstuck
         var models = Object.FindObjectsOfType<CreatingPoster>();
         for (var i = 0; i < models.Length; i++)
         {
-            if (models[i] != null && models[i].creatingCurrently)
+            if (models[i] != null && models[i].creatingCurrently && Is(models[i].curPlayerMan, local))
             {
                 models[i].curPlayerMan = local;
                 models[i].CancelCreating();
