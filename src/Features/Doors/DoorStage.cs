@@ -195,10 +195,9 @@ namespace Overtime.Features.Doors
                 DoorSpot door = DoorCatalogue.Find(entry.Key);
                 if (door != null)
                 {
-                    // The entry is dropped before Fail is called. Otherwise Fail would see the
-                    // same count already on record, return early and never switch the bulbs again.
-                    _failed.Remove(entry.Key);
-                    Fail(door, entry.Value);
+                    // Light lays the lamps out again from the count on record, so the cut bulbs
+                    // stay out and the rest come back on.
+                    Light(door);
                 }
             }
         }
