@@ -101,7 +101,7 @@ internal sealed class CowForGuestsModule : ModuleBase
 
         Vector3 position = cow.transform.position;
         int told = _channel.Broadcast(WireMessageId.CowSighting,
-            CowSighting.Encode(position.x, position.y, position.z, GameRefs.LocalPlayerId));
+            CowSighting.Encode(position.x, position.y, position.z, PlayerIdOf(cow.seeker?.target, GameRefs.LocalPlayerId)));
 
         Log.Info("the cow is out; told " + told + " guest" + (told == 1 ? string.Empty : "s"));
     }
@@ -260,6 +260,25 @@ internal sealed class CowForGuestsModule : ModuleBase
         }
 
         return null;
+    }
+
+    /// <remarks>
+    /// The input authority player id of the player whose transform the cow is walking to,
+    /// or the given fallback when no player matches.
+    /// </remarks>
+    private static int PlayerIdOf(Transform? target, int fallback)
+    {
+        Il2CppSystem.Collections.Generic.List<PlayerManager>? players = StoreManager.Instance?.playerMans;
+        if (target == null || players == null) return fallback;
+
+        for (int i = 0; i < players.Count; i++)
+        {
+            PlayerManager? player = players[i];
+            if (player == null || player.Object == null) continue;
+            if (player.transform == target) return player.Object.InputAuthority.PlayerId;
+        }
+
+        return fallback;
     }
 
     [HarmonyPatch(typeof(Cow), nameof(Cow.Start))]
