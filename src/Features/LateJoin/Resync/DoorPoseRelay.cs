@@ -227,9 +227,9 @@ internal sealed class DoorPoseRelay
             _healthOwed.RemoveAt(i);
             // Planks gone or inactive by then are left alone.
             if (!GameRefs.IsLive(hittable) || !hittable.gameObject.activeInHierarchy) continue;
-            // Passing the current health back to the game's own change, so the value goes out
-            // through the game's path without being changed.
-            hittable.ChangeHealth(hittable.health);
+            // Passing the health recorded before the placing to the game's own change, so the
+            // value goes out through the game's path.
+            hittable.ChangeHealth(health);
             _log.Verbose($"the planks' health ({health} when they went up again) went out through the game");
         }
     }
