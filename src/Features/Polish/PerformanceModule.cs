@@ -25,6 +25,7 @@ internal sealed class PerformanceModule : ModuleBase
     private readonly Action _tick;
     private readonly List<ObiSolver> _solvers = new();
     private float _nextSweep;
+    private bool _culling;
 
     public PerformanceModule(OvertimeConfig config) : base("Performance")
     {
@@ -89,7 +90,19 @@ internal sealed class PerformanceModule : ModuleBase
     /// </summary>
     private void Tick()
     {
-        if (!RopeCullingOn || Time.time < _nextSweep) return;
+        if (!RopeCullingOn)
+        {
+            if (_culling)
+            {
+                foreach (ObiSolver stopped in _solvers)
+                    if (stopped != null)
+                        stopped.enabled = true;
+                _culling = false;
+            }
+            return;
+        }
+        _culling = true;
+        if (Time.time < _nextSweep) return;
         _nextSweep = Time.time + SecondsBetweenSweeps;
 
         ClientPlayer player = ClientPlayer.Instance;
