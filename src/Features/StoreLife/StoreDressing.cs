@@ -492,9 +492,9 @@ internal sealed class StoreDressing
             }
         }
 
-        // The gap is 0.5 m less the nearest hit, held between 2 and 50 mm, e.g. a hit at 0.47 m
+        // The gap is the nearest hit less 0.5 m, held between 2 and 50 mm, e.g. a hit at 0.53 m
         // gives 30 mm; with no hit it is 5 mm.
-        return nearest != float.MaxValue ? Mathf.Clamp(0.5f - nearest, 0.002f, 0.05f) : 0.005f;
+        return nearest != float.MaxValue ? Mathf.Clamp(nearest - 0.5f, 0.002f, 0.05f) : 0.005f;
     }
 
     /// <summary>
