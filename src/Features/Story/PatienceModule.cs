@@ -236,14 +236,15 @@ internal sealed class PatienceModule : ModuleBase
     [HarmonyPatch(typeof(StoreBrowseBehaviour), nameof(StoreBrowseBehaviour.Rpc_StartPatience))]
     internal static class StartPatch
     {
-        private static bool Prefix(StoreBrowseBehaviour __instance, ref float patience)
+        private static bool Prefix(StoreBrowseBehaviour __instance, ref float patience, out bool __state)
         {
-            return _live == null || _live.Starting(__instance, ref patience);
+            __state = _live == null || _live.Starting(__instance, ref patience);
+            return __state;
         }
 
-        private static void Postfix(StoreBrowseBehaviour __instance)
+        private static void Postfix(StoreBrowseBehaviour __instance, bool __state)
         {
-            if (_live != null)
+            if (_live != null && __state)
             {
                 Started(__instance);
             }
