@@ -67,7 +67,7 @@ namespace Overtime.Logic
                 queue.RemoveAt(hunt);
                 // Removed before inserting, so the later index is still right and the queue keeps
                 // its length.
-                queue.Insert(curOccurrence, HuntToken);
+                queue.Insert(Math.Max(0, curOccurrence), HuntToken);
             }
             return queue;
         }

@@ -809,7 +809,7 @@ internal sealed class DoorsModule : ModuleBase
         // removing it first leaves the current place unchanged.
         queue.RemoveAt(ahead);
         // The hunt is inserted at the current place, so it is the next thing the night runs.
-        queue.Insert(day.curOccurrence, "HUNT");
+        queue.Insert(Math.Max(0, day.curOccurrence), "HUNT");
         _huntBrought = true;
         _huntDoor = watch.Spot;
         watch.DarkUntil = Time.time + DarkSeconds;
