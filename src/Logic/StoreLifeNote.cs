@@ -92,11 +92,12 @@ public static class StoreLifeNote
 
     /// <summary>
     /// Which quiet line tonight writes: the save's stream picks the first
-    /// line, and each night (zero-based) moves one line on, modulo nine.
+    /// line, and each night (zero-based) moves one line on, through the
+    /// quiet lines 1 to QuietLines in turn.
     /// </summary>
     public static int QuietLine(ulong saveStream, int night) =>
-        (int)(((StorySeed.Stream(saveStream, "manager note") % 9) +
-               (ulong)Math.Max(0, night)) % 9);
+        (int)(((StorySeed.Stream(saveStream, "manager note") % QuietLines) +
+               (ulong)Math.Max(0, night)) % QuietLines) + 1;
 
     /// <summary>
     /// The orders the manager's note reads out: every nightly order, in
