@@ -45,6 +45,7 @@ internal sealed class SettingsSyncModule : ModuleBase
 
     protected override void Revert()
     {
+        _channel.Forget(WireMessageId.Settings);
         _channel.GuestGreeted -= OnGuestGreeted;
         _channel.SessionClosed -= OnSessionClosed;
         foreach (string spec in _watched)
