@@ -132,7 +132,7 @@ namespace overtime {
         MessageBox.Show("運転者コードを入力して下さい。");
         return;
       }
-      string strUid = comboBoxUid.SelectedValue.ToString();
+      string strUid = comboBoxUid.SelectedValue?.ToString();
       if (strUid == null || strUid == "") {
         MessageBox.Show("運転者コードを入力して下さい。");
         return;
@@ -157,7 +157,7 @@ namespace overtime {
         MessageBox.Show("運転者コードを入力して下さい。");
         return;
       }
-      string strUid = comboBoxUid.SelectedValue.ToString();
+      string strUid = comboBoxUid.SelectedValue?.ToString();
       if (strUid == null || strUid == "") {
         MessageBox.Show("運転者コードを入力して下さい。");
         return;
@@ -348,7 +348,7 @@ namespace overtime {
         MessageBox.Show("年月を入力して下さい。");
         return;
       }
-      string strUid = comboBoxUid.SelectedValue.ToString();
+      string strUid = comboBoxUid.SelectedValue?.ToString();
       string[] strUn = comboBoxUid.Text.ToString().Split(" ");
       string strUnm = "";
 
@@ -2087,7 +2087,7 @@ namespace overtime {
     /// are ignored.
     /// </summary>
     private void dataGridViewKimu_CellMouseDoubleClick(object sender, DataGridViewCellMouseEventArgs e) {
-      if (e.ColumnIndex < 0) return;
+      if (e.ColumnIndex < 0 || e.RowIndex < 0) return;
       Otlib otlib = new Otlib();
       string strCellValue = dataGridViewKimu.Rows[e.RowIndex].Cells[e.ColumnIndex].Value.ToString();
       string strKinmuNo = dataGridViewKimu.Rows[e.RowIndex].Cells[0].Value.ToString();
@@ -2251,10 +2251,10 @@ namespace overtime {
       if (comboBoxUid.Text == "System.Data.DataRowView") {
         return;
       }
-      if (comboBoxUid.SelectedValue.ToString() == "System.Data.DataRowView") {
+      if (comboBoxUid.SelectedValue?.ToString() == "System.Data.DataRowView") {
         return;
       }
-      if (comboBoxUid.Text == "" || comboBoxUid.Text == null) {
+      if (comboBoxUid.Text == "" || comboBoxUid.Text == null || comboBoxUid.SelectedValue == null) {
         labelhtrd_hhmm.Text = "";
         labelstrd_hhmm.Text = "";
         labelKisanbi.Text = "";
