@@ -36,6 +36,12 @@ namespace overtime.Forms.Tests {
       Assert.Equal(new[] { "04/21", "日", "1" }, Cells(main, "04/21", 4, 5, 6));
       Assert.Equal("05/20", grid.Rows[29].Cells[4].Value);
       Assert.Equal(new[] { "08:00", "07:30", "04/21" }, new[] { "labelhtrd_hhmm", "labelstrd_hhmm", "labelKisanbi" }.Select(n => Find<Label>(main, n).Text));
+      Find<ComboBox>(main, "comboBoxUid").SelectedIndex = -1;
+      Type(main, "comboBoxUid", "999");
+      using (var dialogs = new Dialogs()) {
+        Click(main, "buttonKinmuRead");
+        Assert.Equal(new[] { "運転者コードを入力して下さい。" }, dialogs.Messages);
+      }
     }
 
     [Fact]

@@ -92,4 +92,13 @@ public class ContentRulesTests
     {
         Assert.Equal(shown, MissingText.Resolve(text, "key"));
     }
+
+    [Fact]
+    public void Every_quiet_night_writes_one_of_the_quiet_lines_and_each_comes_round()
+    {
+        var notes = Enumerable.Range(0, StoreLifeNote.QuietLines)
+            .Select(night => StoreLifeNote.Compose(null, StoreLifeNote.QuietLine(42UL, night), key => key)).ToList();
+
+        Assert.Equal(Enumerable.Range(1, StoreLifeNote.QuietLines).Select(StoreLifeNote.QuietKey).OrderBy(k => k), notes.OrderBy(k => k));
+    }
 }

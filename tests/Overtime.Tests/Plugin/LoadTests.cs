@@ -1,4 +1,5 @@
 using System.Reflection;
+using HarmonyLib;
 using Overtime.Core;
 using Overtime.Logic;
 using Xunit;
@@ -58,5 +59,32 @@ public class LoadTests(PluginFixture plugin)
         registry.UnloadAll();
         Assert.False(after.Loaded);
         Assert.Equal("off", registry.Describe("After"));
+    }
+
+    private sealed class CowWatch() : ModuleBase("Cow watch")
+    {
+        public static int Seen;
+        protected override IEnumerable<Type> PatchTypes => [typeof(StartPatch)];
+
+        [HarmonyPatch(typeof(Cow), nameof(Cow.Start))]
+        private static class StartPatch
+        {
+            private static void Postfix() => Seen++;
+        }
+    }
+
+    [Fact]
+    public void An_unloaded_module_no_longer_changes_the_game()
+    {
+        var module = new CowWatch();
+        var cow = Stage.Make<Cow>();
+        module.Load();
+        cow.Start();
+
+        module.Unload();
+        cow.Start();
+
+        UnityEngine.Object.Destroy(cow.gameObject);
+        Assert.Equal(1, CowWatch.Seen);
     }
 }

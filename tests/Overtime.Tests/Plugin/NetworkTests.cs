@@ -110,11 +110,18 @@ public class NetworkTests(PluginFixture plugin)
     public void The_hosts_cow_is_shown_to_guests()
     {
         using var guest = new Guest(plugin);
+        PlayerManager body = StandInWorld.Body(guest.Player);
+        var cow = Stage.Make<Cow>();
+        cow.seeker = cow.gameObject.AddComponent<Pathfinding.AIDestinationSetter>();
+        cow.seeker.target = body.transform;
 
-        Stage.Make<Cow>();
         Stage.Frames(1);
 
-        Assert.Contains(guest.Received, m => m.Id == WireMessageId.CowSighting);
+        StoreManager.Instance.playerMans.Remove(body);
+        UnityEngine.Object.Destroy(body.gameObject);
+        WireMessage sighting = Assert.Single(guest.Received, m => m.Id == WireMessageId.CowSighting);
+        Assert.True(CowSighting.TryDecode(sighting.Payload, out _, out _, out _, out int playerId));
+        Assert.Equal(guest.Player.PlayerId, playerId);
     }
 
     [Fact]

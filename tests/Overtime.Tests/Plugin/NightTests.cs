@@ -166,6 +166,9 @@ public class NightTests(PluginFixture plugin)
             customer.OnEnable();
 
             Assert.True(customer.hasPatience);
+            customer.isThief = customer.waitingAtCounter = true;
+            customer.Rpc_StartPatience(100f);
+            Assert.False(customer.hasPatience);
         }
         finally
         {

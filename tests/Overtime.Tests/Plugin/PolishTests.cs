@@ -48,6 +48,30 @@ public class PolishTests(PluginFixture plugin)
     }
 
     [Fact]
+    public void Unstuck_lets_go_of_the_players_own_card_and_leaves_anothers()
+    {
+        PlayerManager other = StandInWorld.Body(Stage.Guest);
+        IDCard mine = Stage.Make<IDCard>(), theirs = Stage.Make<IDCard>();
+        (mine.interacting, mine.curPlayerMan) = (true, StandInWorld.LocalPlayer);
+        (theirs.interacting, theirs.curPlayerMan) = (true, other);
+        try
+        {
+            plugin.Module<ConsoleModule>().Runner!("unstuck");
+
+            Assert.False(mine.interacting);
+            Assert.Same(other, theirs.curPlayerMan);
+            Assert.True(theirs.interacting);
+        }
+        finally
+        {
+            StoreManager.Instance.playerMans.Remove(other);
+            UnityEngine.Object.Destroy(other.gameObject);
+            UnityEngine.Object.Destroy(mine.gameObject);
+            UnityEngine.Object.Destroy(theirs.gameObject);
+        }
+    }
+
+    [Fact]
     public void A_downed_player_moves_between_the_others_cameras()
     {
         PlayerManager local = StandInWorld.LocalPlayer;
