@@ -1,7 +1,7 @@
 using Overtime.Logic;
 using Xunit;
 
-namespace Overtime.Tests.Helpers2;
+namespace Overtime.Tests.Helpers;
 
 public class GateTests
 {
