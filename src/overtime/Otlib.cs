@@ -82,11 +82,11 @@ namespace overtime {
 
     /// <summary>
     /// Turns typed input ("8", "800", "0800", "8:00", full-width digits) into "HH:MM", or "" when it
-    /// is blank or no time. a is how many hours past 24:00 are allowed (24 for the end of a duty
-    /// that runs into the next day). b = 0 reads a clock time, which must stay below 24+a hours;
-    /// b = 1 reads a length of time, which may reach 24+a hours.
+    /// is blank or no time. hoursPast24 is how many hours past 24:00 are allowed (24 for the end of a duty
+    /// that runs into the next day). asLength = 0 reads a clock time, which must stay below 24+hoursPast24 hours;
+    /// asLength = 1 reads a length of time, which may reach 24+hoursPast24 hours.
     /// </summary>
-    public string SetHHMM(string val, int a, int b) {
+    public string SetHHMM(string val, int hoursPast24, int asLength) {
       string s = Half(val);
       int h, m;
       if (s.Contains(":")) {
@@ -104,8 +104,8 @@ namespace overtime {
         return "";
       }
       int t = h * 60 + m;
-      int limit = (24 + a) * 60;
-      if (m > 59 || (b == 0 ? t >= limit : t > limit)) return "";
+      int limit = (24 + hoursPast24) * 60;
+      if (m > 59 || (asLength == 0 ? t >= limit : t > limit)) return "";
       return Cell(t);
     }
 

@@ -14,8 +14,8 @@ namespace overtime.Forms.Tests {
     [InlineData("2400", 0, 1, "24:00")]
     [InlineData("12:60", 0, 0, "")]
     [InlineData("8時", 0, 0, "")]
-    public void Typed_times_become_HH_MM_or_blank(string typed, int a, int b, string cell) =>
-      Assert.Equal(cell, otlib.SetHHMM(typed, a, b));
+    public void Typed_times_become_HH_MM_or_blank(string typed, int hoursPast24, int asLength, string cell) =>
+      Assert.Equal(cell, otlib.SetHHMM(typed, hoursPast24, asLength));
 
     [Theory]
     // start, end, 特例, 休憩, 深夜休憩 → 拘束, 労働, 深夜
