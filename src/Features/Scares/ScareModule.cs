@@ -89,11 +89,11 @@ internal sealed class ScareModule : ModuleBase
             return;
 
         // Only a plan for this very night adds its scare bonus and pace.
-        NightPlan attunement = Features.Night.NightPlanModule.PlanFor(CurrentDayManager.Instance);
+        NightPlan nightPlan = Features.Night.NightPlanModule.PlanFor(CurrentDayManager.Instance);
         // A plan left over from an earlier night is ignored, so its bonus never leaks into this
         // one.
-        if (attunement != null && attunement.Night == night)
-            _scheduler.StartNight(night, attunement.ScareBonus, attunement.MomentPace);
+        if (nightPlan != null && nightPlan.Night == night)
+            _scheduler.StartNight(night, nightPlan.ScareBonus, nightPlan.MomentPace);
         else
             _scheduler.StartNight(night, 0, 1.0);
     }
