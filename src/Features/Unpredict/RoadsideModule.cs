@@ -306,11 +306,11 @@ namespace Overtime.Features.Unpredict
             // always springs.
             if (day == null || !_extraTonight || _outcome != RoadsideOutcome.Trap) return;
             var endless = day.endlessMode || SaveManager.GetGameMode(SaveManager.CurrentSaveSlot) >= 1;
-            var droop = RoadsideTrapBudget(day, save, endless, Tokens(day));
-            if (droop != null)
+            var budget = RoadsideTrapBudget(day, save, endless, Tokens(day));
+            if (budget != null)
             {
                 _outcome = RoadsideOutcome.Stranded;
-                Log.Info("night " + day.curDay + ": the car's trap would have sprung, but " + droop
+                Log.Info("night " + day.curDay + ": the car's trap would have sprung, but " + budget
                     + ", so it only needed a push");
                 return;
             }
