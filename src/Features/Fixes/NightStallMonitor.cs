@@ -17,7 +17,7 @@ using UnityEngine;
 /// </summary>
 internal sealed class NightStallMonitor {
     /// <summary>
-    /// Ten seconds between samples, so the stall watch limit of 10.0 * 30.0 is 300 s, about thirty
+    /// Ten seconds between samples, so the stall watch limit of SampleSeconds * 30.0 is 300 s, about thirty
     /// samples, and the start watch waits 60 s.
     /// </summary>
     private const float SampleSeconds = 10f;
@@ -27,7 +27,7 @@ internal sealed class NightStallMonitor {
     /// <summary>
     /// A night counts as stalled after 300 s with no movement in any of the sampled counters.
     /// </summary>
-    private readonly NightStallWatch _watch = new NightStallWatch(10.0 * 30.0);
+    private readonly NightStallWatch _watch = new NightStallWatch(SampleSeconds * 30.0);
     private readonly NightStartWatch _start = new NightStartWatch(60.0);
 
     private bool _running;
