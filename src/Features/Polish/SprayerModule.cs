@@ -656,9 +656,8 @@ internal sealed partial class SprayerModule : ModuleBase
                     {
                         if (decal == null || !decal.enabled) continue;
                         var parent = decal.transform.parent;
-                        // This 0.35 matches DecalLift; a scorch that drifted further than that is
-                        // not taken out again.
-                        if (parent != null && parent.name == "ExplosionDecalHolder" && Near(decal.transform.position, at, 0.35f))
+                        // A scorch that drifted further than DecalLift is not taken out again.
+                        if (parent != null && parent.name == "ExplosionDecalHolder" && Near(decal.transform.position, at, DecalLift))
                             FadeOut(decal.gameObject, false);
                     }
                     break;
