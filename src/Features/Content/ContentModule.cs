@@ -246,7 +246,7 @@ namespace Overtime.Features.Content
                     && string.Equals(category, "ID_DB", StringComparison.Ordinal))
                 {
                     ContentMergeReport notes = new ContentMergeReport();
-                    ContentMerge.SwapShippedCards(kept, null, 114,
+                    ContentMerge.SwapShippedCards(kept, null, ContentMerge.LastShippedPhotoId,
                         DonorPortraits.ForRecords(), notes);
                     ContentReplay.Run(new GameTable(untouched.entries), notes.Operations);
                 }
@@ -297,7 +297,7 @@ namespace Overtime.Features.Content
             ContentTable beforeRevive = isDialogue ? merged.Clone() : null;
 
             ContentMergeReport report = ContentMerge.Apply(merged, table,
-                ContentCategory.ModeOf(category), 114, DonorPortraits.ForRecords());
+                ContentCategory.ModeOf(category), ContentMerge.LastShippedPhotoId, DonorPortraits.ForRecords());
 
             if (isDialogue)
             {
