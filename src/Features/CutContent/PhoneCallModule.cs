@@ -527,7 +527,7 @@ namespace Overtime.Features.CutContent
             }
             if (!_answered)
             {
-                if (Time.time - _ringAt >= 150f)
+                if (Time.time - _ringAt >= PhoneScripts.RingTimeoutSeconds)
                 {
                     Log.Info("nobody answered " + _call.Id + ", so the phone was put back");
                     End();
@@ -537,14 +537,14 @@ namespace Overtime.Features.CutContent
             float elapsed = Time.time - _answeredAt;
             // Lines go 4 seconds apart starting at answer: line 1 at 0s, line 2 at 4s, and so on;
             // a late tick catches up on several lines at once.
-            while (_saidLines < _lines && elapsed >= _saidLines * 4f)
+            while (_saidLines < _lines && elapsed >= _saidLines * PhoneScripts.SecondsBetweenLines)
             {
                 _saidLines++;
                 Say(_call.Id, _saidLines);
             }
             // The call ends 6 seconds after the last line; with 3 lines that is at (3 - 1) * 4 + 6
             // = 14 seconds.
-            if (_saidLines >= _lines && elapsed >= (_lines - 1) * 4f + 6f)
+            if (_saidLines >= _lines && elapsed >= (_lines - 1) * PhoneScripts.SecondsBetweenLines + PhoneScripts.SecondsAfterLastLine)
             {
                 End();
             }
