@@ -295,10 +295,10 @@ internal sealed class EventRollerModule : ModuleBase
     /// </summary>
     private static string WhatCameBack(int atlasSlot) => atlasSlot switch
     {
-        2 => "the generator went again",
-        3 => "one of you walked the aisles twice",
-        4 => "the rats came back",
-        9 => "the roaches came back",
+        EventCatalogue.FlickeringLightsSlot => "the generator went again",
+        EventCatalogue.PlayerDoppelgangerSlot => "one of you walked the aisles twice",
+        EventCatalogue.RatInfestationSlot => "the rats came back",
+        EventCatalogue.RoachInfestationSlot => "the roaches came back",
         _ => "night " + atlasSlot + "'s beat came back",
     };
 
