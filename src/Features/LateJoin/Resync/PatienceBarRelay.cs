@@ -24,7 +24,7 @@ internal static class PatienceBarRelay
             // The customer is named by its raw network id so the joiner can look up the same
             // object through its own runner.
             bars.Add(new PatienceBar(network.Id.Raw, browse.maxPatience, browse.curPatience));
-            if (bars.Count == 16)
+            if (bars.Count == PatienceBars.MaxBars)
             {
                 break;
             }
