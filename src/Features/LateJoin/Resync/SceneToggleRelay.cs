@@ -172,7 +172,7 @@ internal sealed class SceneToggleRelay
         if (!_ledger.Record(Entry(toggle, args)) && _ledger.AtCapacity && !_warnedAboutCapacity)
         {
             _warnedAboutCapacity = true;
-            _log.Warning("the scene toggle ledger is full at " + 512 + ", so anything else tonight will be missing for a late joiner");
+            _log.Warning("the scene toggle ledger is full at " + SceneToggleLedger.MaxEntries + ", so anything else tonight will be missing for a late joiner");
         }
     }
 
