@@ -49,7 +49,7 @@ internal static class ShiftStateBridge
         }
 
         // At most 512 occurrences are copied; a longer list is cut from the end.
-        int count = Math.Min(list.Count, 512);
+        int count = Math.Min(list.Count, ShiftState.MaxOccurrences);
         string[] rows = new string[count];
         for (int i = 0; i < count; i++)
         {
