@@ -439,7 +439,7 @@ internal sealed partial class SprayerModule : ModuleBase
         var eye = holder.transform.position + UnityEngine.Vector3.up * 1.5f;
         dialogue.Rpc_CMD_StartLerpLookAtTarget(eye);
         // The line is picked on the host and sent out, so every screen shows the same line.
-        return (short)_talk.Pick(dialogue.dialogueId, 12);
+        return (short)_talk.Pick(dialogue.dialogueId, SprayTalk.LineCount);
     }
 
     private void Soon(UnityEngine.GameObject? thing, float after = DespawnAfter)
