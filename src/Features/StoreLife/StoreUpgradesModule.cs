@@ -314,7 +314,7 @@ namespace Overtime.Features.StoreLife
             if (perfectReview)
             {
                 _recentMentions.Add(row);
-                if (_recentMentions.Count > 6)
+                if (_recentMentions.Count > StoreLifeUpgrades.MentionGap)
                 {
                     _recentMentions.RemoveAt(0);
                 }
