@@ -258,13 +258,13 @@ namespace Overtime.Features.LateJoin.Resync
         private bool SendShiftState(PlayerRef peer)
         {
             if (!_config.GetBool("10 Late Join", "Resync Revenue")) return false;
-            var trading = ShiftStateBridge.Read();
-            if (trading == null)
+            var state = ShiftStateBridge.Read();
+            if (state == null)
             {
                 Log.Warning("the store and day managers are not up, so the shift numbers are left to the game");
                 return false;
             }
-            return _channel!.SendToPlayer(peer, WireMessageId.ShiftState, trading.Value.Encode());
+            return _channel!.SendToPlayer(peer, WireMessageId.ShiftState, state.Value.Encode());
         }
 
         private bool SendSceneToggles(PlayerRef peer)
