@@ -860,11 +860,11 @@ internal sealed partial class HarmlessTurnModule : ModuleBase
 
         // Gone and the hint come only when the enemy was out; a turn cut during its tell sends
         // Cut.
-        var manner = hint && turn.Out;
-        Send(manner ? TurnPhase.Gone : TurnPhase.Cut, turn);
+        var gone = hint && turn.Out;
+        Send(gone ? TurnPhase.Gone : TurnPhase.Cut, turn);
 
         // The hint is only shown after a being that was out has gone.
-        if (manner)
+        if (gone)
         {
             ShowGoneHint();
         }
