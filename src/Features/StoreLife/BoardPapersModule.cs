@@ -328,11 +328,11 @@ internal sealed partial class BoardPapersModule : ModuleBase
         var stores = save.inventoryIds;
         for (var store = 0; stores != null && store < stores.Count; store++)
         {
-            var library = stores[store];
+            var inventory = stores[store];
             var items = new List<int>();
-            for (var item = 0; library != null && item < library.Count; item++)
+            for (var item = 0; inventory != null && item < inventory.Count; item++)
             {
-                items.Add(library[item]);
+                items.Add(inventory[item]);
             }
 
             inventories.Add(items);
