@@ -395,11 +395,11 @@ namespace Overtime.Features.Content.Customers
             IReadOnlyList<string>? net = plan?.SetPiece?.NetPeople;
             // No net in the plan leaves the choice as it was, copied.
             if (net == null || net.Count == 0) return chosen.ToList();
-            List<CustomerSpec> net_people = net.Select(SetPieceContent.FindSpeaker)
+            List<CustomerSpec> netPeople = net.Select(SetPieceContent.FindSpeaker)
                 .Where(spec => spec != null).ToList()!;
             IReadOnlyList<CustomerSpec> result = SetPieceCustomers.WithNet(
                 chosen,
-                net_people,
+                netPeople,
                 wanted,
                 plan!.CopyCap,
                 spec => pinned.Contains(spec) || VeteranRoster.FindSpeaker(spec.DialogueId) != null
