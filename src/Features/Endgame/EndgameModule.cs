@@ -520,15 +520,15 @@ namespace Overtime.Features.Endgame
             // on every later occurrence tonight.
             _pieceAsked = true;
 
-            var ask2 = new EndgameAsk
+            var request = new EndgameAsk
             {
                 Night = day.curDay, Endless = true, Tier = endless.Tier,
                 Reason = endless.Milestone != null ? "milestone" : "stranger",
                 Seed = RunStream(day.curDay),
             };
             Core.Diagnostics.Doing("endgame asks for " + id);
-            if (ask != null && ask(id, ask2))
-                Fired(ask2.Reason + " " + id);
+            if (ask != null && ask(id, request))
+                Fired(request.Reason + " " + id);
             else
                 Log.Info("night " + day.curDay + ": " + id + " was asked for and could not run tonight");
         }
