@@ -186,13 +186,13 @@ internal sealed class DoorWatcherStage
             // The local player is skipped here since Looking already covered the host's own
             // camera.
             if (!GameRefs.IsLive(player) || player.Object == null || player.Object.HasInputAuthority) continue;
-            var player_head = player.transform.position + Vector3.up * HeadHeight;
-            var delta = head - player_head;
+            var playerHead = player.transform.position + Vector3.up * HeadHeight;
+            var delta = head - playerHead;
             // A hit within 0.3 m of the head is taken as the watcher's own spot, so the line still
             // counts as clear.
-            bool clear = !Physics.Linecast(player_head, head, out var hit, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore)
+            bool clear = !Physics.Linecast(playerHead, head, out var hit, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore)
                 || hit.distance >= delta.magnitude - 0.3f;
-            if (DoorWatcher.OtherLooking(player_head.x, player_head.z, player.transform.forward.x, player.transform.forward.z, head.x, head.z, clear))
+            if (DoorWatcher.OtherLooking(playerHead.x, playerHead.z, player.transform.forward.x, player.transform.forward.z, head.x, head.z, clear))
                 return true;
         }
         return false;
