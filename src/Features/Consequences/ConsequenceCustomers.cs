@@ -72,19 +72,19 @@ internal static class ConsequenceCustomers
       people.Add(chosen[i].DatabaseName);
     }
 
-    var spec2 = ConsequencePlanner.Place(
+    var newcomer = ConsequencePlanner.Place(
       echo, module.NightSeed(day.curDay),
       body => !bodies.Contains(body) && bodyFree(body), faceKnown, module.Dead);
 
     // Somebody who is already in tonight does not come in a second time.
-    if (spec2 != null && ConsequencePlanner.ClashesTonight(echo, spec2, p => people.Contains(p) || personTonight(p)))
+    if (newcomer != null && ConsequencePlanner.ClashesTonight(echo, newcomer, p => people.Contains(p) || personTonight(p)))
     {
-      module.LogOnce("night " + day.curDay + ": " + spec2.Person + " is already in tonight, so " + echo.Id + " waits");
+      module.LogOnce("night " + day.curDay + ": " + newcomer.Person + " is already in tonight, so " + echo.Id + " waits");
       return chosen;
     }
     // Checked after the clash test, which tolerates a null spec, so both waits log their own
     // reason.
-    if (spec2 == null)
+    if (newcomer == null)
     {
       module.LogOnce("night " + day.curDay + ": no free body for " + echo.Id + " tonight, so it waits");
       return chosen;
@@ -92,8 +92,8 @@ internal static class ConsequenceCustomers
 
     // A copy, so the caller's chosen list is left untouched.
     var result = new List<CustomerSpec>(chosen);
-    result[slot] = spec2;
-    Placed = spec2.DialogueId;
+    result[slot] = newcomer;
+    Placed = newcomer.DialogueId;
     return result;
   }
 
