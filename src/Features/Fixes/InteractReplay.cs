@@ -152,23 +152,23 @@ internal sealed class InteractReplay
             _log.Info($"nothing to play {pending} back to, it is gone");
             return;
         }
-        NetworkBehaviour behaviour2 = behaviours[index];
+        NetworkBehaviour picked = behaviours[index];
 
         switch (pending.Kind)
         {
             case InteractKind.Vent:
-                Invoke(behaviour2.TryCast<Vent>(), each => each.Rpc_Interact(player));
+                Invoke(picked.TryCast<Vent>(), each => each.Rpc_Interact(player));
                 break;
             case InteractKind.Trash:
-                Invoke(behaviour2.TryCast<Trash>(), each => each.Rpc_Interact(player));
+                Invoke(picked.TryCast<Trash>(), each => each.Rpc_Interact(player));
                 break;
             case InteractKind.IdCard:
-                Invoke(behaviour2.TryCast<IDCard>(), each => each.Rpc_Interact(player));
+                Invoke(picked.TryCast<IDCard>(), each => each.Rpc_Interact(player));
                 break;
             // Anything that is not Vent, Trash or IdCard is treated as GunCase. If the cast fails,
             // Invoke does nothing, but the replay still counts.
             default:
-                Invoke(behaviour2.TryCast<GunCase>(), each => each.Rpc_Interact(player));
+                Invoke(picked.TryCast<GunCase>(), each => each.Rpc_Interact(player));
                 break;
         }
 
