@@ -39,7 +39,7 @@ internal static class IdTableCheck
         var highestPhoto = StampableIds.HighestPhotoId;
         // The highest ids are read once and used both for the check and for the summary, so the
         // logged numbers are the ones checked.
-        var short_ = IdTables.Short(measured, highestDialogue, highestPhoto);
+        var tooShort = IdTables.Short(measured, highestDialogue, highestPhoto);
         var summary = string.Join(", ", measured)
             + "; highest id " + highestDialogue
             + ", highest card " + highestPhoto;
@@ -49,13 +49,13 @@ internal static class IdTableCheck
         // Stored before the fit test, so an all-fit summary also silences its repeat.
         _lastSummary = summary;
 
-        if (short_.Count == 0)
+        if (tooShort.Count == 0)
         {
             Log.Verbose("id tables: " + summary + ", all fit");
             return;
         }
 
-        foreach (var table in short_)
+        foreach (var table in tooShort)
             Log.Error($"{table} cannot hold every id Overtime stamps ({summary}), so a customer whose id lands past it comes in as the body they ride");
     }
 
