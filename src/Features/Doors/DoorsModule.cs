@@ -1440,9 +1440,9 @@ internal sealed class DoorsModule : ModuleBase
             if (_live == null || !_live._watching || _live._soundSignTaken || __instance == null || other == null) return;
             var sound = ((Component)other).transform.parent;
             if (sound == null) return;
-            var object_ = __instance.Object;
+            var networkObject = __instance.Object;
             // Only the player's own machine counts its trigger.
-            if (object_ == null || !object_.HasInputAuthority) return; // Somebody else's trigger says nothing about your ears.
+            if (networkObject == null || !networkObject.HasInputAuthority) return; // Somebody else's trigger says nothing about your ears.
             if (!SoundSigns.IsSoundTrigger(((UnityEngine.Object)other).name, ((UnityEngine.Object)sound).name)) return;
             var emitter = sound.Find("ShakeyBush");
             _live.Heard((emitter == null ? sound : emitter).position, "a bush in the trees");
