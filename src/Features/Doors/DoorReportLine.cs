@@ -39,7 +39,7 @@ namespace Overtime.Features.Doors
             var line = Report;
             var ticket = EODReportValues.Instance;
             if (report == null || line == null || ticket == null || ticket.curDay != line.Night ||
-                !DoorReport.ShouldShow(_shownNight, (long) _shownOn, (long) report.Pointer, line.Night))
+                !DoorReport.ShouldShow(_shownNight, _shownOn, (long) report.Pointer, line.Night))
                 return;
 
             // The humans killed line, and the quota line whichever way the night went.
@@ -64,7 +64,7 @@ namespace Overtime.Features.Doors
             var bonus = quota.transform;
             while (bonus.parent != null && bonus.parent != above.transform.parent) bonus = bonus.parent;
             var source = above.GetComponent<RectTransform>();
-            var below = ((Component) bonus).GetComponent<RectTransform>();
+            var below = bonus.GetComponent<RectTransform>();
             if (source == null || below == null || bonus.parent != above.transform.parent)
             {
                 Once("the report's lines are not laid out the way they were, so the doors are not on it");
