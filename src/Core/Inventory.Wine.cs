@@ -10,9 +10,9 @@ internal static partial class Inventory
     /// Wine's version and the host it runs on, from the exports only Wine's ntdll has; all three
     /// stay null on Windows, and the call throws where there is no ntdll to ask.
     /// </summary>
-    private static void ReadWine(out string wine, out string sde, out string product)
+    private static void ReadWine(out string wine, out string hostSystem, out string hostRelease)
     {
-        wine = sde = product = null;
+        wine = hostSystem = hostRelease = null;
         IntPtr ntdll = SplashVideo.GetModuleHandleW("ntdll.dll");
         if (ntdll == IntPtr.Zero) return;
         IntPtr version = SplashVideo.GetProcAddress(ntdll, "wine_get_version");
@@ -22,8 +22,8 @@ internal static partial class Inventory
         IntPtr host = SplashVideo.GetProcAddress(ntdll, "wine_get_host_version");
         if (host == IntPtr.Zero) return;
         Marshal.GetDelegateForFunctionPointer<WineHostVersion>(host)(out IntPtr system, out IntPtr release);
-        sde = Marshal.PtrToStringAnsi(system);
-        product = Marshal.PtrToStringAnsi(release);
+        hostSystem = Marshal.PtrToStringAnsi(system);
+        hostRelease = Marshal.PtrToStringAnsi(release);
     }
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]

@@ -64,11 +64,11 @@ internal static partial class Inventory
 
     private static string Platform()
     {
-        string wine = null, sde = null, product = null;
+        string wine = null, hostSystem = null, hostRelease = null;
         // Reading the Wine details is allowed to fail; the platform line then goes on with nulls.
-        try { ReadWine(out wine, out sde, out product); } catch (Exception) { }
+        try { ReadWine(out wine, out hostSystem, out hostRelease); } catch (Exception) { }
         return DiagnosticsInventory.Platform(
-            RuntimeInformation.OSDescription, wine, sde, product,
+            RuntimeInformation.OSDescription, wine, hostSystem, hostRelease,
             Environment.GetEnvironmentVariable("STEAM_COMPAT_TOOL_PATHS"));
     }
 
