@@ -56,7 +56,7 @@ internal sealed class LobbyChoiceRow {
 	internal Selectable Control { get { return _dropdown; } }
 	internal RectTransform Root {
 		// The row is the dropdown's parent, so its RectTransform is the one returned.
-		get { return _dropdown == null ? null : ((Component)_dropdown.transform.parent).GetComponent<RectTransform>(); }
+		get { return _dropdown == null ? null : _dropdown.transform.parent.GetComponent<RectTransform>(); }
 	}
 	internal void Forget() { _dropdown = null; }
 

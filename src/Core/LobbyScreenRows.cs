@@ -141,7 +141,7 @@ internal static class LobbyScreenRows
             return Refuse("the create lobby screen is not laid out in rows");
         }
 
-        Canvas? ownCanvas = ((Component)screen).GetComponentInParent<Canvas>();
+        Canvas? ownCanvas = screen.GetComponentInParent<Canvas>();
         // The root canvas, not the nearest one, since its rect is what on-screen is checked
         // against.
         RectTransform? canvas = ownCanvas != null ? Rect(ownCanvas.rootCanvas.transform) : null;

@@ -56,7 +56,7 @@ public sealed class DoorState
         }
         // This field order is the wire layout and must match TryDecode step for step.
         return writer.WriteString(LastDoor)
-            .WriteByte((byte)(int)LastKind)
+            .WriteByte((byte)LastKind)
             .WriteByte((byte)LastCue)
             .WriteByte((byte)LastPenalty)
             .WriteString(EmailKey ?? string.Empty)

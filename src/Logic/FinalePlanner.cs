@@ -460,7 +460,7 @@ namespace Overtime.Logic
 
             // The manager is always an option, so a call is chosen whenever calls are on. A run
             // with no nights is treated as Mixed instead of its default Clean shape.
-            options.Add(new((ManagerCall((RunShape)(run.Known ? (int)run.Shape : (int)RunShape.Mixed), inputs.SaveStream), "the manager rang about the run"), 3, "manager"));
+            options.Add(new((ManagerCall(run.Known ? run.Shape : RunShape.Mixed, inputs.SaveStream), "the manager rang about the run"), 3, "manager"));
 
             // Every candidate goes through a single draw, so this returns exactly one call, or
             // nulls only if every weight is zero.
