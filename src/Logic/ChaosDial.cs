@@ -44,7 +44,7 @@ public static class ChaosDial
 
     /// <summary>The night's hunt budget under chaos: the endless budget plus the bonus, capped.</summary>
     public static int HuntBudget(int night, int letThrough) =>
-        Math.Min(60, EndlessHunt.Budget(night, letThrough) + HuntBonus(night));
+        Math.Min(MostHuntPoints, EndlessHunt.Budget(night, letThrough) + HuntBonus(night));
 
     /// <summary>Chance a stalker shows at all tonight, from however the defaults are set.</summary>
     public static double StalkerChance(int night, bool endless, int firstHuntNight, int multiplierPercent)

@@ -252,7 +252,7 @@ namespace Overtime.Logic
             {
                 return "the tutorial";
             }
-            if (!endless && night >= 13)
+            if (!endless && night >= FinaleNight)
             {
                 return "the finale";
             }
