@@ -7,7 +7,7 @@ internal sealed partial class RefSafetyRulesAttribute : System.Attribute
     /// The single int argument becomes Version; the attribute applies once per module and is not
     /// inherited.
     /// </summary>
-    public RefSafetyRulesAttribute(int a) => Version = a;
+    public RefSafetyRulesAttribute(int version) => Version = version;
 
     public readonly int Version;
 }
