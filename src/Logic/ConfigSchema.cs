@@ -538,23 +538,23 @@ namespace Overtime.Logic
 
             new ConfigEntrySpec(SectionWaiting, KeyWaitBusAndReport,
                 "How long the bus and the end of night report wait for the rest once the first player is on or has pressed, in seconds. Needs Dont Wait Forever on.",
-                ConfigValueKind.Int, WaitSeconds.Default(WaitKind.Bus), Pol, hostOnly: true, restartOnly: true, min: 10, max: 300),
+                ConfigValueKind.Int, WaitSeconds.Default(WaitKind.Bus), Pol, hostOnly: true, restartOnly: true, min: WaitSeconds.Min, max: WaitSeconds.Max),
 
             new ConfigEntrySpec(SectionWaiting, KeyWaitTalk,
                 "How long night 1's ID check waits for the rest once the first player has scanned the card and asked both questions, in seconds. Needs Dont Wait Forever on.",
-                ConfigValueKind.Int, WaitSeconds.Default(WaitKind.Dialogue), Pol, hostOnly: true, restartOnly: true, min: 10, max: 300),
+                ConfigValueKind.Int, WaitSeconds.Default(WaitKind.Dialogue), Pol, hostOnly: true, restartOnly: true, min: WaitSeconds.Min, max: WaitSeconds.Max),
 
             new ConfigEntrySpec(SectionWaiting, KeyWaitNotes,
                 "How long a note or the clock in card everybody has to read waits for the rest once the first player has read it, in seconds. Needs Dont Wait Forever on.",
-                ConfigValueKind.Int, WaitSeconds.Default(WaitKind.Paper), Pol, hostOnly: true, restartOnly: true, min: 10, max: 300),
+                ConfigValueKind.Int, WaitSeconds.Default(WaitKind.Paper), Pol, hostOnly: true, restartOnly: true, min: WaitSeconds.Min, max: WaitSeconds.Max),
 
             new ConfigEntrySpec(SectionWaiting, KeyWaitOther,
                 "How long the generator switch waits once the first player is at it, and the lobby once the first player is ready, in seconds. Needs Dont Wait Forever on.",
-                ConfigValueKind.Int, WaitSeconds.Default(WaitKind.Other), Pol, hostOnly: true, restartOnly: true, min: 10, max: 300),
+                ConfigValueKind.Int, WaitSeconds.Default(WaitKind.Other), Pol, hostOnly: true, restartOnly: true, min: WaitSeconds.Min, max: WaitSeconds.Max),
 
             new ConfigEntrySpec(SectionWaiting, KeyWaitTruck,
                 "How long a wait on the delivery truck would count down, in seconds. The game never holds anybody for the truck, so there is nothing to count yet.",
-                ConfigValueKind.Int, WaitSeconds.Default(WaitKind.Truck), OvertimePhase.NotYetBuilt, hostOnly: true, restartOnly: true, min: 10, max: 300),
+                ConfigValueKind.Int, WaitSeconds.Default(WaitKind.Truck), OvertimePhase.NotYetBuilt, hostOnly: true, restartOnly: true, min: WaitSeconds.Min, max: WaitSeconds.Max),
 
             // ---------- 30 Performance ----------
             new ConfigEntrySpec(SectionPerformance, KeyObiRopeCulling,
@@ -706,7 +706,7 @@ namespace Overtime.Logic
 
             new ConfigEntrySpec(SectionConsequences, KeyArcsPerSave,
                 "How many of those stories one save runs. The rest of their people still come in now and then as ordinary customers.",
-                ConfigValueKind.Int, 6, Con, hostOnly: true, restartOnly: true, min: 3, max: 9),
+                ConfigValueKind.Int, ArcSettings.DefaultPerSave, Con, hostOnly: true, restartOnly: true, min: 3, max: ArcSettings.MostPerSave),
 
             // ---------- 49 Endgame ----------
             new ConfigEntrySpec(SectionEndgame, KeyEndgame,

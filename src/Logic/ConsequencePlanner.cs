@@ -328,7 +328,7 @@ public static class ConsequencePlanner
                                 Channels = EchoChannel.Review,
                                 CauseNight = played,
                                 Cause = e.Person,
-                                TierRow = 41,
+                                TierRow = ConsequenceContent.TurnedAwayReviewTier,
                                 Summary = "a review from somebody who was never served"
                             }, 2));
                         }
@@ -417,8 +417,8 @@ public static class ConsequencePlanner
                 Channels = EchoChannel.Review,
                 CauseNight = threshold,
                 Cause = ledger.Count(Consequence.HumanKilled, n) + " dead",
-                PerfectRow = 108,
-                TierRow = 40,
+                PerfectRow = ConsequenceContent.GunReviewPerfect,
+                TierRow = ConsequenceContent.GunReviewTier,
                 Summary = "a review about the clerk with the gun"
             }, 3));
         }
@@ -560,7 +560,7 @@ public static class ConsequencePlanner
                 Channels = EchoChannel.Review,
                 CauseNight = n - 1,
                 Cause = clean + " clean nights",
-                PerfectRow = which == 1 ? 109 : 110,
+                PerfectRow = which == 1 ? ConsequenceContent.CleanReviewFirst : ConsequenceContent.CleanReviewSecond,
                 Summary = "a review for the night clerk"
             }, 3, nextNight: true));
         }

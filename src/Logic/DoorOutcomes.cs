@@ -36,7 +36,7 @@ namespace Overtime.Logic
         public bool BigTonight { get; }
 
         /// <summary>Nothing known blocked (testing).</summary>
-        public static DoorChances All => new DoorChances(true, true, 2, true, true);
+        public static DoorChances All => new DoorChances(true, true, DoorDeck.SlamsPerSave, true, true);
     }
 
     /// <summary>The door bite's deal: LeftOpen, then ExtraCustomer, when possible; otherwise a

@@ -128,7 +128,7 @@ public static class DoorWatcher
         float distance = Distance(stage);
         // Only the plain Figure has its reach raised to at least 3 m; at the threshold that is 3
         // rather than 1.5.
-        return body != WatcherBody.Figure ? distance : Math.Max(distance, 3f);
+        return body != WatcherBody.Figure ? distance : Math.Max(distance, NetworkedNearestMetres);
     }
 
     public static bool OtherLooking(double eyeX, double eyeZ, double facingX, double facingZ, double atX, double atZ, bool clearLine)
