@@ -114,8 +114,8 @@ public static class DoorWords
         }
         // Match the line's shape: an all-caps line gets an all-caps name.
         bool shout = line.ToUpperInvariant() == line;
-        string value2 = shout ? value.ToUpperInvariant() : value;
-        string inserted = line.Replace(DoorToken, value2);
+        string shaped = shout ? value.ToUpperInvariant() : value;
+        string inserted = line.Replace(DoorToken, shaped);
         // The first character is upper-cased after the swap, so a line that opens with the marker
         // still starts with a capital.
         return char.ToUpperInvariant(inserted[0]) + inserted.Substring(1);
