@@ -142,7 +142,7 @@ namespace Overtime.Logic
         /// <summary>
         /// The night's piece ceiling.
         /// </summary>
-        public int MaxPieces { get; init; } = 6;
+        public int MaxPieces { get; init; } = StoreLifeDressing.DefaultMaxPieces;
 
         /// <summary>The deaths of the night.</summary>
         public IReadOnlyList<DressingKill> Kills { get; init; } = Array.Empty<DressingKill>();

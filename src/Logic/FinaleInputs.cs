@@ -7,7 +7,7 @@ namespace Overtime.Logic;
 public sealed class FinaleInputs
 {
     /// <summary>The night the finale is written for.</summary>
-    public int Night { get; init; } = 13;
+    public int Night { get; init; } = FinalePlanner.FinaleNight;
 
     /// <summary>The run's memory as it stands the night the finale is written.</summary>
     public RunRecord Run { get; init; } = new RunRecord();
@@ -20,9 +20,9 @@ public sealed class FinaleInputs
     /// <summary>
     /// Defaults of 2 and 3 hold when the caller sets neither.
     /// </summary>
-    public int MostVisitors { get; init; } = 2;
+    public int MostVisitors { get; init; } = FinalePlanner.DefaultVisitors;
 
-    public int EpilogueReviews { get; init; } = 3;
+    public int EpilogueReviews { get; init; } = FinalePlanner.DefaultEpilogueReviews;
 
     /// <summary>The named faces this arc wrote.</summary>
     public IReadOnlyList<ArcCallback> ArcCallbacks { get; init; } = Array.Empty<ArcCallback>();

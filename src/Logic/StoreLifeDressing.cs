@@ -47,16 +47,12 @@ public static class StoreLifeDressing
 
     /// <summary>The odds the new list still says starting.</summary>
     public const double EmployeeChance = 0.60;
-    /// <summary>
-    /// Not referenced by Plan, which compares the clean streak against 3 directly.
-    /// </summary>
+    /// <summary>The clean nights in a row the employee note needs.</summary>
     public const int EmployeeStreak = 3;
 
     /// <summary>The odds an idle building left a card on the table.</summary>
     public const double CardChance = 0.25;
-    /// <summary>
-    /// Not referenced by Plan, which compares the clean streak against 2 directly.
-    /// </summary>
+    /// <summary>The clean nights in a row a thank-you card needs.</summary>
     public const int CardStreak = 2;
 
     /// <summary>The odds the best review still on the board is still there.</summary>
@@ -270,8 +266,8 @@ public static class StoreLifeDressing
                 name: ReviewerName(good.Reviewer), key: good.Key, number: good.Stars);
         }
 
-        // Three clean nights in a row are required. This is the value EmployeeStreak names.
-        if (night.CleanStreak >= 3 && random.Next(1000) < EmployeeChance * 1000)
+        // Three clean nights in a row are required.
+        if (night.CleanStreak >= EmployeeStreak && random.Next(1000) < EmployeeChance * 1000)
         {
             Add(DressingKind.EmployeeNote, random.Next(5), random.Next(Slots(AnchorFamily.Board)),
                 number: night.CleanStreak);
@@ -280,7 +276,7 @@ public static class StoreLifeDressing
         // The chance grows with the card effect but stays capped at 80%. For example, Cards = 2
         // gives 0.5, and Cards = 5 gives 0.8 instead of 1.25.
         double cardChance = System.Math.Min(0.8, CardChance * night.Effects.Cards);
-        if (night.CleanStreak >= 2 && random.Next(1000) < cardChance * 1000)
+        if (night.CleanStreak >= CardStreak && random.Next(1000) < cardChance * 1000)
         {
             Add(DressingKind.ThankYouCard, random.Next(8), random.Next(Slots(AnchorFamily.Board)),
                 number: night.CleanStreak);
