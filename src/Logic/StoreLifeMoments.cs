@@ -125,7 +125,7 @@ public static class StoreLifeMoments
 
     /// <summary>
     /// Today's thank-you card, or null when the board has no free slot or
-    /// tonight already holds InspectionBonus pieces or more.
+    /// tonight already holds MostPieces pieces or more.
     ///
     /// Pose and free slot come off the card's own stream (`Card`). A slot
     /// some other piece holds is never asked for.
@@ -141,9 +141,9 @@ public static class StoreLifeMoments
             (tonight ?? System.Array.Empty<DressingPiece>())
             .Where(p => p.Family == AnchorFamily.Board)
             .Select(p => (int)p.Anchor));
-        // The piece count is compared against InspectionBonus (10): ten or more pieces tonight
+        // The piece count is compared against MostPieces (10): ten or more pieces tonight
         // means no card.
-        if ((tonight?.Count ?? 0) >= InspectionBonus)
+        if ((tonight?.Count ?? 0) >= StoreLifeDressing.MostPieces)
         {
             // The stream is not drawn when the card is set down.
             return null;
