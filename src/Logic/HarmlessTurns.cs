@@ -111,7 +111,7 @@ namespace Overtime.Logic
                     StoryChance + EndlessStep * (night - FinaleNight));
             }
             // At 300 percent, 0.22 becomes 0.66, under MostChance.
-            double factor = Math.Min(multiplierPercent, MultiplierMost) / 100.0;
+            double factor = Math.Min(multiplierPercent, MultiplierMost) / (double)MultiplierDefault;
             return Math.Min(MostChance, nightChance * factor);
         }
 
