@@ -35,23 +35,23 @@ public static class BodyClaims
             return spec != null;
         }
 
-        List<string> set = new();
+        List<string> wearers = new();
         foreach (CustomerSpec met in speakers ?? Array.Empty<CustomerSpec>())
         {
             // Gathers the other speakers the save has met who wear this owner's body, each once;
             // the owner himself is left out.
             if (met != null && !string.Equals(met.Person, owner, StringComparison.Ordinal)
                 && string.Equals(BodyOwners.Of(met.DonorDialogueId), owner, StringComparison.Ordinal)
-                && !set.Contains(met.Person) && personMet != null && personMet(met.Person))
+                && !wearers.Contains(met.Person) && personMet != null && personMet(met.Person))
             {
-                set.Add(met.Person);
+                wearers.Add(met.Person);
             }
         }
 
         // Once met speakers wear the body only they keep it; otherwise it is free unless its owner
         // was met, and always free to the owner.
-        return set.Count > 0
-            ? set.Contains(spec.Person)
+        return wearers.Count > 0
+            ? wearers.Contains(spec.Person)
             : !((ownerMet != null && ownerMet(owner)) || (personMet != null && personMet(owner)))
               || string.Equals(spec.Person, owner, StringComparison.Ordinal);
     }
