@@ -299,13 +299,13 @@ internal sealed class DoorWatcherStage
     private static bool SomebodyNear(Vector3 at)
     {
         var camera = Camera.main;
-        if (camera != null && Flat(camera.transform.position, at) < 4f) return true;
+        if (camera != null && Flat(camera.transform.position, at) < DoorWatcher.VanishWithinMetres) return true;
         var players = StoreManager.Instance == null ? null : StoreManager.Instance.playerMans;
         if (players == null) return false;
         for (var i = 0; i < players.Count; i++)
         {
             var player = players[i];
-            if (player != null && Flat(player.transform.position, at) < 4f) return true;
+            if (player != null && Flat(player.transform.position, at) < DoorWatcher.VanishWithinMetres) return true;
         }
         return false;
     }

@@ -541,7 +541,7 @@ internal sealed class DoorsModule : ModuleBase
         var tokens = Tokens(day);
         // Two slams per save in total: those already booked before tonight and those landed
         // tonight both count against the two.
-        int slamsLeft = 2 - (Book()?.SlamsBefore(_night) ?? 0)
+        int slamsLeft = DoorDeck.SlamsPerSave - (Book()?.SlamsBefore(_night) ?? 0)
                           - _tonight.Count(i => i.Penalty == DoorPenalty.Slam);
         bool firstThreats = _endless
             ? SaveManager.Instance != null && SaveManager.Instance.huntsDone > 0
