@@ -66,7 +66,7 @@ internal sealed class Unstuck
         // freed nothing earns a hint instead.
         if (!_escalation.ShouldMove(Time.unscaledTimeAsDouble, released.Count > 0 || freed, moveAsked))
             return what + (released.Count == 0 && !freed && !moveAsked
-                ? ". Run it again within " + 10 + " seconds to be put on the nearest store floor"
+                ? ". Run it again within " + UnstuckEscalation.WindowSeconds + " seconds to be put on the nearest store floor"
                 : "");
 
         return what + ". " + Move(local, dead, downed);
