@@ -25,7 +25,6 @@ internal sealed class PerformanceModule : ModuleBase
     private readonly Action _tick;
     private readonly List<ObiSolver> _solvers = new();
     private float _nextSweep;
-    private bool _culling;
 
     public PerformanceModule(OvertimeConfig config) : base("Performance")
     {
@@ -49,6 +48,7 @@ internal sealed class PerformanceModule : ModuleBase
         ApplyQuality();
         _config.Watch("30 Performance", "LOD Bias", ApplyQuality);
         _config.Watch("30 Performance", "Shadow Distance", ApplyQuality);
+        _config.Watch("30 Performance", "Obi Rope Culling", CullingChanged);
         OvertimeDriver.AddSlow(_tick);
     }
 
@@ -57,9 +57,8 @@ internal sealed class PerformanceModule : ModuleBase
         OvertimeDriver.RemoveSlow(_tick);
         _config.Unwatch("30 Performance", "LOD Bias", ApplyQuality);
         _config.Unwatch("30 Performance", "Shadow Distance", ApplyQuality);
-        foreach (ObiSolver solver in _solvers)
-            if (solver != null)
-                solver.enabled = true;
+        _config.Unwatch("30 Performance", "Obi Rope Culling", CullingChanged);
+        StartSolvers();
         _solvers.Clear();
         _live = null;
     }
@@ -71,6 +70,19 @@ internal sealed class PerformanceModule : ModuleBase
         QualitySettings.shadowDistance =
             _config.GetFloat("30 Performance", "Shadow Distance");
         Log.Info($"lod bias {QualitySettings.lodBias}, shadow distance {QualitySettings.shadowDistance}");
+    }
+
+    /// <summary>Culling switched off starts every solver it stopped.</summary>
+    private void CullingChanged()
+    {
+        if (!RopeCullingOn) StartSolvers();
+    }
+
+    private void StartSolvers()
+    {
+        foreach (ObiSolver solver in _solvers)
+            if (solver != null)
+                solver.enabled = true;
     }
 
     private void Rescan()
@@ -90,19 +102,7 @@ internal sealed class PerformanceModule : ModuleBase
     /// </summary>
     private void Tick()
     {
-        if (!RopeCullingOn)
-        {
-            if (_culling)
-            {
-                foreach (ObiSolver stopped in _solvers)
-                    if (stopped != null)
-                        stopped.enabled = true;
-                _culling = false;
-            }
-            return;
-        }
-        _culling = true;
-        if (Time.time < _nextSweep) return;
+        if (!RopeCullingOn || Time.time < _nextSweep) return;
         _nextSweep = Time.time + SecondsBetweenSweeps;
 
         ClientPlayer player = ClientPlayer.Instance;
